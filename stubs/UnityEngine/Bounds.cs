@@ -69,6 +69,12 @@ namespace UnityEngine
             Encapsulate(bounds.center + bounds.extents);
         }
 
+        /// <summary>Whether two boxes overlap (touching counts).</summary>
+        public bool Intersects(Bounds bounds)
+        {
+            return min.x <= bounds.max.x && max.x >= bounds.min.x && min.y <= bounds.max.y && max.y >= bounds.min.y && min.z <= bounds.max.z && max.z >= bounds.min.z;
+        }
+
         public bool Equals(Bounds other)
         {
             return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);

@@ -26,9 +26,6 @@ namespace UnityEngine
         /// <summary>While true, new GameObjects are assets (prefabs): kept out of the scene, never woken.</summary>
         public static bool BuildingAssets { get; set; }
 
-        /// <summary>Runs once a fixed step, after FixedUpdate: the physics step.</summary>
-        public static event Action PhysicsStep;
-
         /// <summary>Runs once a frame, before Update: for services such as the network stand-in.</summary>
         public static event Action BeforeUpdate;
 
@@ -79,7 +76,7 @@ namespace UnityEngine
                 while (Time.NextFixedStep()) {
                     Time.inFixedTimeStep = true;
                     Send("FixedUpdate");
-                    PhysicsStep?.Invoke();
+                    Physics.Step();
                     Coroutines(Coroutine.Phase.Fixed);
                     Time.inFixedTimeStep = false;
                 }
@@ -107,7 +104,7 @@ namespace UnityEngine
             gameObjects.Clear();
             components.Clear();
             pendingDestroys.Clear();
-            PhysicsStep = null;
+            Physics.Reset();
             BeforeUpdate = null;
             AfterLateUpdate = null;
             BuildingAssets = false;

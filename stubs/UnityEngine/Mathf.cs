@@ -55,6 +55,12 @@ namespace UnityEngine
             return (float)Math.Exp(power);
         }
 
+        /// <summary>1 for zero and positive values, -1 for negative ones.</summary>
+        public static float Sign(float f)
+        {
+            return f >= 0f ? 1f : -1f;
+        }
+
         public static float Abs(float f)
         {
             return Math.Abs(f);

@@ -14,6 +14,19 @@ namespace UnityEngine
         public float y;
         public float z;
 
+        /// <summary>x, y or z by index 0, 1 or 2.</summary>
+        public float this[int index]
+        {
+            get { return index == 0 ? x : index == 1 ? y : index == 2 ? z : throw new System.IndexOutOfRangeException("Invalid Vector3 index!"); }
+            set
+            {
+                if (index == 0) x = value;
+                else if (index == 1) y = value;
+                else if (index == 2) z = value;
+                else throw new System.IndexOutOfRangeException("Invalid Vector3 index!");
+            }
+        }
+
         public Vector3(float x, float y, float z)
         {
             this.x = x;

@@ -1,0 +1,60 @@
+using UnityEngine;
+using UnityEngine.Audio;
+
+/// <summary>
+/// The "demo" scene: the vehicle scene manager, the player's car spawned from its prefab, the player camera with
+/// the crash and cinematic cameras, a ground to drive on, a wall to drive into and a teleporter.
+/// </summary>
+public static class DemoScene
+{
+    /// <summary>The prefab path of the demo car in Resources.</summary>
+    public const string CarPath = "Vehicles/Demo Car";
+
+    /// <summary>Registers the settings asset and the demo car prefab.</summary>
+    public static void RegisterAssets()
+    {
+        RCCP_Settings settings = ScriptableObject.CreateInstance<RCCP_Settings>();
+        settings.name = "RCCP_Settings";
+        settings.verboseLog = true;
+        settings.lightConeMaterial = new Material(Shader.Find("Light Cone")) { name = "Light Cone" };
+        var mixer = new AudioMixer();
+        mixer.ExposeParameter("RCCP_Pitch", 1f);
+        settings.audioMixer = new AudioMixerGroup(mixer, "Master");
+        Resources.Register("RCCP_Settings", settings);
+        Resources.Register(CarPath, Vehicles.Car("Demo Car").gameObject);
+    }
+
+    /// <summary>Builds the scene and spawns the player's car at the origin.</summary>
+    public static void Build()
+    {
+        new GameObject("RCCP_SceneManager").AddComponent<RCCP_SceneManager>();
+        Scenes.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(400f, 1f, 400f));
+        Scenes.Box("Wall", new Vector3(0f, 1.5f, 60f), new Vector3(20f, 3f, 1f));
+
+        var destination = new GameObject("Teleport Destination");
+        destination.transform.position = new Vector3(0f, 0.6f, -50f);
+        GameObject teleporter = Scenes.Box("Teleporter", new Vector3(40f, 1f, 0f), new Vector3(4f, 2f, 4f));
+        teleporter.GetComponent<BoxCollider>().isTrigger = true;
+        teleporter.AddComponent<RCCP_Teleporter>().spawnPoint = destination.transform;
+
+        var rig = new GameObject("RCCP_Camera");
+        GameObject pivot = Vehicles.Child(rig, "Pivot");
+        pivot.tag = "MainCamera";
+        pivot.AddComponent<Camera>();
+        rig.AddComponent<RCCP_Camera>().pivot = pivot;
+
+        var crash = new GameObject("RCCP_CrashCamera");
+        crash.AddComponent<Camera>().enabled = false;
+        crash.AddComponent<RCCP_CrashCamera>();
+
+        var cinematic = new GameObject("RCCP_CinematicCamera");
+        GameObject lens = Vehicles.Child(cinematic, "Camera");
+        lens.AddComponent<Camera>().enabled = false;
+        lens.AddComponent<RCCP_FOVForCinematicCamera>();
+        cinematic.AddComponent<RCCP_CinematicCamera>();
+
+        RCCP_CarController car = RCCP.SpawnRCC(Resources.Load<GameObject>(CarPath).GetComponent<RCCP_CarController>(), new Vector3(0f, 0.6f, 0f), Quaternion.identity, true, true, true);
+        car.Lights.lowBeamHeadlights = true;
+        Debug.Log("Demo: spawned " + car.name + " as the player's vehicle.");
+    }
+}

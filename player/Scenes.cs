@@ -1,0 +1,26 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+/// <summary>The scenes the start can build, registered with the scene manager in build order.</summary>
+public static class Scenes
+{
+    public static readonly string[] Names = { "demo" };
+
+    /// <summary>Registers the settings assets and the scene builders.</summary>
+    public static void Register()
+    {
+        DemoScene.RegisterAssets();
+        SceneManager.RegisterScene("demo", DemoScene.Build);
+    }
+
+    /// <summary>A solid box: a cube primitive scaled to size and placed.</summary>
+    public static GameObject Box(string name, Vector3 position, Vector3 size, Transform parent = null)
+    {
+        GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        box.name = name;
+        box.transform.SetParent(parent, false);
+        box.transform.localPosition = position;
+        box.transform.localScale = size;
+        return box;
+    }
+}

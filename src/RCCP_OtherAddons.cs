@@ -1,0 +1,44 @@
+using UnityEngine;
+
+/// <summary>
+/// Holds the add-ons of a vehicle found under it: the fuel tank and the nitrous.
+/// </summary>
+[DisallowMultipleComponent]
+public class RCCP_OtherAddons : RCCP_Component {
+
+    private RCCP_FuelTank fuelTank;
+    private RCCP_Nos nos;
+
+    /// <summary>
+    /// The fuel tank, or null.
+    /// </summary>
+    public RCCP_FuelTank FuelTank {
+
+        get {
+
+            if (fuelTank == null)
+                fuelTank = GetComponentInChildren<RCCP_FuelTank>(true);
+
+            return fuelTank;
+
+        }
+
+    }
+
+    /// <summary>
+    /// The nitrous, or null.
+    /// </summary>
+    public RCCP_Nos Nos {
+
+        get {
+
+            if (nos == null)
+                nos = GetComponentInChildren<RCCP_Nos>(true);
+
+            return nos;
+
+        }
+
+    }
+
+}
