@@ -47,11 +47,12 @@ public static class DemoScene
         crash.AddComponent<Camera>().enabled = false;
         crash.AddComponent<RCCP_CrashCamera>();
 
+        // The cinematic camera comes before its FOV relay, which finds it in its parents on Awake.
         var cinematic = new GameObject("RCCP_CinematicCamera");
+        cinematic.AddComponent<RCCP_CinematicCamera>();
         GameObject lens = Vehicles.Child(cinematic, "Camera");
         lens.AddComponent<Camera>().enabled = false;
         lens.AddComponent<RCCP_FOVForCinematicCamera>();
-        cinematic.AddComponent<RCCP_CinematicCamera>();
 
         RCCP_CarController car = RCCP.SpawnRCC(Resources.Load<GameObject>(CarPath).GetComponent<RCCP_CarController>(), new Vector3(0f, 0.6f, 0f), Quaternion.identity, true, true, true);
         car.Lights.lowBeamHeadlights = true;

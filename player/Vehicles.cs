@@ -66,6 +66,33 @@ public static class Vehicles
         return car;
     }
 
+    /// <summary>Builds a traffic car prefab with its network view and sync, four wheels and headlights.</summary>
+    public static RTC_CarController TrafficCar(string name)
+    {
+        EngineHost.BuildingAssets = true;
+        var root = new GameObject(name);
+        root.AddComponent<Rigidbody>().mass = 1200f;
+        RTC_CarController car = root.AddComponent<RTC_CarController>();
+        GameObject body = Child(root, "Body");
+        body.transform.localPosition = new Vector3(0f, 0.6f, 0f);
+        body.AddComponent<MeshFilter>().sharedMesh = BoxMesh(new Vector3(1.7f, 0.9f, 4f), 1);
+        car.bodyRenderer = body.AddComponent<MeshRenderer>();
+        body.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Body")) { name = "Body" };
+        body.AddComponent<BoxCollider>().size = new Vector3(1.7f, 0.9f, 4f);
+        car.wheels = new RTC_CarController.Wheel[4];
+        for (int i = 0; i < 4; i++) {
+            GameObject wheel = Child(root, "Wheel_" + i);
+            wheel.transform.localPosition = new Vector3(i % 2 == 0 ? -0.8f : 0.8f, 0f, i < 2 ? 1.3f : -1.3f);
+            WheelCollider collider = wheel.AddComponent<WheelCollider>();
+            collider.radius = 0.34f;
+            car.wheels[i] = new RTC_CarController.Wheel { wheelCollider = collider, wheelModel = Child(wheel, "Model").transform, isSteering = i < 2, isTraction = i >= 2 };
+        }
+        car.headlights = new[] { Child(root, "Headlight").AddComponent<Light>() };
+        root.AddComponent<Photon.Pun.PhotonView>();
+        EngineHost.BuildingAssets = false;
+        return car;
+    }
+
     /// <summary>A child GameObject at the parent's origin.</summary>
     public static GameObject Child(GameObject parent, string name)
     {

@@ -286,7 +286,11 @@ public class RCCP_CarController : MonoBehaviour {
 
     private void OnDisable() {
 
-        RCCP_SceneManager.Instance.DeRegisterVehicle(this);
+        // Found, never created: a scene being torn down must not leave a new scene manager behind.
+        RCCP_SceneManager sceneManager = FindAnyObjectByType<RCCP_SceneManager>();
+
+        if (sceneManager != null)
+            sceneManager.DeRegisterVehicle(this);
 
     }
 

@@ -579,7 +579,9 @@ public class RCCP_CrashCamera : RCCP_Singleton<RCCP_CrashCamera> {
         RCCP_DeformationSolver solver = subject.DeformationSolver;
         // Without a deformation solver, or before its islands are built, the sequence can only end
         // by duration, input, vehicle change or preemption.
-        bool solverSettled = solver != null && solver.IslandsBuilt && solver.IsFullySettled;
+        // Settled means the crumple has come to rest (no island awake); IsFullySettled means
+        // undamaged, which a dented car never is again.
+        bool solverSettled = solver != null && solver.IslandsBuilt && !solver.HasLiveIslands;
         if (solverSettled) {
             lastExitReason = "settled";
             EndSequence();

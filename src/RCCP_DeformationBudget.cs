@@ -674,7 +674,8 @@ public static class RCCP_DeformationBudget {
 					tierState.tier = tier;
 					tierState.since = now;
 				}
-				tierState.reason = reason;
+				// Only the memory pass puts a vehicle to Dormant, and that stays its reason while it sleeps.
+				tierState.reason = tier == RCCP_DeformationTier.Dormant ? TierReasonKind.MemoryCap : reason;
 				tierState.rank = rank;
 				tierState.rankTotal = nonExemptCount;
 				tiers[solver] = tierState;

@@ -99,8 +99,11 @@ namespace UnityEngine
         /// <summary>Destroys every object and clears all engine state: for tests that need a fresh world.</summary>
         public static void Reset()
         {
-            foreach (GameObject go in gameObjects.Where(g => g.transform.parent == null).ToArray())
-                go.DestroyNow();
+            // OnDisable and OnDestroy may create objects (a singleton looked up again), so destroy until none is left.
+            for (int pass = 0; pass < 10 && gameObjects.Count > 0; pass++) {
+                foreach (GameObject go in gameObjects.Where(g => g.transform.parent == null).ToArray())
+                    go.DestroyNow();
+            }
             gameObjects.Clear();
             components.Clear();
             pendingDestroys.Clear();
@@ -113,6 +116,19 @@ namespace UnityEngine
             Resources.Reset();
             UnityEngine.SceneManagement.SceneManager.Reset();
             Application.QuitRequested = false;
+            foreach (MethodInfo m in RuntimeInitializers())
+                m.Invoke(null, null);
+        }
+
+        /// <summary>The scripts' [RuntimeInitializeOnLoadMethod] methods, which the engine runs each time play starts.</summary>
+        private static IEnumerable<MethodInfo> RuntimeInitializers()
+        {
+            return AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => a.GetReferencedAssemblies().Any(n => n.Name == "UnityEngine"))
+                .SelectMany(a => a.GetTypes())
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Where(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false) && !m.ContainsGenericParameters && m.GetParameters().Length == 0)
+                .ToList();
         }
 
         private static List<Component> Ordered()

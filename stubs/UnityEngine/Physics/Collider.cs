@@ -68,7 +68,8 @@ namespace UnityEngine
                 Vector3 m = origin - c;
                 float b = Vector3.Dot(m, direction);
                 float q = Vector3.Dot(m, m) - h.x * h.x;
-                if (q > 0f && b > 0f)
+                // As in the engine, a ray that starts inside a collider does not hit it.
+                if (q > 0f && b > 0f || q <= 0f)
                     return false;
                 float disc = b * b - q;
                 if (disc < 0f)
@@ -103,8 +104,8 @@ namespace UnityEngine
                 if (tMin > tMax)
                     return false;
             }
-            // A ray that ends on the surface (a contact point) does not hit it.
-            if (tMin > maxDistance - 1e-3f)
+            // A ray that ends on the surface (a contact point), or starts inside, does not hit it.
+            if (tMin > maxDistance - 1e-3f || axis < 0)
                 return false;
             distance = tMin;
             Vector3 n = Vector3.zero;
