@@ -3,7 +3,7 @@ using UnityEngine;
 
 /// <summary>
 /// Vehicle prefabs built in code, as the prefab files would hold them: body mesh (a plain box as placeholder art),
-/// four wheels, drivetrain, lights, damage, deformation, damage mechanics and light cones.
+/// four wheels, drivetrain, lights, damage, deformation, damage mechanics, light cones and customizer.
 /// </summary>
 public static class Vehicles
 {
@@ -58,12 +58,84 @@ public static class Vehicles
         Child(addons, "FuelTank").AddComponent<RCCP_FuelTank>();
         Child(addons, "Nos").AddComponent<RCCP_Nos>();
 
-        Child(root, "Damage").AddComponent<RCCP_Damage>();
+        // Only the body dents; the customizer's parts stay as they are.
+        Child(root, "Damage").AddComponent<RCCP_Damage>().meshFilters = new[] { body.GetComponent<MeshFilter>() };
         Child(root, "DeformationSolver").AddComponent<RCCP_DeformationSolver>();
         Child(root, "DamageMechanics").AddComponent<RCCP_DamageMechanics>();
         root.AddComponent<RCCP_LightCones>();
+        Customizer(root);
         EngineHost.BuildingAssets = false;
         return car;
+    }
+
+    /// <summary>
+    /// The car's customizer with its managers: the four upgrades, a decal slot on each side of the body, a neon
+    /// plate under it, two spoilers and two sirens (hidden until chosen) and two wheel choices, all plain boxes.
+    /// </summary>
+    private static void Customizer(GameObject root)
+    {
+        GameObject customizer = Child(root, "Customizer");
+        customizer.AddComponent<RCCP_Customizer>();
+
+        GameObject upgrades = Child(customizer, "Upgrades");
+        upgrades.AddComponent<RCCP_VehicleUpgrade_UpgradeManager>();
+        upgrades.AddComponent<RCCP_VehicleUpgrade_Engine>();
+        upgrades.AddComponent<RCCP_VehicleUpgrade_Handling>();
+        upgrades.AddComponent<RCCP_VehicleUpgrade_Brake>();
+        upgrades.AddComponent<RCCP_VehicleUpgrade_Speed>();
+
+        RCCP_VehicleUpgrade_DecalManager decals = Child(customizer, "Decals").AddComponent<RCCP_VehicleUpgrade_DecalManager>();
+        decals.decals = new Renderer[] {
+            Part(decals.gameObject, "Decal_Front", new Vector3(0f, 0.6f, 2.11f), new Vector3(1f, 0.5f, 0.01f)).GetComponent<Renderer>(),
+            Part(decals.gameObject, "Decal_Back", new Vector3(0f, 0.6f, -2.11f), new Vector3(1f, 0.5f, 0.01f)).GetComponent<Renderer>(),
+            Part(decals.gameObject, "Decal_Left", new Vector3(-0.91f, 0.6f, 0f), new Vector3(0.01f, 0.5f, 2f)).GetComponent<Renderer>(),
+            Part(decals.gameObject, "Decal_Right", new Vector3(0.91f, 0.6f, 0f), new Vector3(0.01f, 0.5f, 2f)).GetComponent<Renderer>()
+        };
+        decals.materials = new[] { Material("Decal 1"), Material("Decal 2"), Material("Decal 3") };
+
+        RCCP_VehicleUpgrade_NeonManager neon = Child(customizer, "Neon").AddComponent<RCCP_VehicleUpgrade_NeonManager>();
+        neon.neon = Part(neon.gameObject, "Neon_Plate", new Vector3(0f, 0.12f, 0f), new Vector3(1.6f, 0.01f, 3.8f)).GetComponent<Renderer>();
+        neon.materials = new[] { Material("Neon Blue"), Material("Neon Red"), Material("Neon Green") };
+
+        RCCP_VehicleUpgrade_SpoilerManager spoilers = Child(customizer, "Spoilers").AddComponent<RCCP_VehicleUpgrade_SpoilerManager>();
+        spoilers.spoilers = new[] {
+            Part(spoilers.gameObject, "Spoiler_0", new Vector3(0f, 1.2f, -1.9f), new Vector3(1.6f, 0.05f, 0.3f)),
+            Part(spoilers.gameObject, "Spoiler_1", new Vector3(0f, 1.35f, -1.9f), new Vector3(1.7f, 0.05f, 0.4f))
+        };
+
+        RCCP_VehicleUpgrade_SirenManager sirens = Child(customizer, "Sirens").AddComponent<RCCP_VehicleUpgrade_SirenManager>();
+        sirens.sirens = new[] {
+            Part(sirens.gameObject, "Siren_0", new Vector3(0f, 1.12f, 0f), new Vector3(1.2f, 0.15f, 0.25f)),
+            Part(sirens.gameObject, "Siren_1", new Vector3(0f, 1.12f, 0.3f), new Vector3(0.4f, 0.15f, 0.25f))
+        };
+
+        RCCP_VehicleUpgrade_WheelManager wheels = Child(customizer, "Wheels").AddComponent<RCCP_VehicleUpgrade_WheelManager>();
+        wheels.wheels = new[] { WheelModel("Wheel Model 0", 0.22f), WheelModel("Wheel Model 1", 0.3f) };
+    }
+
+    /// <summary>A hidden box part under the parent: the placeholder art of a decal, neon, spoiler or siren.</summary>
+    private static GameObject Part(GameObject parent, string name, Vector3 localPosition, Vector3 size)
+    {
+        GameObject go = Child(parent, name);
+        go.transform.localPosition = localPosition;
+        go.AddComponent<MeshFilter>().sharedMesh = BoxMesh(size, 1);
+        go.AddComponent<MeshRenderer>();
+        go.SetActive(false);
+        return go;
+    }
+
+    /// <summary>A wheel model prefab of that width: a box as big as the wheel.</summary>
+    private static GameObject WheelModel(string name, float width)
+    {
+        var go = new GameObject(name);
+        go.AddComponent<MeshFilter>().sharedMesh = BoxMesh(new Vector3(width, 0.68f, 0.68f), 1);
+        go.AddComponent<MeshRenderer>();
+        return go;
+    }
+
+    private static Material Material(string name)
+    {
+        return new Material(Shader.Find("Standard")) { name = name };
     }
 
     /// <summary>Builds a traffic car prefab with its network view and sync, four wheels and headlights.</summary>

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 /// <summary>
 /// The player's camera. Follows the target vehicle in one of several modes: behind and above it,
@@ -265,6 +266,16 @@ public class RCCP_Camera : MonoBehaviour {
 
         if (actualCamera != null)
             actualCamera.fieldOfView = targetFieldOfView;
+
+    }
+
+    /// <summary>
+    /// Orbits the third-person camera around the vehicle by a pointer drag.
+    /// </summary>
+    public void OnDrag(PointerEventData data) {
+
+        orbitX += data.delta.x * orbitSensitivity;
+        orbitY = Mathf.Clamp(orbitY - data.delta.y * orbitSensitivity, -tpsPitch, 60f);
 
     }
 

@@ -98,6 +98,7 @@ public class RCCP_CarController : MonoBehaviour {
     private RCCP_Damage damage;
     private RCCP_DamageMechanics damageMechanics;
     private RCCP_DeformationSolver deformationSolver;
+    private RCCP_Customizer customizer;
 
     /// <summary>
     /// The vehicle's Rigidbody.
@@ -179,6 +180,11 @@ public class RCCP_CarController : MonoBehaviour {
     /// The soft-body deformation solver, or null.
     /// </summary>
     public RCCP_DeformationSolver DeformationSolver { get { if (deformationSolver == null) deformationSolver = GetComponentInChildren<RCCP_DeformationSolver>(true); return deformationSolver; } }
+
+    /// <summary>
+    /// The customizer (upgrades, decals, neon, siren, spoiler, wheels), or null.
+    /// </summary>
+    public RCCP_Customizer Customizer { get { if (customizer == null) customizer = GetComponentInChildren<RCCP_Customizer>(true); return customizer; } }
 
     /// <summary>
     /// Signed speed along the vehicle's forward, in km/h.
@@ -275,6 +281,7 @@ public class RCCP_CarController : MonoBehaviour {
         damage = GetComponentInChildren<RCCP_Damage>(true);
         damageMechanics = GetComponentInChildren<RCCP_DamageMechanics>(true);
         deformationSolver = GetComponentInChildren<RCCP_DeformationSolver>(true);
+        customizer = GetComponentInChildren<RCCP_Customizer>(true);
 
     }
 

@@ -15,11 +15,14 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The listener: a global pause.</summary>
+    /// <summary>The listener: a global pause and volume.</summary>
     public sealed class AudioListener : Behaviour
     {
         /// <summary>While true, no source's playback advances.</summary>
         public static bool pause { get; set; }
+
+        /// <summary>The overall volume, 0..1 (held; nothing is heard).</summary>
+        public static float volume { get; set; } = 1f;
     }
 
     /// <summary>Plays a clip: it is playing from Play until its length has passed in real time, unless it loops.</summary>

@@ -50,6 +50,13 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return gameObjectValue.GetComponentsInChildren<T>(includeInactive); }
 
+        /// <summary>Fills the list (cleared first) with the components of type T here and below.</summary>
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        {
+            result.Clear();
+            result.AddRange(gameObjectValue.GetComponentsInChildren<T>(includeInactive));
+        }
+
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { return gameObjectValue.GetComponentsInChildren(type, includeInactive); }
 
         public T GetComponentInParent<T>() { return gameObjectValue.GetComponentInParent<T>(false); }

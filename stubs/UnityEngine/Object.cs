@@ -194,7 +194,9 @@ namespace UnityEngine
             if (position.HasValue)
                 root.transform.SetPositionAndRotation(position.Value, rotation.Value);
             else if (parent == null || !worldPositionStays) {
-                root.transform.localPosition = sourceRoot.transform.localPosition;
+                // A RectTransform keeps its copied anchored position, measured in its new parent's rect.
+                if (!(root.transform is RectTransform))
+                    root.transform.localPosition = sourceRoot.transform.localPosition;
                 root.transform.localRotation = sourceRoot.transform.localRotation;
             }
 
@@ -284,7 +286,8 @@ namespace UnityEngine
                     copy.Add(CopyValue(item, map, shallow, depth + 1));
                 return copy;
             }
-            if (shallow || depth > 10 || !t.IsSerializable)
+            // An engine type's own serializable class (a UnityEvent, an EventTrigger entry) is copied, not shared.
+            if ((shallow && t.Assembly != typeof(Object).Assembly) || depth > 10 || !t.IsSerializable)
                 return value;
             object nested = Activator.CreateInstance(t, true);
             CopyFields(value, nested, map);

@@ -21,7 +21,8 @@ namespace UnityEngine
         private enum Kind
         {
             Int,
-            Float
+            Float,
+            String
         }
 
         private struct Entry
@@ -29,6 +30,7 @@ namespace UnityEngine
             public Kind kind;
             public int intValue;
             public float floatValue;
+            public string stringValue;
         }
 
         private static readonly object gate = new object();
@@ -79,6 +81,30 @@ namespace UnityEngine
             lock (gate)
             {
                 Entries()[CheckKey(key)] = new Entry { kind = Kind.Float, floatValue = value };
+                Write();
+            }
+        }
+
+        /// <summary>The string stored under the key, or "".</summary>
+        public static string GetString(string key)
+        {
+            lock (gate)
+            {
+                Entry entry;
+                if (Entries().TryGetValue(key, out entry) && entry.kind == Kind.String)
+                {
+                    return entry.stringValue;
+                }
+                return "";
+            }
+        }
+
+        /// <summary>Stores a string under the key (null is stored as "").</summary>
+        public static void SetString(string key, string value)
+        {
+            lock (gate)
+            {
+                Entries()[CheckKey(key)] = new Entry { kind = Kind.String, stringValue = value ?? "" };
                 Write();
             }
         }
@@ -185,6 +211,12 @@ namespace UnityEngine
                 entry.kind = Kind.Int;
                 return true;
             }
+            if (typeName == "string" && value.ValueKind == JsonValueKind.String)
+            {
+                entry.kind = Kind.String;
+                entry.stringValue = value.GetString();
+                return true;
+            }
             if (typeName == "float")
             {
                 string text = value.ValueKind == JsonValueKind.String ? value.GetString()
@@ -214,6 +246,11 @@ namespace UnityEngine
                         {
                             writer.WriteString("type", "int");
                             writer.WriteNumber("value", pair.Value.intValue);
+                        }
+                        else if (pair.Value.kind == Kind.String)
+                        {
+                            writer.WriteString("type", "string");
+                            writer.WriteString("value", pair.Value.stringValue);
                         }
                         else
                         {

@@ -74,6 +74,12 @@ namespace UnityEngine
             get { return m_YMin + m_Height; }
         }
 
+        /// <summary>The width and height.</summary>
+        public Vector2 size
+        {
+            get { return new Vector2(m_Width, m_Height); }
+        }
+
         /// <summary>Exact equality of position and size.</summary>
         public static bool operator ==(Rect lhs, Rect rhs)
         {

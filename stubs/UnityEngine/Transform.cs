@@ -36,7 +36,16 @@ namespace UnityEngine
             old.children.Clear();
         }
 
-        public Vector3 localPosition { get { return localPositionValue; } set { localPositionValue = value; } }
+        public Vector3 localPosition { get { return GetLocalPosition(); } set { SetLocalPosition(value); } }
+
+        /// <summary>The stored local position, as written by TakeOver and Instantiate; a RectTransform keeps its anchored position in x and y.</summary>
+        internal Vector3 StoredLocalPosition { get { return localPositionValue; } set { localPositionValue = value; } }
+
+        /// <summary>The local position; a RectTransform works it out from its anchors and its parent's rect.</summary>
+        internal virtual Vector3 GetLocalPosition() { return localPositionValue; }
+
+        /// <summary>Sets the local position; a RectTransform turns it into its anchored position.</summary>
+        internal virtual void SetLocalPosition(Vector3 value) { localPositionValue = value; }
 
         public Quaternion localRotation { get { return localRotationValue; } set { localRotationValue = Normalize(value); } }
 
@@ -53,8 +62,8 @@ namespace UnityEngine
         /// <summary>The world position.</summary>
         public Vector3 position
         {
-            get { return parentValue == null ? localPositionValue : parentValue.TransformPoint(localPositionValue); }
-            set { localPositionValue = parentValue == null ? value : parentValue.InverseTransformPoint(value); }
+            get { return parentValue == null ? GetLocalPosition() : parentValue.TransformPoint(GetLocalPosition()); }
+            set { SetLocalPosition(parentValue == null ? value : parentValue.InverseTransformPoint(value)); }
         }
 
         /// <summary>The world rotation.</summary>

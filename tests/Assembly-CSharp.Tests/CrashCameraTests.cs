@@ -132,14 +132,12 @@ internal static class CameraFrames
         return condition();
     }
 
-    /// <summary>Starts a probe writing to a fresh persistentDataPath, runs until it logs lastLine; returns its one report.</summary>
+    /// <summary>Starts a probe (the test's persistentDataPath is fresh), runs until it logs lastLine; returns its one report.</summary>
     public static string RunProbe(Action start, string folder, string lastLine, out string log)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "probe-" + Guid.NewGuid().ToString("N"));
-        string saved = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+        string dir = Application.persistentDataPath;
         TextWriter console = Console.Out;
         var captured = new StringWriter();
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
         Console.SetOut(captured);
         try {
             start();
@@ -149,9 +147,6 @@ internal static class CameraFrames
             return File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(dir, folder), "*.json")));
         } finally {
             Console.SetOut(console);
-            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", saved);
-            if (Directory.Exists(dir))
-                Directory.Delete(dir, true);
         }
     }
 }

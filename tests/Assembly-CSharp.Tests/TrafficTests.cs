@@ -56,3 +56,23 @@ public class TrafficTests : EngineTest
         Assert.All((bool[])state.Parameters[1], Assert.True);
     }
 }
+
+/// <summary>U8: the chat demo's channel selector shows its channel when clicked.</summary>
+public class ChannelSelectorTests : EngineTest
+{
+    [Fact]
+    public void ClickShowsTheSelectorsChannel()
+    {
+        var window = new GameObject("Chat").AddComponent<Photon.Chat.DemoChat.ChatNewGui>();
+        window.CurrentChannelText = new GameObject("Text").AddComponent<UnityEngine.UI.Text>();
+        window.ChannelMessages["region"] = new System.Collections.Generic.List<string> { "a: hi", "b: hello" };
+        var button = new GameObject("Channel region", typeof(RectTransform));
+        new GameObject("Label").AddComponent<UnityEngine.UI.Text>().transform.SetParent(button.transform, false);
+        var selector = button.AddComponent<Photon.Chat.DemoChat.ChannelSelector>();
+        selector.SetChannel("region");
+
+        Assert.Equal("region", button.GetComponentInChildren<UnityEngine.UI.Text>().text);
+        Assert.True(UnityEngine.EventSystems.PointerInput.Click(button));
+        Assert.Equal("a: hi\nb: hello", window.CurrentChannelText.text);
+    }
+}
