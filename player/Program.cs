@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 
 /// <summary>
 /// The start: builds the named scene in code, then runs its frames for the given simulated seconds.
 /// Lines on standard input are host input, read between frames:
-/// key KEY (press for one frame), hold KEY, release KEY, wait SECONDS.
+/// key KEY (press for one frame), hold KEY, release KEY, click NAME (a pointer click on the active GameObject of
+/// that name), type NAME TEXT (text into that input field, then submit), wait SECONDS.
 /// </summary>
 public static class Program
 {
@@ -55,6 +57,17 @@ public static class Program
             case "release":
                 Input.Release(Key(argument));
                 break;
+            case "click":
+                if (!PointerInput.Click(Target(argument)))
+                    Console.Error.WriteLine("click: '" + argument + "' takes no clicks now");
+                EngineHost.Step();
+                break;
+            case "type":
+                string[] nameAndText = argument.Split(' ', 2);
+                if (!PointerInput.Type(Target(nameAndText[0]), nameAndText.Length > 1 ? nameAndText[1] : ""))
+                    Console.Error.WriteLine("type: '" + nameAndText[0] + "' takes no text now");
+                EngineHost.Step();
+                break;
             case "wait":
                 EngineHost.Run(float.Parse(argument, CultureInfo.InvariantCulture));
                 break;
@@ -62,6 +75,15 @@ public static class Program
                 Console.Error.WriteLine("unknown command: " + line);
                 break;
         }
+    }
+
+    /// <summary>The active GameObject of that name.</summary>
+    private static GameObject Target(string name)
+    {
+        GameObject target = Array.Find(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Exclude), t => t.name == name)?.gameObject;
+        if (target == null)
+            throw new ArgumentException("no active GameObject named '" + name + "'");
+        return target;
     }
 
     private static KeyCode Key(string name)
