@@ -2,7 +2,8 @@ using UnityEngine;
 
 /// <summary>
 /// Reads the player's inputs for its vehicle: throttle (Up arrow or W), brake (Down arrow or S),
-/// steering (Left/Right arrows or A/D, eased toward the pressed side) and handbrake (Space).
+/// steering (Left/Right arrows or A/D, eased toward the pressed side) and handbrake (Space); or, while the
+/// mobile controller is enabled in the settings and the scene has RCCP_MobileInputs, the on-screen controls.
 /// Keys are read only while the vehicle is the player's, controllable and not under external control.
 /// Inputs handed to OverrideInputs replace the readings until DisableOverrideInputs.
 /// </summary>
@@ -127,7 +128,22 @@ public class RCCP_Input : RCCP_Component {
 
             handbrake = Input.GetKey(KeyCode.Space) ? 1f : 0f;
 
-            // Mobile controller input (touch, gyro, wheel, joystick) is read here, once the mobile controls exist.
+            // With the mobile controller enabled, the on-screen controls drive instead of the keys.
+            // They ease their own values, so they are taken as they are.
+            RCCP_Settings settings = RCCP_Settings.Instance;
+            RCCP_MobileInputs mobileInputs = settings && settings.mobileControllerEnabled ? RCCP_MobileInputs.Instance : null;
+
+            if (mobileInputs && mobileInputs.isActiveAndEnabled) {
+
+                playerInputs.throttleInput = mobileInputs.throttleInput;
+                playerInputs.brakeInput = mobileInputs.brakeInput;
+                playerInputs.steerInput = mobileInputs.steerInput;
+                playerInputs.handbrakeInput = mobileInputs.ebrakeInput;
+                playerInputs.clutchInput = 0f;
+                playerInputs.nosInput = mobileInputs.nosInput;
+                return;
+
+            }
 
         }
 

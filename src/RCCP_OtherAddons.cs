@@ -1,13 +1,14 @@
 using UnityEngine;
 
 /// <summary>
-/// Holds the add-ons of a vehicle found under it: the fuel tank and the nitrous.
+/// Holds the add-ons of a vehicle found under it: the fuel tank, the nitrous and the recorder.
 /// </summary>
 [DisallowMultipleComponent]
 public class RCCP_OtherAddons : RCCP_Component {
 
     private RCCP_FuelTank fuelTank;
     private RCCP_Nos nos;
+    private RCCP_Recorder recorder;
 
     /// <summary>
     /// The fuel tank, or null.
@@ -36,6 +37,22 @@ public class RCCP_OtherAddons : RCCP_Component {
                 nos = GetComponentInChildren<RCCP_Nos>(true);
 
             return nos;
+
+        }
+
+    }
+
+    /// <summary>
+    /// The recorder, or null.
+    /// </summary>
+    public RCCP_Recorder Recorder {
+
+        get {
+
+            if (recorder == null)
+                recorder = GetComponentInChildren<RCCP_Recorder>(true);
+
+            return recorder;
 
         }
 

@@ -35,6 +35,9 @@ public class RCCP_Settings : ScriptableObject {
     [Tooltip("The on-screen control scheme of the mobile controller.")]
     public MobileController mobileController = MobileController.TouchScreen;
 
+    [Tooltip("Show speeds in miles per hour instead of kilometres per hour.")]
+    public bool useMPH = false;
+
     [Tooltip("Log what the deformation solver builds and rebinds.")]
     public bool verboseLog = false;
 

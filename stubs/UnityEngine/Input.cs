@@ -17,6 +17,9 @@ namespace UnityEngine
         /// <summary>True in the frame the key went down.</summary>
         public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
 
+        /// <summary>The device's acceleration in g (its tilt: x goes positive when tilted to the right); the host sets it.</summary>
+        public static Vector3 acceleration { get; set; }
+
         /// <summary>Host: presses the key for the next frame only.</summary>
         public static void Press(KeyCode key) { pending.Add(key); }
 
@@ -44,6 +47,7 @@ namespace UnityEngine
             pending.Clear();
             down.Clear();
             current.Clear();
+            acceleration = Vector3.zero;
         }
     }
 }
