@@ -3,14 +3,18 @@ using UnityEngine.Audio;
 
 /// <summary>
 /// The "demo" scene: the vehicle scene manager, the player's car spawned from its prefab, the player camera with
-/// the crash and cinematic cameras, a ground to drive on, a wall to drive into and a teleporter.
+/// the crash and cinematic cameras, a ground to drive on, a wall to drive into, a teleporter, and the demo's UI
+/// (<see cref="DemoUI"/>) with its manager, which warms up a pool of the demo vehicles and spawns the chosen one.
 /// </summary>
 public static class DemoScene
 {
     /// <summary>The prefab path of the demo car in Resources.</summary>
     public const string CarPath = "Vehicles/Demo Car";
 
-    /// <summary>Registers the settings asset and the demo car prefab.</summary>
+    /// <summary>The prefab path of the second demo vehicle in Resources.</summary>
+    public const string SportsCarPath = "Vehicles/Demo Sports Car";
+
+    /// <summary>Registers the settings asset, the demo vehicle prefabs and their registry.</summary>
     public static void RegisterAssets()
     {
         RCCP_Settings settings = ScriptableObject.CreateInstance<RCCP_Settings>();
@@ -21,7 +25,17 @@ public static class DemoScene
         mixer.ExposeParameter("RCCP_Pitch", 1f);
         settings.audioMixer = new AudioMixerGroup(mixer, "Master");
         Resources.Register("RCCP_Settings", settings);
-        Resources.Register(CarPath, Vehicles.Car("Demo Car").gameObject);
+        RCCP_CarController car = Vehicles.Car("Demo Car");
+        Resources.Register(CarPath, car.gameObject);
+        RCCP_CarController sportsCar = Vehicles.Car("Demo Sports Car");
+        RCCP_Engine engine = sportsCar.GetComponentInChildren<RCCP_Engine>(true);
+        engine.maximumTorqueAsNM *= 1.5f;
+        engine.maximumSpeed *= 1.2f;
+        Resources.Register(SportsCarPath, sportsCar.gameObject);
+        RCCP_DemoVehicles registry = ScriptableObject.CreateInstance<RCCP_DemoVehicles>();
+        registry.name = "RCCP_DemoVehicles";
+        registry.vehicles = new[] { car, sportsCar };
+        Resources.Register("RCCP_DemoVehicles", registry);
     }
 
     /// <summary>Builds the scene and spawns the player's car at the origin.</summary>
@@ -57,5 +71,6 @@ public static class DemoScene
         RCCP_CarController car = RCCP.SpawnRCC(Resources.Load<GameObject>(CarPath).GetComponent<RCCP_CarController>(), new Vector3(0f, 0.6f, 0f), Quaternion.identity, true, true, true);
         car.Lights.lowBeamHeadlights = true;
         Debug.Log("Demo: spawned " + car.name + " as the player's vehicle.");
+        DemoUI.Build();
     }
 }

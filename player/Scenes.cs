@@ -4,13 +4,14 @@ using UnityEngine.SceneManagement;
 /// <summary>The scenes the start can build, registered with the scene manager in build order.</summary>
 public static class Scenes
 {
-    public static readonly string[] Names = { "demo" };
+    public static readonly string[] Names = { "demo", "selection" };
 
     /// <summary>Registers the settings assets and the scene builders.</summary>
     public static void Register()
     {
         DemoScene.RegisterAssets();
         SceneManager.RegisterScene("demo", DemoScene.Build);
+        SceneManager.RegisterScene("selection", DemoUI.BuildSelection);
     }
 
     /// <summary>A solid box: a cube primitive scaled to size and placed.</summary>

@@ -17,7 +17,8 @@ public class LightConeTests : DemoTest
         int built = 0;
         foreach (Transform child in GameObject.Find("RCCP_LightConeVisuals").transform)
             built += child.name == "LightCone" ? 1 : 0;
-        Assert.Equal(2, built);
+        // The demo manager's warmed-up pool cars keep theirs (hidden while disabled) in the same container.
+        Assert.Equal(System.Linq.Enumerable.Sum(Object.FindObjectsByType<RCCP_LightCones>(FindObjectsInactive.Include, FindObjectsSortMode.None), c => c.ConeCount), built);
         Assert.Equal(2, cones.ConeCount);
         Assert.Equal(2, cones.ActiveConeCount);
 
