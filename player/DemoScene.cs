@@ -36,12 +36,20 @@ public static class DemoScene
         registry.name = "RCCP_DemoVehicles";
         registry.vehicles = new[] { car, sportsCar };
         Resources.Register("RCCP_DemoVehicles", registry);
+        // The networked registry: the same cars, spawned over the network by their prefab names.
+        RCCP_DemoVehicles_Photon networked = ScriptableObject.CreateInstance<RCCP_DemoVehicles_Photon>();
+        networked.name = "RCCP_DemoVehicles_Photon";
+        networked.vehicles = registry.vehicles;
+        Resources.Register("RCCP_DemoVehicles_Photon", networked);
+        Resources.Register(car.name, car.gameObject);
+        Resources.Register(sportsCar.name, sportsCar.gameObject);
     }
 
     /// <summary>Builds the scene and spawns the player's car at the origin.</summary>
     public static void Build()
     {
         new GameObject("RCCP_SceneManager").AddComponent<RCCP_SceneManager>();
+        new GameObject("RCCP_PhotonDemo").AddComponent<RCCP_PhotonDemo>();
         Scenes.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(400f, 1f, 400f));
         Scenes.Box("Wall", new Vector3(0f, 1.5f, 60f), new Vector3(20f, 3f, 1f));
 

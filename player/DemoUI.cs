@@ -143,6 +143,7 @@ public static class DemoUI
             int index = i;
             Button("Button Vehicle " + (i + 1), vehicles, () => demo.SelectVehicle(index)).onClick.AddListener(demo.Spawn);
         }
+        Button("Button Spawn Online", vehicles, demo.SpawnPhoton);
         return dashboard;
     }
 

@@ -16,6 +16,7 @@ public static class Vehicles
         rigid.mass = 1350f;
         rigid.centerOfMass = new Vector3(0f, -0.1f, 0f);
         RCCP_CarController car = root.AddComponent<RCCP_CarController>();
+        root.AddComponent<Photon.Pun.PhotonView>();
 
         GameObject body = Child(root, "Body");
         body.transform.localPosition = new Vector3(0f, 0.6f, 0f);

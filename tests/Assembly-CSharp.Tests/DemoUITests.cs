@@ -64,6 +64,20 @@ public class DemoUITests : DemoTest, IDisposable
     }
 
     [Fact]
+    public void OnlineSpawnPutsTheChosenCarInTheRoomAsThePlayersVehicle()
+    {
+        Photon.Pun.PhotonNetwork.ConnectUsingSettings();
+        EngineHost.Run(0.1f);
+        Photon.Pun.PhotonNetwork.CreateRoom("demo");
+        RunUntil(() => !UnityEngine.Object.FindAnyObjectByType<RCCP_Demo>().IsWarmingUp && Photon.Pun.PhotonNetwork.InRoom, 5f);
+        UnityEngine.Object.FindAnyObjectByType<RCCP_Demo>().SelectVehicle(1);
+        Click("Button Spawn Online");
+        EngineHost.Run(0.5f);
+        Assert.StartsWith("Demo Sports Car", Player.name);
+        Assert.True(Player.GetComponent<Photon.Pun.PhotonView>().IsMine && Player.canControl);
+    }
+
+    [Fact]
     public void DamageHUDShowsOnHitsWithZoneGlowHeatFlatTyresAndFireThenFades()
     {
         RCCP_CrashCamera.Instance.autoTrigger = false;
