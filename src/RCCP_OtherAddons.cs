@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// Holds the add-ons of a vehicle found under it: the fuel tank, the nitrous and the recorder.
+/// Holds the add-ons of a vehicle found under it: the fuel tank, the nitrous, the recorder and the AI.
 /// </summary>
 [DisallowMultipleComponent]
 public class RCCP_OtherAddons : RCCP_Component {
@@ -9,6 +9,7 @@ public class RCCP_OtherAddons : RCCP_Component {
     private RCCP_FuelTank fuelTank;
     private RCCP_Nos nos;
     private RCCP_Recorder recorder;
+    private RCCP_AI ai;
 
     /// <summary>
     /// The fuel tank, or null.
@@ -37,6 +38,22 @@ public class RCCP_OtherAddons : RCCP_Component {
                 nos = GetComponentInChildren<RCCP_Nos>(true);
 
             return nos;
+
+        }
+
+    }
+
+    /// <summary>
+    /// The AI driver, or null.
+    /// </summary>
+    public RCCP_AI AI {
+
+        get {
+
+            if (ai == null)
+                ai = CarController != null ? CarController.GetComponentInChildren<RCCP_AI>(true) : GetComponentInChildren<RCCP_AI>(true);
+
+            return ai;
 
         }
 

@@ -37,6 +37,9 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() { return active; }
 
+        /// <summary>The name the scene at a build index was registered under, or null.</summary>
+        internal static string SceneName(int buildIndex) { return buildIndex >= 0 && buildIndex < scenes.Count ? scenes[buildIndex].name : null; }
+
         public static void LoadScene(string sceneName)
         {
             int index = scenes.FindIndex(s => s.name == sceneName);
@@ -78,6 +81,17 @@ namespace UnityEngine.SceneManagement
             active = default;
             pending = null;
             sceneLoaded = null;
+        }
+    }
+
+    /// <summary>Queries on the scenes in the build.</summary>
+    public static class SceneUtility
+    {
+        /// <summary>The asset path of the scene at a build index (Assets/Scenes/name.unity), or an empty string.</summary>
+        public static string GetScenePathByBuildIndex(int buildIndex)
+        {
+            string name = SceneManager.SceneName(buildIndex);
+            return name == null ? "" : "Assets/Scenes/" + name + ".unity";
         }
     }
 }
