@@ -162,6 +162,7 @@ public static class Vehicles
         }
         car.headlights = new[] { Child(root, "Headlight").AddComponent<Light>() };
         root.AddComponent<Photon.Pun.PhotonView>();
+        root.AddComponent<RTC_CarControllerPhotonSync>();
         EngineHost.BuildingAssets = false;
         return car;
     }
