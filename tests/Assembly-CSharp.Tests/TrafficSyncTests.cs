@@ -5,18 +5,12 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>N1: a traffic car's owner sends its state at its distance tier's rate; a remote copy follows it and takes its colour.</summary>
-public class TrafficSyncTests : EngineTest
+public class TrafficSyncTests : TrafficRoomTest
 {
     private readonly Player other;
 
     public TrafficSyncTests()
     {
-        Resources.Register("Traffic Car", Vehicles.TrafficCar("Traffic Car").gameObject);
-        Scenes.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(600f, 1f, 600f));
-        PhotonNetwork.ConnectUsingSettings();
-        EngineHost.Run(0.1f);
-        PhotonNetwork.CreateRoom("traffic");
-        EngineHost.Run(0.1f);
         other = LoopbackServer.AddRemotePlayer("Other");
         EngineHost.Step();
     }

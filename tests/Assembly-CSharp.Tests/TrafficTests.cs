@@ -4,12 +4,10 @@ using Photon.StandIn;
 using UnityEngine;
 using Xunit;
 
-/// <summary>N2: the traffic spawner in a room, its enable/disable RPCs and the full state for a late joiner.</summary>
-public class TrafficTests : EngineTest
+/// <summary>The base of traffic tests: a ground, the traffic car prefab registered, and a room of the stand-in.</summary>
+public abstract class TrafficRoomTest : EngineTest
 {
-    private readonly RTC_TrafficSpawner spawner;
-
-    public TrafficTests()
+    protected TrafficRoomTest()
     {
         Resources.Register("Traffic Car", Vehicles.TrafficCar("Traffic Car").gameObject);
         Scenes.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(600f, 1f, 600f));
@@ -17,6 +15,16 @@ public class TrafficTests : EngineTest
         EngineHost.Run(0.1f);
         PhotonNetwork.CreateRoom("traffic");
         EngineHost.Run(0.1f);
+    }
+}
+
+/// <summary>N2: the traffic spawner in a room, its enable/disable RPCs and the full state for a late joiner.</summary>
+public class TrafficTests : TrafficRoomTest
+{
+    private readonly RTC_TrafficSpawner spawner;
+
+    public TrafficTests()
+    {
         var go = new GameObject("RTC_TrafficSpawner", typeof(PhotonView));
         spawner = go.AddComponent<RTC_TrafficSpawner>();
         go.AddComponent<RTC_TrafficSpawnerPhotonSync>();
