@@ -4,12 +4,15 @@ using UnityEngine.SceneManagement;
 /// <summary>The scenes the start can build, registered with the scene manager in build order.</summary>
 public static class Scenes
 {
-    public static readonly string[] Names = { "demo", "selection" };
+    public static readonly string[] Names = { "menu", "city", "demo", "selection" };
 
     /// <summary>Registers the settings assets and the scene builders.</summary>
     public static void Register()
     {
         DemoScene.RegisterAssets();
+        CityScene.RegisterAssets();
+        SceneManager.RegisterScene("menu", CityScene.BuildMenu);
+        SceneManager.RegisterScene("city", CityScene.Build);
         SceneManager.RegisterScene("demo", DemoScene.Build);
         SceneManager.RegisterScene("selection", DemoUI.BuildSelection);
     }

@@ -49,16 +49,17 @@ namespace QualeVo.CCDS
             if (!CCDS_GameplayManager.Instance.player)
                 return;
 
-            targetPlayer = other.GetComponentInParent<CCDS_Player>();
+            CCDS_Player enteringPlayer = other.GetComponentInParent<CCDS_Player>();
 
-            if (!targetPlayer)
+            if (!enteringPlayer)
                 return;
 
             // Only the local gameplay player's vehicle can start garaging; other vehicles that
             // enter are ignored.
-            if (!targetPlayer.gameObject.Equals(CCDS_GameplayManager.Instance.player.gameObject))
+            if (!enteringPlayer.gameObject.Equals(CCDS_GameplayManager.Instance.player.gameObject))
                 return;
 
+            targetPlayer = enteringPlayer;
             targetPlayer.garaging = true;
         }
 

@@ -24,6 +24,15 @@ namespace QualeVo.CCDS
             }
         }
 
+        /// <summary>
+        /// Forgets the loaded asset when play starts, since statics can survive between play sessions when domain reload is disabled.
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        private static void ResetStatics()
+        {
+            instance = null;
+        }
+
         [Tooltip("Every selectable vehicle. Index in this array is the vehicle index stored in the save file.")]
         public PlayerVehicle[] playerVehicles;
 

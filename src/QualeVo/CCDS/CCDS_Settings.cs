@@ -23,6 +23,15 @@ namespace QualeVo.CCDS
             }
         }
 
+        /// <summary>
+        /// Forgets the loaded asset when play starts, since statics can survive between play sessions when domain reload is disabled.
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        private static void ResetStatics()
+        {
+            instance = null;
+        }
+
         [Header("Gameplay")]
         [Tooltip("The mission running when no other mission is (free roam).")]
         public ACCDS_Mission defaultMission;
