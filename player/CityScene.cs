@@ -106,6 +106,8 @@ public static class CityScene
         traffic.trafficVehicles = new[] { Resources.Load<GameObject>("Traffic Car").GetComponent<RTC_CarController>() };
 
         UI(Root("CCDS_UI_Canvas", typeof(RectTransform)));
+        CityReplay.Build(roots);
+        CityTutorials.Build(roots);
 
         CCDS_GameplayManager gameplay = Root("CCDS_GameplayManager").AddComponent<CCDS_GameplayManager>();
         gameplay.spawnPoint = spawnPoint;

@@ -29,6 +29,7 @@ public class SaveTests : CityTest
     [Fact]
     public void ChangedMoneyIsAutosavedAfterTheFirstGameplay()
     {
+        Object.DestroyImmediate(CCDS_TutorialManager.Instance.gameObject); // a closed tutorial saves too
         CCDS.ChangeMoney(100);
         EngineHost.Run(31f);
         Assert.False(File.Exists(SaveFile));

@@ -182,6 +182,8 @@ namespace QualeVo.CCDS
             if (CCDS_SaveGameManager.Instance != null && CCDS_SaveGameManager.saveData != null)
             {
                 CCDS_SaveGameManager.saveData.tutorialsSkipped = true;
+                // Save() writes only data marked dirty.
+                CCDS_SaveGameManager.MarkDirty();
                 CCDS_SaveGameManager.Save();
             }
         }
@@ -232,6 +234,8 @@ namespace QualeVo.CCDS
             {
                 CCDS_SaveGameManager.saveData.completedTutorials.Clear();
                 CCDS_SaveGameManager.saveData.tutorialsSkipped = false;
+                // Save() writes only data marked dirty.
+                CCDS_SaveGameManager.MarkDirty();
                 CCDS_SaveGameManager.Save();
             }
         }
@@ -342,6 +346,8 @@ namespace QualeVo.CCDS
             if (!CCDS_SaveGameManager.saveData.completedTutorials.Contains(tutorialKey))
             {
                 CCDS_SaveGameManager.saveData.completedTutorials.Add(tutorialKey);
+                // Save() writes only data marked dirty.
+                CCDS_SaveGameManager.MarkDirty();
                 CCDS_SaveGameManager.Save();
             }
         }

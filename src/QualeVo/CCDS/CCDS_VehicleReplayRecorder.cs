@@ -193,8 +193,9 @@ namespace QualeVo.CCDS
             _clip = clip;
             PlaybackTime = 0f;
 
-            // Backup original state and override
-            SaveVehicleState();
+            // Backup original state and override; a playback already running holds the vehicle's own flags.
+            if (State == RecorderState.Neutral)
+                SaveVehicleState();
             EnableOverrideMode();
 
             State = RecorderState.Playing;
