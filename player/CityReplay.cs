@@ -27,12 +27,12 @@ public static class CityReplay
         canvas.AddComponent<GraphicRaycaster>();
         roots.Add(canvas);
 
-        RectTransform panel = Widget("Replay Panel", canvas.transform, new Vector2(0f, -400f), new Vector2(900f, 220f));
+        RectTransform panel = Scenes.Widget("Replay Panel", canvas.transform, new Vector2(0f, -400f), new Vector2(900f, 220f));
         var ui = canvas.AddComponent<CCDS_ReplayUI>();
         ui.replayPanel = panel.gameObject;
         ui.stateText = Label("Replay State Text", panel, new Vector2(-300f, 80f), "READY");
         ui.timeText = Label("Replay Time Text", panel, new Vector2(0f, 80f), "");
-        ui.recordingIndicator = Widget("Recording Indicator", panel, new Vector2(420f, 80f), new Vector2(20f, 20f)).gameObject;
+        ui.recordingIndicator = Scenes.Widget("Recording Indicator", panel, new Vector2(420f, 80f), new Vector2(20f, 20f)).gameObject;
         ui.recordingIndicator.AddComponent<Image>().color = Color.red;
 
         ui.recordButton = Button("Button Record", panel, new Vector2(-320f, 30f), "Record", out ui.recordButtonText);
@@ -42,15 +42,15 @@ public static class CityReplay
         ui.rewindButton = Button("Button Rewind", panel, new Vector2(320f, 30f), "Rewind", out _);
 
         // The slider's fill stretches over a fill area; a press or drag along the area sets the value.
-        RectTransform slider = Widget("Replay Progress Slider", panel, new Vector2(0f, -20f), new Vector2(800f, 20f));
-        RectTransform area = Stretch(Widget("Fill Area", slider, Vector2.zero, Vector2.zero));
-        RectTransform fill = Stretch(Widget("Fill", area, Vector2.zero, Vector2.zero));
+        RectTransform slider = Scenes.Widget("Replay Progress Slider", panel, new Vector2(0f, -20f), new Vector2(800f, 20f));
+        RectTransform area = Stretch(Scenes.Widget("Fill Area", slider, Vector2.zero, Vector2.zero));
+        RectTransform fill = Stretch(Scenes.Widget("Fill", area, Vector2.zero, Vector2.zero));
         ui.progressFill = fill.gameObject.AddComponent<Image>();
         ui.progressSlider = slider.gameObject.AddComponent<Slider>();
         ui.progressSlider.fillRect = fill;
 
-        ui.speedDropdown = Widget("Dropdown Replay Speed", panel, new Vector2(-320f, -70f), new Vector2(160f, 30f)).gameObject.AddComponent<TMP_Dropdown>();
-        ui.clipListContainer = Widget("Replay Clip List", panel, new Vector2(160f, -70f), new Vector2(480f, 30f));
+        ui.speedDropdown = Scenes.Widget("Dropdown Replay Speed", panel, new Vector2(-320f, -70f), new Vector2(160f, 30f)).gameObject.AddComponent<TMP_Dropdown>();
+        ui.clipListContainer = Scenes.Widget("Replay Clip List", panel, new Vector2(160f, -70f), new Vector2(480f, 30f));
         ui.clipItemPrefab = ClipItem();
 
         panel.gameObject.SetActive(false);
@@ -73,7 +73,7 @@ public static class CityReplay
 
     private static Button Button(string name, RectTransform parent, Vector2 position, string text, out TextMeshProUGUI label)
     {
-        RectTransform rect = Widget(name, parent, position, new Vector2(140f, 40f));
+        RectTransform rect = Scenes.Widget(name, parent, position, new Vector2(140f, 40f));
         rect.gameObject.AddComponent<Image>();
         Button button = rect.gameObject.AddComponent<Button>();
         label = Label(name + " Text", rect, Vector2.zero, text);
@@ -82,21 +82,10 @@ public static class CityReplay
 
     private static TextMeshProUGUI Label(string name, RectTransform parent, Vector2 position, string text)
     {
-        TextMeshProUGUI label = Widget(name, parent, position, new Vector2(280f, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
+        TextMeshProUGUI label = Scenes.Widget(name, parent, position, new Vector2(280f, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
         label.text = text;
         label.raycastTarget = false;
         return label;
-    }
-
-    /// <summary>A UI object centred in the parent, at the offset, of the size.</summary>
-    private static RectTransform Widget(string name, Transform parent, Vector2 position, Vector2 size)
-    {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent, false);
-        var rect = (RectTransform)go.transform;
-        rect.anchoredPosition = position;
-        rect.sizeDelta = size;
-        return rect;
     }
 
     private static RectTransform Stretch(RectTransform rect)

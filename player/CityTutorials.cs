@@ -42,13 +42,13 @@ public static class CityTutorials
         var root = new GameObject("CCDS_TutorialPopup", typeof(RectTransform));
         CCDS_TutorialPopup popup = root.AddComponent<CCDS_TutorialPopup>();
 
-        RectTransform overlay = Widget("Background Overlay", root.transform, Vector2.zero, Vector2.zero);
+        RectTransform overlay = Scenes.Widget("Background Overlay", root.transform, Vector2.zero, Vector2.zero);
         overlay.anchorMin = Vector2.zero;
         overlay.anchorMax = Vector2.one;
         popup.backgroundOverlay = overlay.gameObject.AddComponent<Image>();
         popup.backgroundOverlay.color = new Color(0f, 0f, 0f, 0.6f);
 
-        RectTransform panel = Widget("Tutorial Panel", root.transform, Vector2.zero, new Vector2(600f, 360f));
+        RectTransform panel = Scenes.Widget("Tutorial Panel", root.transform, Vector2.zero, new Vector2(600f, 360f));
         popup.popupPanel = panel.gameObject;
         panel.gameObject.AddComponent<Image>();
         CCDS_UI_PanelTransition transition = panel.gameObject.AddComponent<CCDS_UI_PanelTransition>();
@@ -56,9 +56,9 @@ public static class CityTutorials
 
         popup.titleText = Label("Tutorial Title", panel, new Vector2(0f, 140f));
         popup.descriptionText = Label("Tutorial Description", panel, new Vector2(0f, 40f));
-        popup.tutorialImage = Widget("Tutorial Image", panel, new Vector2(0f, -60f), new Vector2(120f, 80f)).gameObject.AddComponent<Image>();
+        popup.tutorialImage = Scenes.Widget("Tutorial Image", panel, new Vector2(0f, -60f), new Vector2(120f, 80f)).gameObject.AddComponent<Image>();
 
-        RectTransform buttons = Widget("Tutorial Buttons", panel, new Vector2(0f, -140f), new Vector2(560f, 50f));
+        RectTransform buttons = Scenes.Widget("Tutorial Buttons", panel, new Vector2(0f, -140f), new Vector2(560f, 50f));
         buttons.gameObject.AddComponent<CCDS_UI_LayoutGroupElementPopper>();
         popup.skipAllButton = Button("Tutorial Skip All Button", buttons, new Vector2(-140f, 0f), "Skip All");
         popup.skipMessageButton = Button("Tutorial Close Button", buttons, new Vector2(140f, 0f), "Got It");
@@ -68,7 +68,7 @@ public static class CityTutorials
 
     private static Button Button(string name, RectTransform parent, Vector2 position, string text)
     {
-        RectTransform rect = Widget(name, parent, position, new Vector2(240f, 50f));
+        RectTransform rect = Scenes.Widget(name, parent, position, new Vector2(240f, 50f));
         rect.gameObject.AddComponent<Image>();
         Button button = rect.gameObject.AddComponent<Button>();
         Label(name + " Text", rect, Vector2.zero).text = text;
@@ -77,19 +77,8 @@ public static class CityTutorials
 
     private static TextMeshProUGUI Label(string name, RectTransform parent, Vector2 position)
     {
-        TextMeshProUGUI label = Widget(name, parent, position, new Vector2(560f, 60f)).gameObject.AddComponent<TextMeshProUGUI>();
+        TextMeshProUGUI label = Scenes.Widget(name, parent, position, new Vector2(560f, 60f)).gameObject.AddComponent<TextMeshProUGUI>();
         label.raycastTarget = false;
         return label;
-    }
-
-    /// <summary>A UI object centred in the parent, at the offset, of the size.</summary>
-    private static RectTransform Widget(string name, Transform parent, Vector2 position, Vector2 size)
-    {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent, false);
-        var rect = (RectTransform)go.transform;
-        rect.anchoredPosition = position;
-        rect.sizeDelta = size;
-        return rect;
     }
 }

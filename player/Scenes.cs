@@ -27,4 +27,15 @@ public static class Scenes
         box.transform.localScale = size;
         return box;
     }
+
+    /// <summary>A UI object centred in the parent, at the offset, of the size.</summary>
+    public static RectTransform Widget(string name, Transform parent, Vector2 position, Vector2 size)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        var rect = (RectTransform)go.transform;
+        rect.anchoredPosition = position;
+        rect.sizeDelta = size;
+        return rect;
+    }
 }
