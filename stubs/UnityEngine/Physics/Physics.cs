@@ -115,8 +115,10 @@ namespace UnityEngine
         {
             float dt = Time.fixedDeltaTime;
             var bodies = EngineHost.SceneObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<Rigidbody>()).ToList();
+            // The wheels' rays see the solid colliders, with their bodies and boxes, as the step began.
+            var grounds = Colliders().Where(c => !c.isTrigger).Select(c => (c, c.attachedRigidbody, c.bounds)).ToList();
             foreach (WheelCollider w in EngineHost.SceneObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<WheelCollider>()).ToList())
-                w.Simulate(dt);
+                w.Simulate(dt, grounds);
             foreach (Rigidbody body in bodies)
                 body.Integrate(dt);
             Contacts();

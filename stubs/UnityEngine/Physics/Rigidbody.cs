@@ -13,6 +13,8 @@ namespace UnityEngine
         private Vector3 force;
         private Vector3 torque;
         private Vector3? centerOfMassValue;
+        private float massBoxTime = -1f;
+        private Vector3 massCentre, massSize;
         private Vector3? inertiaTensorValue;
 
         public float mass { get; set; } = 1f;
@@ -38,7 +40,8 @@ namespace UnityEngine
             {
                 if (centerOfMassValue.HasValue)
                     return centerOfMassValue.Value;
-                return ColliderBounds(out Bounds b) ? transform.InverseTransformPoint(b.center) : Vector3.zero;
+                MassBox(out Vector3 centre, out Vector3 _);
+                return centre;
             }
             set { centerOfMassValue = value; }
         }
@@ -52,9 +55,7 @@ namespace UnityEngine
             {
                 if (inertiaTensorValue.HasValue)
                     return inertiaTensorValue.Value;
-                Vector3 s = Vector3.one;
-                if (ColliderBounds(out Bounds b, true))
-                    s = b.size;
+                MassBox(out Vector3 _, out Vector3 s);
                 return new Vector3(mass / 12f * (s.y * s.y + s.z * s.z), mass / 12f * (s.x * s.x + s.z * s.z), mass / 12f * (s.x * s.x + s.y * s.y));
             }
             set { inertiaTensorValue = value; }
@@ -137,6 +138,21 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(r) * worldTorque;
             Vector3 i = inertiaTensor;
             return r * new Vector3(i.x > 0f ? local.x / i.x : 0f, i.y > 0f ? local.y / i.y : 0f, i.z > 0f ? local.z / i.z : 0f);
+        }
+
+        /// <summary>
+        /// The colliders' centre (local) and size in the body's axes. Kept through one physics step: the engine
+        /// recomputes them when the colliders change, not at each force.
+        /// </summary>
+        private void MassBox(out Vector3 centre, out Vector3 size)
+        {
+            if (!Time.inFixedTimeStep || massBoxTime != Time.fixedTime) {
+                massCentre = ColliderBounds(out Bounds b) ? transform.InverseTransformPoint(b.center) : Vector3.zero;
+                massSize = ColliderBounds(out Bounds local, true) ? local.size : Vector3.one;
+                massBoxTime = Time.inFixedTimeStep ? Time.fixedTime : -1f;
+            }
+            centre = massCentre;
+            size = massSize;
         }
 
         /// <summary>The box around this body's solid colliders, in world space, or local sizes when unrotated.</summary>

@@ -1,4 +1,5 @@
 // A stand-in for the game engine: WheelCollider, a ray-cast suspension with a plain tyre model that pushes its Rigidbody.
+using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
@@ -76,7 +77,7 @@ namespace UnityEngine
         }
 
         /// <summary>One physics step of the suspension and tyre.</summary>
-        internal void Simulate(float dt)
+        internal void Simulate(float dt, List<(Collider, Rigidbody, Bounds)> grounds)
         {
             Rigidbody body = attachedRigidbody;
             if (!enabled || body == null || body.isKinematic) {
@@ -89,14 +90,14 @@ namespace UnityEngine
             float nearest = float.MaxValue;
             Collider ground = null;
             Vector3 normal = up;
-            foreach (GameObject go in EngineHost.SceneObjects()) {
-                foreach (Component c in go.components) {
-                    if (c is Collider col && col.Live && !col.isTrigger && col.attachedRigidbody != body
-                        && col.Intersect(top, -up, length, out float distance, out Vector3 n) && distance < nearest) {
-                        nearest = distance;
-                        ground = col;
-                        normal = n;
-                    }
+            var reach = new Bounds(top, Vector3.zero);
+            reach.Encapsulate(top - up * length);
+            foreach ((Collider col, Rigidbody colBody, Bounds box) in grounds) {
+                if (colBody != body && box.Intersects(reach)
+                    && col.Intersect(top, -up, length, out float distance, out Vector3 n) && distance < nearest) {
+                    nearest = distance;
+                    ground = col;
+                    normal = n;
                 }
             }
             if (ground == null) {
