@@ -108,6 +108,7 @@ public static class CityScene
         UI(Root("CCDS_UI_Canvas", typeof(RectTransform)));
         CityReplay.Build(roots);
         CityTutorials.Build(roots);
+        CityMultiplayer.Build(roots);
 
         CCDS_GameplayManager gameplay = Root("CCDS_GameplayManager").AddComponent<CCDS_GameplayManager>();
         gameplay.spawnPoint = spawnPoint;
@@ -186,7 +187,7 @@ public static class CityScene
     }
 
     /// <summary>A trigger box of that size at the position.</summary>
-    private static GameObject Trigger(GameObject go, Vector3 position, Vector3 size)
+    internal static GameObject Trigger(GameObject go, Vector3 position, Vector3 size)
     {
         go.transform.position = position;
         BoxCollider box = go.AddComponent<BoxCollider>();

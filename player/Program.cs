@@ -9,7 +9,8 @@ using UnityEngine.SceneManagement;
 /// The start: builds the named scene in code, then runs its frames for the given simulated seconds.
 /// Lines on standard input are host input, read between frames:
 /// key KEY (press for one frame), hold KEY, release KEY, click NAME (a pointer click on the active GameObject of
-/// that name), type NAME TEXT (text into that input field, then submit), wait SECONDS.
+/// that name), type NAME TEXT (text into that input field, then submit), wait SECONDS, remote ... (other players,
+/// see CityMultiplayer.Remote).
 /// </summary>
 public static class Program
 {
@@ -66,6 +67,10 @@ public static class Program
                 string[] nameAndText = argument.Split(' ', 2);
                 if (!PointerInput.Type(Target(nameAndText[0]), nameAndText.Length > 1 ? nameAndText[1] : ""))
                     Console.Error.WriteLine("type: '" + nameAndText[0] + "' takes no text now");
+                EngineHost.Step();
+                break;
+            case "remote":
+                CityMultiplayer.Remote(argument);
                 EngineHost.Step();
                 break;
             case "wait":

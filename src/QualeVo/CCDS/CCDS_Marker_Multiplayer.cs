@@ -315,7 +315,7 @@ namespace QualeVo.CCDS
                 shouldDisconnectOnBack = true; // Mark that we auto-connected, so we should disconnect when they go back
 
                 CCDS_UI_Informer.Instance.Info("Connecting to online services...");
-                CCDS_NetworkManager.Instance.ConnectToPhoton();
+                CCDS_NetworkManager.Instance.ConnectToRegion(CCDS_SaveGameManager.saveData.preferredRegion);
 
                 // Wait for connection
                 StartCoroutine(WaitForConnection());

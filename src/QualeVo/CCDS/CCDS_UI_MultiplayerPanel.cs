@@ -1384,6 +1384,7 @@ namespace QualeVo.CCDS
             {
                 waitingForLobby = false; // Lobby joined, don't hang waiting
                 UpdateConnectionStatus();
+                SetButtonsInteractable(CanUseActionButtons());
             }
             else
             {
@@ -1445,6 +1446,7 @@ namespace QualeVo.CCDS
             HideLoading();
             waitingForConnection = false;
             waitingToShowBrowse = false;
+            waitingForLobby = true;
 
             if (mainPanel && !mainPanel.activeSelf)
             {
@@ -1452,7 +1454,8 @@ namespace QualeVo.CCDS
             }
 
             // After leaving a room the client stays connected, so the main menu is shown again
-            // with fresh default settings.
+            // with fresh default settings; its buttons wait for the lobby, joined again on the
+            // way back to the master server.
             ShowMainMenuAfterConnection();
             ApplyDefaultRoomSettings();
             UpdateConnectionStatus();

@@ -1,0 +1,168 @@
+using System;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using Photon.Realtime;
+using Photon.StandIn;
+using QualeVo.CCDS;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+/// <summary>C3, C4, C7 and the scoreboard and nametags of C8: the city's online marker, multiplayer panel, network manager and in-game UI.</summary>
+public class MultiplayerTests : CityTest
+{
+    private static CCDS_NetworkManager Network => CCDS_NetworkManager.Instance;
+
+    private static string InfoText => CCDS_UI_Informer.Instance.infoText.text;
+
+    private static GameObject Named(string name)
+    {
+        return Array.Find(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Exclude), t => t.name == name)?.gameObject;
+    }
+
+    private static void Click(string name)
+    {
+        Assert.True(PointerInput.Click(Named(name)), name);
+        EngineHost.Step();
+    }
+
+    private static void Type(string name, string text)
+    {
+        Assert.True(PointerInput.Type(Named(name), text), name);
+        EngineHost.Step();
+    }
+
+    /// <summary>The car put in the online marker, the confirmation clicked: connected, in the lobby, the menu up.</summary>
+    private void GoOnline()
+    {
+        RCCP.Transport(player.CarController, CityMultiplayer.MarkerPosition, Quaternion.identity);
+        EngineHost.Run(0.05f);
+        Click("Button Enter Multiplayer");
+        EngineHost.Run(0.05f);
+        Assert.True(PhotonNetwork.InLobby);
+    }
+
+    /// <summary>A remote room as another player's client makes it.</summary>
+    private static void RemoteRoom(string name, int maxPlayers = 8, bool started = true, string missionType = "FreeRoam")
+    {
+        LoopbackServer.CreateRemoteRoom(name, maxPlayers, new Hashtable { { "gameStarted", started }, { "missionType", missionType }, { "scene", 1 } });
+    }
+
+    [Fact]
+    public void DrivingIntoTheOnlineMarkerConfirmsARegionThenBrowsesAndJoinsARoom()
+    {
+        CCDS_SaveGameManager.saveData.preferredRegion = "jp";
+        EngineHost.Run(3.1f);
+        Input.Hold(KeyCode.UpArrow);
+        for (int i = 0; i < 300 && !Named("Multiplayer Confirm Panel"); i++)
+            EngineHost.Step();
+        Input.Release(KeyCode.UpArrow);
+        Input.Hold(KeyCode.DownArrow);
+        TMP_Dropdown region = Named("Dropdown Region").GetComponent<TMP_Dropdown>();
+        Assert.Equal(13, region.options.Count);
+        Assert.Equal(4, region.value);
+
+        region.value = 2;
+        Click("Button Enter Multiplayer");
+        EngineHost.Run(0.05f);
+        Input.Release(KeyCode.DownArrow);
+        Assert.Equal("eu", PhotonNetwork.PhotonServerSettings.AppSettings.FixedRegion);
+        Assert.Equal("eu", CCDS_SaveGameManager.saveData.preferredRegion);
+        Assert.Equal("Online - In Lobby", Named("Multiplayer Status Text").GetComponent<TMP_Text>().text);
+        Assert.True(Named("Button Quick Join").GetComponent<UnityEngine.UI.Button>().interactable);
+
+        Click("Button Browse Rooms");
+        Assert.Equal("No rooms available. Create one!", Named("No Rooms Text").GetComponent<TMP_Text>().text);
+        RemoteRoom("Alice's Room");
+        EngineHost.Step();
+        Assert.Equal("Alice's Room", Named("Room Name").GetComponent<TMP_Text>().text);
+        Assert.Equal("1/8", Named("Room Players").GetComponent<TMP_Text>().text);
+        Click("Button Join Room");
+        EngineHost.Step();
+        Assert.Equal("Alice's Room", PhotonNetwork.CurrentRoom.Name);
+        EngineHost.Run(1.1f);
+        Assert.Null(Named("Multiplayer Main Panel"));
+    }
+
+    [Fact]
+    public void QuickJoinWithNoRoomCreatesOneAndLeavingShowsTheMenuAgainForJoinByCode()
+    {
+        int joined = 0, left = 0;
+        Action<string> onJoined = name => joined++;
+        Action onLeft = () => left++;
+        CCDS_Events.OnNetworkRoomJoined += onJoined;
+        CCDS_Events.OnNetworkRoomLeft += onLeft;
+        try {
+            GoOnline();
+            Click("Button Quick Join");
+            EngineHost.Run(0.1f);
+            Assert.StartsWith(PhotonNetwork.NickName + "'s Room ", PhotonNetwork.CurrentRoom.Name);
+            Assert.True(PhotonNetwork.IsMasterClient && Network.IsMultiplayer && joined == 1);
+            Assert.Equal(true, PhotonNetwork.CurrentRoom.CustomProperties["gameStarted"]);
+            Assert.Equal("FreeRoam", Network.GetCurrentMissionType());
+
+            EngineHost.Run(1f);
+            Input.Hold(KeyCode.Tab);
+            EngineHost.Step();
+            Click("Button Leave Room");
+            Input.Release(KeyCode.Tab);
+            EngineHost.Run(0.05f);
+            Assert.False(PhotonNetwork.InRoom);
+            Assert.Equal(1, left);
+            Assert.NotNull(Named("Multiplayer Main Menu"));
+
+            RemoteRoom("Bob's Private Room");
+            Click("Button Join By Code");
+            Type("RoomCodeInput", "Bob's Private Room");
+            Click("Button Confirm Join");
+            EngineHost.Step();
+            Assert.Equal("Bob's Private Room", PhotonNetwork.CurrentRoom.Name);
+            Assert.Equal(2, PhotonNetwork.CurrentRoom.PlayerCount);
+        } finally {
+            CCDS_Events.OnNetworkRoomJoined -= onJoined;
+            CCDS_Events.OnNetworkRoomLeft -= onLeft;
+        }
+    }
+
+    [Fact]
+    public void CreatingARoomRespawnsTheCarOnTheNetworkKeepingItsStateAndLeavingGivesItBack()
+    {
+        EngineHost.Run(3.1f);
+        player.health = 80f;
+        player.score_Drift = 300f;
+        GoOnline();
+        Vector3 at = player.transform.position;
+        Click("Button Create Room");
+        Type("RoomNameInput", "Test Room");
+        Named("Slider Max Players").GetComponent<UnityEngine.UI.Slider>().value = 4f;
+        Click("Button Confirm Create");
+        EngineHost.Run(2.5f);
+        Assert.Equal("Test Room", PhotonNetwork.CurrentRoom.Name);
+        Assert.Equal(4, PhotonNetwork.CurrentRoom.MaxPlayers);
+
+        CCDS_Player online = gameplay.player;
+        Assert.NotSame(player, online);
+        Assert.False(player);
+        Assert.True(online.GetComponent<PhotonView>().IsMine && online.GetComponent<PhotonView>().ViewID > 1000);
+        Assert.True(Vector3.Distance(at, online.transform.position) < 0.5f);
+        Assert.Equal(80f, online.health);
+        Assert.True(online.Score >= 300f);
+        Hashtable stats = PhotonNetwork.LocalPlayer.CustomProperties;
+        Assert.Equal(80f, stats["health"]);
+        Assert.Equal(online.Score, stats["totalScore"]);
+        Assert.Equal(online.playerName, stats["playerName"]);
+        Assert.False(Named("CCDS_Marker_Multiplayer"));
+
+        Network.LeaveRoom();
+        EngineHost.Run(1f);
+        CCDS_Player offline = gameplay.player;
+        Assert.False(online);
+        Assert.True(offline.GetComponent<PhotonView>().ViewID < 1000);
+        Assert.True(Vector3.Distance(at, offline.transform.position) < 0.5f);
+        Assert.Equal(80f, offline.health);
+        Assert.True(offline.Score >= 300f);
+        EngineHost.Run(1f);
+        Assert.True(Named("CCDS_Marker_Multiplayer"));
+    }
+}
