@@ -25,7 +25,9 @@ public static class CityMultiplayer
     {
         GameObject marker = CityScene.Trigger(new GameObject("CCDS_Marker_Multiplayer"), MarkerPosition, new Vector3(6f, 2f, 6f));
         marker.SetActive(false);
-        marker.AddComponent<CCDS_Marker_Multiplayer>().UI = Vehicles.Child(marker, "Online UI").transform;
+        CCDS_Marker_Multiplayer online = marker.AddComponent<CCDS_Marker_Multiplayer>();
+        online.UI = Vehicles.Child(marker, "Online UI").transform;
+        online.markerCooldown = 5f;
         roots.Add(marker);
 
         var chat = new GameObject("CCDS_ChatManager");

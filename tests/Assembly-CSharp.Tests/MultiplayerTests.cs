@@ -165,4 +165,94 @@ public class MultiplayerTests : CityTest
         EngineHost.Run(1f);
         Assert.True(Named("CCDS_Marker_Multiplayer"));
     }
+
+    /// <summary>Online and in a room of its own, the car respawned on the network.</summary>
+    private void InARoom()
+    {
+        GoOnline();
+        Click("Button Quick Join");
+        EngineHost.Run(2.5f);
+        Assert.True(PhotonNetwork.InRoom && gameplay.player.GetComponent<PhotonView>().IsMine);
+    }
+
+    [Fact]
+    public void ARemotePlayerShowsOnTheScoreboardHeldOnTabUntilItLeaves()
+    {
+        InARoom();
+        CityMultiplayer.Remote("join Alice");
+        LoopbackServer.SetRemotePlayerProperties(Array.Find(PhotonNetwork.PlayerListOthers, p => p.NickName == "Alice"), new Hashtable { { "totalScore", 1250f }, { "onMission", true } });
+        Input.Hold(KeyCode.Tab);
+        EngineHost.Step();
+        Assert.Equal("Room: " + PhotonNetwork.CurrentRoom.Name, Named("Scoreboard Room Name Text").GetComponent<TMP_Text>().text);
+        Assert.Equal("2 / 8 Players", Named("Scoreboard Player Count Text").GetComponent<TMP_Text>().text);
+        TMP_Text[] rows = Named("Scoreboard Player List").GetComponentsInChildren<TMP_Text>();
+        string score = "Score: " + Mathf.RoundToInt((float)PhotonNetwork.LocalPlayer.CustomProperties["totalScore"]);
+        Assert.Equal(new[] { "[HOST] " + PhotonNetwork.NickName + " (You)", score, "Ping: 0ms", "Free Roam", "Alice", "Score: 1250", "Ping: --ms", "[IN MISSION]" },
+            Array.ConvertAll(rows, t => t.text));
+
+        CityMultiplayer.Remote("leave Alice");
+        EngineHost.Step();
+        Assert.Equal(4, Named("Scoreboard Player List").GetComponentsInChildren<TMP_Text>().Length);
+        Input.Release(KeyCode.Tab);
+        EngineHost.Step();
+        Assert.Null(Named("Scoreboard Panel"));
+    }
+
+    [Fact]
+    public void ARemotePlayersCarGetsANametagWithItsNameAndHealthFadingWithDistance()
+    {
+        InARoom();
+        CityMultiplayer.Remote("join Alice");
+        EngineHost.Run(1.1f);
+        GameObject tag = Named("Nametag_Alice");
+        CCDS_Player alice = gameplay.GetPlayerByActorNumber(2);
+        Assert.Equal("Alice - HP: 100", tag.GetComponentInChildren<TMP_Text>().text);
+        alice.transform.position = Camera.main.transform.position + Camera.main.transform.forward * 30f;
+        EngineHost.Step();
+        Assert.Equal(1f, tag.GetComponent<CanvasGroup>().alpha);
+        Assert.Equal(Camera.main.WorldToScreenPoint(alice.transform.position + Vector3.up * 3f), tag.transform.position);
+        Assert.Null(Named("Nametag_" + PhotonNetwork.NickName));
+
+        alice.health = 40f;
+        alice.transform.position = Camera.main.transform.position + Camera.main.transform.forward * 65f;
+        EngineHost.Step();
+        Assert.Equal("Alice - HP: 40", tag.GetComponentInChildren<TMP_Text>().text);
+        Assert.Equal(0.5f, tag.GetComponent<CanvasGroup>().alpha, 2);
+
+        CityMultiplayer.Remote("leave Alice");
+        EngineHost.Run(1.1f);
+        Assert.False(tag);
+    }
+
+    [Fact]
+    public void AFailedConnectionOrJoinLeavesThePlayerDrivingInSinglePlayer()
+    {
+        EngineHost.Run(3.1f);
+        LoopbackServer.FailNextConnect(DisconnectCause.ExceptionOnConnect);
+        RCCP.Transport(player.CarController, CityMultiplayer.MarkerPosition, Quaternion.identity);
+        EngineHost.Run(0.05f);
+        Click("Button Enter Multiplayer");
+        EngineHost.Run(10f);
+        Assert.Equal("Connection failed! Please try again.", InfoText);
+        Assert.Null(Named("Multiplayer Main Panel"));
+        Assert.Same(player, gameplay.player);
+        Assert.True(player.CanControl && !PhotonNetwork.IsConnected);
+
+        RCCP.Transport(player.CarController, CityMultiplayer.MarkerPosition + new Vector3(15f, 0f, 0f), Quaternion.identity);
+        EngineHost.Run(5.6f);
+        GoOnline();
+        Click("Button Join By Code");
+        Type("RoomCodeInput", "Nobody's Room");
+        Click("Button Confirm Join");
+        EngineHost.Run(0.1f);
+        Assert.False(PhotonNetwork.IsConnected || Network.IsMultiplayer);
+        Assert.Null(Named("Multiplayer Main Panel"));
+        Assert.Same(player, gameplay.player);
+
+        RCCP.Transport(player.CarController, CityMultiplayer.MarkerPosition + new Vector3(15f, 0f, 0f), Quaternion.identity);
+        EngineHost.Run(5.6f);
+        RCCP.Transport(player.CarController, CityMultiplayer.MarkerPosition, Quaternion.identity);
+        EngineHost.Run(0.1f);
+        Assert.NotNull(Named("Multiplayer Confirm Panel"));
+    }
 }

@@ -116,6 +116,7 @@ namespace QualeVo.CCDS
             {
                 CCDS_ChatManager.Instance.OnChatMessageReceived += OnChatMessageReceived;
             }
+            CCDS_Events.OnNetworkRoomJoined += OnNetworkRoomJoined;
         }
 
         private void OnDisable()
@@ -125,6 +126,16 @@ namespace QualeVo.CCDS
             {
                 CCDS_ChatManager.Instance.OnChatMessageReceived -= OnChatMessageReceived;
             }
+            CCDS_Events.OnNetworkRoomJoined -= OnNetworkRoomJoined;
+        }
+
+        /// <summary>
+        /// The visibility first set in Awake hides the chat in single player; joining a room is
+        /// when multiplayer starts, so it is set again for the mode.
+        /// </summary>
+        private void OnNetworkRoomJoined(string roomName)
+        {
+            UpdateVisibilityForMode();
         }
 
         /// <summary>

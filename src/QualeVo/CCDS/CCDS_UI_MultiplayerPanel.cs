@@ -1582,10 +1582,14 @@ namespace QualeVo.CCDS
             mainMenuShownAfterConnect = false;
 
             // The panel is closed only if it is open, so a drop that happens outside multiplayer
-            // only shows the notice.
+            // only shows the notice. A marker that opened it is left through its back call, or it
+            // would stay entered and never open the panel again.
             if (mainPanel && mainPanel.activeSelf)
             {
-                HidePanel();
+                if (currentMarker)
+                    currentMarker.OnBackPressed();
+                else
+                    HidePanel();
             }
 
             if (CCDS_UI_Informer.Instance != null)
