@@ -54,7 +54,9 @@ namespace Photon.Realtime
         /// <summary>The server sent a disconnect message.</summary>
         DisconnectByDisconnectMessage,
         /// <summary>The client called Disconnect.</summary>
-        DisconnectByClientLogic
+        DisconnectByClientLogic,
+        /// <summary>The authentication ticket ran out; a new connection authenticates again.</summary>
+        AuthenticationTicketExpired
     }
 
     /// <summary>The kind of server the client talks to.</summary>

@@ -255,4 +255,113 @@ public class MultiplayerTests : CityTest
         EngineHost.Run(0.1f);
         Assert.NotNull(Named("Multiplayer Confirm Panel"));
     }
+
+    [Fact]
+    public void ADefaultRoomNameIsThePlayersNameAndANumber()
+    {
+        GoOnline();
+        Click("Button Create Room");
+        Assert.Matches("^" + PhotonNetwork.NickName + "'s Room [1-9][0-9]{3}$", Named("RoomNameInput").GetComponent<TMP_InputField>().text);
+        Network.CreateRoom();
+        EngineHost.Step();
+        Assert.Matches("^" + Network.playerName + "'s Room [1-9][0-9]{3}$", PhotonNetwork.CurrentRoom.Name);
+        Assert.Equal(PhotonNetwork.CurrentRoom.Name, Network.roomName);
+    }
+
+    [Fact]
+    public void ARandomJoinTakesAStartedRoomOfTheMissionTypeAndSizeOrAnyTypeWhenNoneIsSet()
+    {
+        GoOnline();
+        RemoteRoom("Not Started", started: false);
+        RemoteRoom("Small Room", maxPlayers: 4);
+        RemoteRoom("Race Room", missionType: "Race");
+        RemoteRoom("Free Room");
+        Network.JoinRandomRoom();
+        EngineHost.Step();
+        Assert.Equal("Free Room", PhotonNetwork.CurrentRoom.Name);
+
+        Network.LeaveRoom();
+        EngineHost.Run(0.05f);
+        Network.missionType = "";
+        Network.JoinRandomRoom();
+        EngineHost.Step();
+        Assert.Equal("Race Room", PhotonNetwork.CurrentRoom.Name);
+    }
+
+    [Fact]
+    public void MarkerOccupancyIsEachPlayersListOfMarkersInItsProperties()
+    {
+        GoOnline();
+        Network.CreateRoom();
+        EngineHost.Step();
+        var counts = new System.Collections.Generic.List<string>();
+        Network.OnMarkerPlayerCountChanged = (marker, count) => counts.Add(marker + ":" + count);
+        int local = PhotonNetwork.LocalPlayer.ActorNumber;
+        Network.RegisterPlayerInMarker(12, local);
+        Network.RegisterPlayerInMarker(15, local + 1);
+        EngineHost.Step();
+        Assert.Equal("12", PhotonNetwork.LocalPlayer.CustomProperties["m"]);
+        Player bob = LoopbackServer.AddRemotePlayer("Bob", new Hashtable { { "m", "12,15" } });
+        EngineHost.Step();
+        LoopbackServer.SetRemotePlayerProperties(bob, new Hashtable { { "m", "12,15" } });
+        EngineHost.Step();
+        Assert.Equal(new[] { local, bob.ActorNumber }, Network.GetPlayersInMarker(12));
+
+        Network.UnregisterPlayerInMarker(12, local);
+        EngineHost.Step();
+        Assert.Equal("", PhotonNetwork.LocalPlayer.CustomProperties["m"]);
+        LoopbackServer.RemoveRemotePlayer(bob);
+        EngineHost.Step();
+        Assert.Empty(Network.GetPlayersInMarker(12));
+        Assert.Equal(new[] { "12:1", "12:2", "15:1", "12:1", "12:0", "15:0" }, counts);
+    }
+
+    [Fact]
+    public void StatsGoToThePlayersPropertiesAtOnceOnBigChangesElseEveryHalfSecond()
+    {
+        InARoom();
+        CCDS_Player online = gameplay.player;
+        Hashtable stats = PhotonNetwork.LocalPlayer.CustomProperties;
+        online.health -= 10f;
+        EngineHost.Run(0.05f);
+        Assert.Equal(online.health, stats["health"]);
+        online.health -= 5f;
+        EngineHost.Run(0.05f);
+        Assert.Equal(online.health + 5f, stats["health"]);
+        EngineHost.Run(0.45f);
+        Assert.Equal(online.health, stats["health"]);
+
+        online.score_Stunt += 100f;
+        online.felony += 1f;
+        EngineHost.Run(0.05f);
+        Assert.Equal(online.Score, stats["totalScore"]);
+        Assert.Equal(online.felony, stats["felony"]);
+        online.busted = true;
+        EngineHost.Run(0.05f);
+        Assert.Equal(true, stats["isBusted"]);
+    }
+
+    [Fact]
+    public void ATimeoutRejoinsTheRoomWhileADropByTheServerOnlyTellsWhy()
+    {
+        InARoom();
+        string room = PhotonNetwork.CurrentRoom.Name;
+        LoopbackServer.AddRemotePlayer("Alice");
+        EngineHost.Step();
+        CCDS_UI_Informer.Instance.ClearQueue();
+        LoopbackServer.DropConnection(DisconnectCause.ClientTimeout);
+        EngineHost.Step();
+        Assert.False(PhotonNetwork.IsConnected);
+        Assert.Equal("Connection lost. Attempting to reconnect...", InfoText);
+        EngineHost.Run(1.1f);
+        Assert.Equal(room, PhotonNetwork.CurrentRoom.Name);
+
+        CCDS_UI_Informer.Instance.ClearQueue();
+        LoopbackServer.DropConnection(DisconnectCause.DisconnectByServerLogic);
+        EngineHost.Step();
+        Assert.Equal("Disconnected from server.", InfoText);
+        EngineHost.Run(1.8f);
+        Assert.Equal("Disconnected by server. The room may have been closed.", InfoText);
+        Assert.False(PhotonNetwork.IsConnected);
+    }
 }

@@ -1084,7 +1084,9 @@ namespace QualeVo.CCDS
         public override void OnLeftRoom()
         {
             markerPlayerTracking.Clear();
-            wasInRoomBeforeDisconnect = false;
+            // A dropped connection leaves the room before OnDisconnected, which needs the flag
+            // to rejoin; only a leave while still connected clears it.
+            wasInRoomBeforeDisconnect = !PhotonNetwork.IsConnected;
             CCDS_Events.Event_OnNetworkRoomLeft();
         }
 

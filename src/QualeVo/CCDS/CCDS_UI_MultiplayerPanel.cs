@@ -1598,21 +1598,22 @@ namespace QualeVo.CCDS
 
                 switch (cause)
                 {
-                    case DisconnectCause.DisconnectByServerLogic:
-                    case DisconnectCause.DisconnectByServerReasonUnknown:
+                    case DisconnectCause.ServerTimeout:
+                    case DisconnectCause.ClientTimeout:
                         message = "Connection timed out. Please check your internet connection.";
                         break;
                     // A disconnect with this cause shows no notice. The debug log below is also
                     // skipped because of the early return.
                     case DisconnectCause.DisconnectByDisconnectMessage:
                         return;
-                    case DisconnectCause.InvalidAuthentication:
+                    case DisconnectCause.DisconnectByServerLogic:
+                    case DisconnectCause.DisconnectByServerReasonUnknown:
                         message = "Disconnected by server. The room may have been closed.";
                         break;
-                    case DisconnectCause.OperationNotAllowedInCurrentState:
+                    case DisconnectCause.MaxCcuReached:
                         message = "Server is full. Please try again later.";
                         break;
-                    case DisconnectCause.InvalidRegion:
+                    case DisconnectCause.AuthenticationTicketExpired:
                         message = "Authentication expired. Please try reconnecting.";
                         break;
                     default:
