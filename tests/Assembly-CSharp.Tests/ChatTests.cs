@@ -57,7 +57,7 @@ public class ChatTests : CityTest
     }
 
     [Fact]
-    public void AnEmptyMessageIsNotSentAndClosesTheInput()
+    public void AnEmptyMessageIsNotSent()
     {
         InARoom();
         int sent = LoopbackServer.SentRpcs.Count;
