@@ -1384,6 +1384,7 @@ namespace QualeVo.CCDS
             {
                 waitingForLobby = false; // Lobby joined, don't hang waiting
                 UpdateConnectionStatus();
+                SetButtonsInteractable(CanUseActionButtons());
             }
             else
             {
@@ -1445,6 +1446,7 @@ namespace QualeVo.CCDS
             HideLoading();
             waitingForConnection = false;
             waitingToShowBrowse = false;
+            waitingForLobby = true;
 
             if (mainPanel && !mainPanel.activeSelf)
             {
@@ -1452,7 +1454,8 @@ namespace QualeVo.CCDS
             }
 
             // After leaving a room the client stays connected, so the main menu is shown again
-            // with fresh default settings.
+            // with fresh default settings; its buttons wait for the lobby, joined again on the
+            // way back to the master server.
             ShowMainMenuAfterConnection();
             ApplyDefaultRoomSettings();
             UpdateConnectionStatus();
@@ -1579,10 +1582,14 @@ namespace QualeVo.CCDS
             mainMenuShownAfterConnect = false;
 
             // The panel is closed only if it is open, so a drop that happens outside multiplayer
-            // only shows the notice.
+            // only shows the notice. A marker that opened it is left through its back call, or it
+            // would stay entered and never open the panel again.
             if (mainPanel && mainPanel.activeSelf)
             {
-                HidePanel();
+                if (currentMarker)
+                    currentMarker.OnBackPressed();
+                else
+                    HidePanel();
             }
 
             if (CCDS_UI_Informer.Instance != null)
@@ -1591,21 +1598,22 @@ namespace QualeVo.CCDS
 
                 switch (cause)
                 {
-                    case DisconnectCause.DisconnectByServerLogic:
-                    case DisconnectCause.DisconnectByServerReasonUnknown:
+                    case DisconnectCause.ServerTimeout:
+                    case DisconnectCause.ClientTimeout:
                         message = "Connection timed out. Please check your internet connection.";
                         break;
                     // A disconnect with this cause shows no notice. The debug log below is also
                     // skipped because of the early return.
                     case DisconnectCause.DisconnectByDisconnectMessage:
                         return;
-                    case DisconnectCause.InvalidAuthentication:
+                    case DisconnectCause.DisconnectByServerLogic:
+                    case DisconnectCause.DisconnectByServerReasonUnknown:
                         message = "Disconnected by server. The room may have been closed.";
                         break;
-                    case DisconnectCause.OperationNotAllowedInCurrentState:
+                    case DisconnectCause.MaxCcuReached:
                         message = "Server is full. Please try again later.";
                         break;
-                    case DisconnectCause.InvalidRegion:
+                    case DisconnectCause.AuthenticationTicketExpired:
                         message = "Authentication expired. Please try reconnecting.";
                         break;
                     default:
