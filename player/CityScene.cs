@@ -108,6 +108,7 @@ public static class CityScene
         UI(Root("CCDS_UI_Canvas", typeof(RectTransform)));
         CityReplay.Build(roots);
         CityTutorials.Build(roots);
+        CityDebug.Build(roots);
 
         CCDS_GameplayManager gameplay = Root("CCDS_GameplayManager").AddComponent<CCDS_GameplayManager>();
         gameplay.spawnPoint = spawnPoint;

@@ -77,10 +77,11 @@ public static class Program
         }
     }
 
-    /// <summary>The active GameObject of that name.</summary>
+    /// <summary>The active GameObject of that name, else the active text (a button's label) that reads it.</summary>
     private static GameObject Target(string name)
     {
-        GameObject target = Array.Find(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Exclude), t => t.name == name)?.gameObject;
+        GameObject target = Array.Find(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Exclude), t => t.name == name)?.gameObject
+            ?? Array.Find(UnityEngine.Object.FindObjectsByType<TMPro.TMP_Text>(FindObjectsInactive.Exclude), t => t.text == name)?.gameObject;
         if (target == null)
             throw new ArgumentException("no active GameObject named '" + name + "'");
         return target;

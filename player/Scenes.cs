@@ -4,7 +4,7 @@ using UnityEngine.SceneManagement;
 /// <summary>The scenes the start can build, registered with the scene manager in build order.</summary>
 public static class Scenes
 {
-    public static readonly string[] Names = { "menu", "city", "demo", "selection" };
+    public static readonly string[] Names = { "menu", "city", "demo", "selection", "prototype" };
 
     /// <summary>Registers the settings assets and the scene builders.</summary>
     public static void Register()
@@ -15,6 +15,7 @@ public static class Scenes
         SceneManager.RegisterScene("city", CityScene.Build);
         SceneManager.RegisterScene("demo", DemoScene.Build);
         SceneManager.RegisterScene("selection", DemoUI.BuildSelection);
+        SceneManager.RegisterScene("prototype", PrototypeScene.Build);
     }
 
     /// <summary>A solid box: a cube primitive scaled to size and placed.</summary>
