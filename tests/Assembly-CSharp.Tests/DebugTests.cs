@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Photon.Pun;
 using QualeVo.CCDS;
 using TMPro;
@@ -192,5 +193,21 @@ public class DebugTests : CityTest
             Widget<Slider>("Performance Traffic Density Slider").value = percent;
             Assert.Equal(cars, RTC_SceneManager.Instance.spawner.maximumActiveVehicles);
         }
+    }
+
+    [Fact]
+    public void AnEmptyVehicleOrMissionEntryKeepsItsPlaceInTheDropdowns()
+    {
+        CCDS_PlayerVehicles vehicles = CCDS_PlayerVehicles.Instance;
+        vehicles.playerVehicles = new CCDS_PlayerVehicles.PlayerVehicle[] { null }.Concat(vehicles.playerVehicles).ToArray();
+        CCDS_MissionObjectiveManager.Instance.allMissions.Insert(0, null);
+        Panel.enabled = false;
+        Panel.enabled = true;
+        Assert.Equal(CCDS_MissionObjectiveManager.Instance.allMissions.Count, Widget<TMP_Dropdown>("Missions Mission Dropdown").options.Count);
+
+        OpenTab("Vehicle");
+        Widget<TMP_Dropdown>("Vehicle Vehicle Dropdown").value = 2;
+        Click("Vehicle Spawn Vehicle Button");
+        Assert.Contains(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Exclude), t => t.name == "City Sports Car(Clone)");
     }
 }

@@ -88,10 +88,9 @@ namespace QualeVo.CCDS
             {
                 foreach (var mission in missionManager.allMissions)
                 {
-                    // Null entries are left out, which shifts the dropdown indexes of all later
-                    // missions.
-                    if (mission != null)
-                        missionNames.Add(mission.name);
+                    // Null entries keep their place with an empty name, so dropdown indexes match
+                    // allMissions.
+                    missionNames.Add(mission != null ? mission.name : "");
                 }
             }
 

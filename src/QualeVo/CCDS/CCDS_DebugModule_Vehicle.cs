@@ -89,12 +89,9 @@ namespace QualeVo.CCDS
             for (int i = 0; i < CCDS_PlayerVehicles.Instance.playerVehicles.Length; i++)
             {
                 CCDS_PlayerVehicles.PlayerVehicle veh = CCDS_PlayerVehicles.Instance.playerVehicles[i];
-                // Null entries and entries without a vehicle are skipped so the list holds only
-                // names that can be shown.
-                if (veh != null && veh.vehicle != null)
-                {
-                    options.Add(veh.vehicle.name);
-                }
+                // Null entries and entries without a vehicle keep their place with an empty name, so
+                // option indexes match playerVehicles.
+                options.Add(veh != null && veh.vehicle != null ? veh.vehicle.name : "");
             }
 
             vehicleDropdown.AddOptions(options);
@@ -111,9 +108,7 @@ namespace QualeVo.CCDS
                 {
                     if (vehicleDropdown != null)
                     {
-                        // The dropdown index is passed directly, but entries with a null vehicle
-                        // were skipped when the list was filled, so the index matches
-                        // playerVehicles only when no entry was skipped.
+                        // The dropdown index is passed directly; every entry has an option.
                         debugPanel.SpawnVehicle(vehicleDropdown.value);
                     }
                 });
