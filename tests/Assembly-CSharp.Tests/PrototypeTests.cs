@@ -64,10 +64,11 @@ public class PrototypeTests : EngineTest
     {
         GameObject first = Manager.GetCurrentVehicle();
         Assert.Equal(PrototypeScene.ManagerSpawnPosition, first.transform.position);
-        first.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 10f);
+        Input.Hold(KeyCode.UpArrow);
         Press(KeyCode.G);
         EngineHost.Run(1f);
         Press(KeyCode.G);
+        Input.Release(KeyCode.UpArrow);
         CCDS_VehicleTelemetry telemetry = first.GetComponent<CCDS_VehicleTelemetry>();
         Assert.False(telemetry.isRecording);
         string csv = Assert.Single(Directory.GetFiles(Path.Combine(Application.dataPath, "CCDS", "Telemetry"), "Telemetry_City Car_*.csv"));
@@ -76,6 +77,8 @@ public class PrototypeTests : EngineTest
         Assert.Equal("Timestamp,Speed,RPM,Gear,Throttle,Brake,Steer,Handbrake,VelX,VelY,VelZ,DriftAngle,EngineTorque,SlipAngle,PosX,PosY,PosZ", lines[0]);
         Assert.Equal(telemetry.GetFrameCount() + 1, lines.Length);
         Assert.All(lines.Skip(1), l => Assert.Equal(17, l.Split(',').Length));
+        Assert.Equal("1.000", lines[^1].Split(',')[4]);
+        Assert.True(telemetry.GetMaxSpeed() > 5f);
 
         Vector3 position = first.transform.position;
         Press(KeyCode.Y);
@@ -84,7 +87,9 @@ public class PrototypeTests : EngineTest
         Assert.True(first == null);
         Assert.True(Vector3.Distance(position, second.transform.position) < 0.5f);
         Assert.Equal(1, Manager.vehicleDropdown.value);
-        Assert.Contains("VEHICLE DEBUG INFO", Manager.debugPanel.GetComponentInChildren<TextMeshProUGUI>().text);
+        string info = Manager.debugPanel.GetComponentInChildren<TextMeshProUGUI>().text;
+        Assert.Contains("VEHICLE DEBUG INFO", info);
+        Assert.Contains("Gear:</color> 0 / ", info);
         Press(KeyCode.K);
         Assert.False(Manager.GetCurrentController().Damage.enabled);
         Press(KeyCode.T);

@@ -129,6 +129,7 @@ namespace QualeVo.CCDS
             else
             {
                 CurrentVehicle = vehicle;
+                RCCP.RegisterPlayerVehicle(CurrentVehicle);
 
                 // Wire Camera
                 if (autoFindCamera)

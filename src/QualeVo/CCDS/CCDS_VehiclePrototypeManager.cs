@@ -178,6 +178,7 @@ public class CCDS_VehiclePrototypeManager : MonoBehaviour
         
         // Get components
         currentVehicle.TryGetComponent<RCCP_CarController>(out currentController);
+        RCCP.RegisterPlayerVehicle(currentController);
         
         // Apply saved velocity to new vehicle
         Rigidbody rb;
@@ -466,7 +467,7 @@ public class CCDS_VehiclePrototypeManager : MonoBehaviour
         float slipAngle = localVelocity.x != 0 ? Mathf.Atan2(localVelocity.x, localVelocity.z) * Mathf.Rad2Deg : 0f;
         
         // Get gear display
-        string gearDisplay = currentController.currentGear == 0 ? "R" : 
+        string gearDisplay = currentController.direction == -1 ? "R" : 
                              currentController.currentGear == -1 ? "N" :
                              currentController.currentGear.ToString();
         
