@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using QualeVo.CCDS;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 /// <summary>
@@ -16,10 +17,23 @@ using UnityEngine.UI;
 /// </summary>
 public static class CityDebug
 {
-    /// <summary>Builds the debug objects inactive and adds them to the scene's roots, to be woken with the rest.</summary>
+    /// <summary>
+    /// Builds the debug objects inactive and wakes them once the scene is loaded: in a loaded scene every object
+    /// is active before any wakes, and the panel's modules look the managers up as they start. The enhanced
+    /// camera goes on the player camera among the scene's roots.
+    /// </summary>
     public static void Build(List<GameObject> roots)
     {
-        GameObject consoleCanvas = Canvas("CCDS_DebugConsole", roots);
+        var debug = new List<GameObject>();
+        void Wake(Scene scene, LoadSceneMode mode)
+        {
+            SceneManager.sceneLoaded -= Wake;
+            foreach (GameObject go in debug)
+                go.SetActive(true);
+        }
+        SceneManager.sceneLoaded += Wake;
+
+        GameObject consoleCanvas = Canvas("CCDS_DebugConsole", debug);
         CCDS_DebugConsole console = consoleCanvas.AddComponent<CCDS_DebugConsole>();
         RectTransform consolePanel = Scenes.Widget("Debug Console Panel", consoleCanvas.transform, new Vector2(0f, 300f), new Vector2(900f, 400f));
         console.panelObject = consolePanel.gameObject;
@@ -28,7 +42,7 @@ public static class CityDebug
         Fill(console, "Console", consolePanel);
 
         // The panel's canvas group sits on a child, so that hiding it leaves the panel (and F12) running.
-        GameObject canvas = Canvas("CCDS_DebugPanel", roots);
+        GameObject canvas = Canvas("CCDS_DebugPanel", debug);
         CCDS_DebugPanel panel = canvas.AddComponent<CCDS_DebugPanel>();
         panel.debugConsole = console;
         RectTransform group = Scenes.Widget("Debug Panel", canvas.transform, Vector2.zero, new Vector2(1000f, 800f));
@@ -53,7 +67,7 @@ public static class CityDebug
         minimap.SetActive(false);
         minimap.transform.SetPositionAndRotation(new Vector3(0f, 150f, 0f), Quaternion.Euler(90f, 0f, 0f));
         minimap.AddComponent<CCDS_Minimap_Camera>();
-        roots.Add(minimap);
+        debug.Add(minimap);
     }
 
     private static GameObject Canvas(string name, List<GameObject> roots)

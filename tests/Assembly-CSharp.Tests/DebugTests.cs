@@ -139,6 +139,20 @@ public class DebugTests : CityTest
     }
 
     [Fact]
+    public void TheMissionModuleStartsTheFreeRoamFromItsTab()
+    {
+        EngineHost.Run(3.1f);
+        OpenTab("Missions");
+        Click("Missions Start Mission Button");
+        Assert.Equal(CCDS_GameStates.GameState.Countdown, gameplay.gameState);
+        EngineHost.Run(3.6f);
+        Assert.Equal(CCDS_GameStates.GameState.Started, gameplay.gameState);
+        Assert.Contains("Started: 1", Widget<TextMeshProUGUI>("Missions Mission Stats Text").text);
+        Assert.StartsWith("Mission: Free Roam", Widget<TextMeshProUGUI>("Missions Current Mission Text").text);
+        Assert.False(Widget<Button>("Missions Complete Mission Button").interactable);
+    }
+
+    [Fact]
     public void TheMultiplayerModuleConnectsCreatesAndLeavesARoom()
     {
         OpenTab("Multiplayer");
