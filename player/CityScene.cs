@@ -57,6 +57,7 @@ public static class CityScene
         Resources.Register("CCDS_ChangableWheels", wheels);
 
         Resources.Register("Traffic Car", Vehicles.TrafficCar("Traffic Car").gameObject);
+        CityMissions.RegisterAssets();
     }
 
     /// <summary>
@@ -108,6 +109,7 @@ public static class CityScene
         UI(Root("CCDS_UI_Canvas", typeof(RectTransform)));
         CityReplay.Build(roots);
         CityTutorials.Build(roots);
+        CityMissions.Build(roots);
 
         CCDS_GameplayManager gameplay = Root("CCDS_GameplayManager").AddComponent<CCDS_GameplayManager>();
         gameplay.spawnPoint = spawnPoint;
@@ -186,7 +188,7 @@ public static class CityScene
     }
 
     /// <summary>A trigger box of that size at the position.</summary>
-    private static GameObject Trigger(GameObject go, Vector3 position, Vector3 size)
+    internal static GameObject Trigger(GameObject go, Vector3 position, Vector3 size)
     {
         go.transform.position = position;
         BoxCollider box = go.AddComponent<BoxCollider>();

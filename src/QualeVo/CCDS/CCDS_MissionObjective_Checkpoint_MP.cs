@@ -427,7 +427,7 @@ namespace QualeVo.CCDS
             // Only the master decides a shared timeout, and only once every spawned participant
             // has set the timed-out flag. Setting missionCompleted before the send keeps later
             // frames from sending the timeout again.
-            if (!missionCompleted && PhotonNetwork.IsConnectedAndReady && PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient && AllParticipantsTimedOut())
+            if ((!missionCompleted || localTimedOut) && PhotonNetwork.IsConnectedAndReady && PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient && AllParticipantsTimedOut())
             {
                 // Prevent repeated sends and complete mission once we've informed all clients.
                 missionCompleted = true;

@@ -349,7 +349,7 @@ namespace QualeVo.CCDS
             }
 
             // Safety net: the master finalizes once all participants have timed out.
-            if (!missionEnded && !missionCompleted && PhotonNetwork.IsConnectedAndReady && PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient)
+            if (!missionEnded && (!missionCompleted || localRemainingTime <= 0f) && PhotonNetwork.IsConnectedAndReady && PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient)
             {
                 if (AllParticipantsTimedOut())
                 {
