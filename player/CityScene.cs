@@ -57,6 +57,7 @@ public static class CityScene
         Resources.Register("CCDS_ChangableWheels", wheels);
 
         Resources.Register("Traffic Car", Vehicles.TrafficCar("Traffic Car").gameObject);
+        CityMissions.RegisterAssets();
     }
 
     /// <summary>
@@ -109,6 +110,7 @@ public static class CityScene
         CityReplay.Build(roots);
         CityTutorials.Build(roots);
         CityDebug.Build(roots);
+        CityMissions.Build(roots);
 
         CCDS_GameplayManager gameplay = Root("CCDS_GameplayManager").AddComponent<CCDS_GameplayManager>();
         gameplay.spawnPoint = spawnPoint;
@@ -187,7 +189,7 @@ public static class CityScene
     }
 
     /// <summary>A trigger box of that size at the position.</summary>
-    private static GameObject Trigger(GameObject go, Vector3 position, Vector3 size)
+    internal static GameObject Trigger(GameObject go, Vector3 position, Vector3 size)
     {
         go.transform.position = position;
         BoxCollider box = go.AddComponent<BoxCollider>();
