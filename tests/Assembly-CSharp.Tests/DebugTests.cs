@@ -139,17 +139,35 @@ public class DebugTests : CityTest
     }
 
     [Fact]
-    public void TheMissionModuleStartsTheFreeRoamFromItsTab()
+    public void TheMissionModuleStartsSkipsTeleportsCompletesAndFailsAMission()
     {
         EngineHost.Run(3.1f);
         OpenTab("Missions");
+        var checkpoint = UnityEngine.Object.FindAnyObjectByType<CCDS_MissionObjective_Checkpoint_MP>(FindObjectsInactive.Include);
+        checkpoint.startMissionInstantly = true; // no countdown, to keep the test short
+        Widget<TMP_Dropdown>("Missions Mission Dropdown").value = CCDS_MissionObjectiveManager.Instance.allMissions.IndexOf(checkpoint);
         Click("Missions Start Mission Button");
-        Assert.Equal(CCDS_GameStates.GameState.Countdown, gameplay.gameState);
-        EngineHost.Run(3.6f);
+        Assert.Same(checkpoint, gameplay.currentMission);
+        Assert.True(Vector3.Distance(CityMissions.CheckpointStart, player.transform.position) < 1f);
+        EngineHost.Run(0.3f);
         Assert.Equal(CCDS_GameStates.GameState.Started, gameplay.gameState);
-        Assert.Contains("Started: 1", Widget<TextMeshProUGUI>("Missions Mission Stats Text").text);
-        Assert.StartsWith("Mission: Free Roam", Widget<TextMeshProUGUI>("Missions Current Mission Text").text);
-        Assert.False(Widget<Button>("Missions Complete Mission Button").interactable);
+
+        Click("Missions Skip Checkpoint Button");
+        Assert.True(checkpoint.checkpoints[0].passed);
+        Assert.False(checkpoint.checkpoints[1].passed);
+        Click("Missions Teleport To Objective Button");
+        Assert.True(Vector3.Distance(checkpoint.currentTarget + Vector3.up * 2f, player.transform.position) < 1f);
+        Click("Missions Complete Mission Button");
+        Assert.EndsWith("Rewarded: $ " + checkpoint.reward + "!", CCDS_UI_Informer.Instance.infoText.text);
+        Assert.False(gameplay.OnMission);
+
+        EngineHost.Run(0.3f);
+        Click("Missions Start Mission Button");
+        EngineHost.Run(0.3f);
+        Click("Missions Fail Mission Button");
+        Assert.False(gameplay.OnMission);
+        EngineHost.Run(0.3f);
+        Assert.Contains("Started: 2\nCompleted: 2", Widget<TextMeshProUGUI>("Missions Mission Stats Text").text);
     }
 
     [Fact]
