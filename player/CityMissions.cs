@@ -60,7 +60,7 @@ public static class CityMissions
         Marker(roots, "Checkpoint Marker", checkpoint, "Checkpoint Run", "Drive through every gate before the time runs out.", card);
 
         var race = Mission<CCDS_MissionObjective_Race_MP>("Race Mission", RaceStart, 60f, 2000, all);
-        race.waypointPath = Path(race.gameObject, "Race Path", RaceStart, 4, 40f);
+        race.waypointPath = Path(race.gameObject, "Race Path", RaceStart, 5, 40f);
         race.aiRacerPrefabs = new[] { Resources.Load<GameObject>("AI Vehicles/AI Racer").GetComponent<RCCP_CarController>() };
         race.aiSpawnPositions = new[] { Place(Vehicles.Child(race.gameObject, "AI Racer Start"), RaceStart + new Vector3(-6f, 0f, 0f)) };
         race.finisher = CityScene.Trigger(Vehicles.Child(race.gameObject, "Finish Line"), RaceStart + new Vector3(0f, 0.4f, -160f), new Vector3(20f, 4f, 2f)).AddComponent<CCDS_MissionObjective_Race_Finisher_MP>();

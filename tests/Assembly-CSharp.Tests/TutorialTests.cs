@@ -24,11 +24,11 @@ public class TutorialTests : CityTest
         Assert.Equal("Camera", Popup.titleText.text);
         Assert.Equal(new[] { "DrivingControls_Basic" }, SaveFile.completedTutorials);
 
-        // No mission marker in the city yet: the two calls a marker makes when driven into.
+        // Driving into a mission marker shows the two mission tutorials.
         EngineHost.Run(9f);
         Assert.Null(Popup);
-        Assert.True(Tutorials.ShowTutorial(ID.MissionSystem_Overview));
-        Assert.True(Tutorials.ShowTutorial(ID.MissionSystem_Types));
+        RCCP.Transport(player.CarController, GameObject.Find("Checkpoint Marker").transform.position, Quaternion.identity);
+        EngineHost.Run(0.1f);
         Assert.Equal("Missions", Popup.titleText.text);
         Assert.True(PointerInput.Click(Popup.skipMessageButton.gameObject));
         EngineHost.Run(0.6f);
