@@ -57,6 +57,7 @@ public static class CityScene
         Resources.Register("CCDS_ChangableWheels", wheels);
 
         Resources.Register("Traffic Car", Vehicles.TrafficCar("Traffic Car").gameObject);
+        CityMissions.RegisterAssets();
     }
 
     /// <summary>
@@ -109,6 +110,8 @@ public static class CityScene
         CityReplay.Build(roots);
         CityTutorials.Build(roots);
         CityMultiplayer.Build(roots);
+        CityDebug.Build(roots);
+        CityMissions.Build(roots);
 
         CCDS_GameplayManager gameplay = Root("CCDS_GameplayManager").AddComponent<CCDS_GameplayManager>();
         gameplay.spawnPoint = spawnPoint;
