@@ -291,7 +291,7 @@ public class MissionTests : CityTest
     }
 
     [Fact]
-    public void InARoomTrailblazerPlayersWithEqualHitsDrawAndLose()
+    public void InARoomTrailblazerPlayersWithEqualHitsWhenTheTimeRunsOutDrawAndLose()
     {
         JoinRoom();
         int money = Money;
@@ -299,19 +299,24 @@ public class MissionTests : CityTest
         CCDS_Marker_MultiplayerMission marker = Marker("Trailblazer Marker");
         LoopbackServer.SetRemotePlayerProperties(other, new Hashtable { { "m", marker.GetComponent<PhotonView>().ViewID.ToString() } });
         EngineHost.Step();
-        Start("Trailblazer Marker");
         var trailblazer = Mission<CCDS_MissionObjective_Trailblazer_MP>("Trailblazer Marker");
+        trailblazer.time = 1f;
+        Start("Trailblazer Marker");
         Assert.Equal(2, LoopbackServer.SentRpcs.Single(r => r.MethodName == "RPC_StartMultiplayerMission").Parameters.OfType<int[]>().First().Length);
 
-        LoopbackServer.SetRemotePlayerProperties(other, new Hashtable { { "hits", 5 } });
-        foreach (CCDS_MissionObjective_TrailblazerItem_MP cone in trailblazer.obstacles.ToList())
-            DriveInto(cone);
+        // Both hit two cones; the other player has timed out, then the master (a participant) does too.
+        LoopbackServer.SetRemotePlayerProperties(other, new Hashtable { { "hits", 2 }, { "timedOut", true } });
+        DriveInto(trailblazer.obstacles[0]);
+        DriveInto(trailblazer.obstacles[1]);
         CCDS_UI_Informer.Instance.ClearQueue();
-        EngineHost.Run(0.4f);
+        EngineHost.Run(gameplay.timeLimit + 0.2f);
+        Assert.Equal("Time's up!", Info);
+        EngineHost.Run(1.8f);
         Assert.Equal("Trailblazer draw!", Info);
         AssertPaid(0, money);
+        Assert.Same(CCDS_Settings.Instance.defaultMission, gameplay.currentMission);
         object[] result = LoopbackServer.SentRpcs.Single(r => r.MethodName == "RPC_Mission_TrailblazerComplete").Parameters;
-        Assert.Equal(new object[] { -1, 5, 0, false }, result.Take(4));
+        Assert.Equal(new object[] { -1, 2, 0, true }, result.Take(4));
     }
 
     [Fact]

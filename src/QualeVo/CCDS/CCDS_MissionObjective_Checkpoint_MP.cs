@@ -425,12 +425,13 @@ namespace QualeVo.CCDS
             }
 
             // Only the master decides a shared timeout, and only once every spawned participant
-            // has set the timed-out flag. Setting missionCompleted before the send keeps later
-            // frames from sending the timeout again.
+            // has set the timed-out flag, its own time-out included. Setting missionCompleted and
+            // clearing localTimedOut before the send keeps later frames from sending it again.
             if ((!missionCompleted || localTimedOut) && PhotonNetwork.IsConnectedAndReady && PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient && AllParticipantsTimedOut())
             {
                 // Prevent repeated sends and complete mission once we've informed all clients.
                 missionCompleted = true;
+                localTimedOut = false;
                 if (CCDS_GameplayManager.Instance != null)
                     CCDS_GameplayManager.Instance.SendMissionRPC_CheckpointTimeout(PhotonViewComp.ViewID);
                 else
