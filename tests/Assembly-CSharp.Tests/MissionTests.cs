@@ -232,6 +232,23 @@ public class MissionTests : CityTest
     }
 
     [Fact]
+    public void InARoomTheMasterNamesTheFirstFinisherTheRaceWinner()
+    {
+        JoinRoom();
+        int money = Money;
+        Start("Race Marker");
+        var race = Mission<CCDS_MissionObjective_Race_MP>("Race Marker");
+        Assert.Empty(race.racers);
+        DriveAlong(Driver.CarController, 0f, 40f, 80f, 120f, 150f);
+        DriveInto(race.finisher);
+        AssertPaid(0, money);
+        EngineHost.Run(0.5f);
+        AssertPaid(2000, money);
+        EngineHost.Run(0.3f);
+        Assert.False(race.gameObject.activeSelf);
+    }
+
+    [Fact]
     public void ThePursuitIsWonByRammingTheSuspectUntilItIsWreckedItsHealthBarFollowing()
     {
         int money = Money;
@@ -271,6 +288,22 @@ public class MissionTests : CityTest
         EngineHost.Run(gameplay.timeLimit + 0.1f);
         Assert.False(pursuit.gameObject.activeSelf);
         AssertPaid(0, money);
+    }
+
+    [Fact]
+    public void InARoomThePlayerWhoWrecksTheSuspectWinsItsDamageSentToAll()
+    {
+        JoinRoom();
+        LoopbackServer.AddRemotePlayer("Other");
+        int money = Money;
+        Start("Pursuit Marker");
+        ACCDS_Vehicle suspect = Mission<CCDS_MissionObjective_Pursuit_MP>("Pursuit Marker").pursuitVehicle;
+        Assert.True(suspect.PhotonViewComp.IsMine);
+        for (int ram = 0; ram < 5 && suspect.IsAlive; ram++)
+            Ram(suspect, 30f, 0.3f);
+        Assert.Equal(PhotonNetwork.LocalPlayer.ActorNumber, PhotonNetwork.CurrentRoom.CustomProperties["pursuitLastHit"]);
+        Assert.Contains(LoopbackServer.SentRpcs, r => r.MethodName == "RPC_ApplyDamage" && (bool)r.Parameters[3]);
+        AssertPaid(3000, money);
     }
 
     [Fact]
