@@ -5,7 +5,6 @@ using Photon.StandIn;
 using QualeVo.CCDS;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using Xunit;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 
