@@ -5,7 +5,6 @@ using Photon.StandIn;
 using QualeVo.CCDS;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using Xunit;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 
@@ -232,6 +231,23 @@ public class MissionTests : CityTest
     }
 
     [Fact]
+    public void InARoomTheMasterNamesTheFirstFinisherTheRaceWinner()
+    {
+        JoinRoom();
+        int money = Money;
+        Start("Race Marker");
+        var race = Mission<CCDS_MissionObjective_Race_MP>("Race Marker");
+        Assert.Empty(race.racers);
+        DriveAlong(Driver.CarController, 0f, 40f, 80f, 120f, 150f);
+        DriveInto(race.finisher);
+        AssertPaid(0, money);
+        EngineHost.Run(0.5f);
+        AssertPaid(2000, money);
+        EngineHost.Run(0.3f);
+        Assert.False(race.gameObject.activeSelf);
+    }
+
+    [Fact]
     public void ThePursuitIsWonByRammingTheSuspectUntilItIsWreckedItsHealthBarFollowing()
     {
         int money = Money;
@@ -274,6 +290,22 @@ public class MissionTests : CityTest
     }
 
     [Fact]
+    public void InARoomThePlayerWhoWrecksTheSuspectWinsItsDamageSentToAll()
+    {
+        JoinRoom();
+        LoopbackServer.AddRemotePlayer("Other");
+        int money = Money;
+        Start("Pursuit Marker");
+        ACCDS_Vehicle suspect = Mission<CCDS_MissionObjective_Pursuit_MP>("Pursuit Marker").pursuitVehicle;
+        Assert.True(suspect.PhotonViewComp.IsMine);
+        for (int ram = 0; ram < 5 && suspect.IsAlive; ram++)
+            Ram(suspect, 30f, 0.3f);
+        Assert.Equal(PhotonNetwork.LocalPlayer.ActorNumber, PhotonNetwork.CurrentRoom.CustomProperties["pursuitLastHit"]);
+        Assert.Contains(LoopbackServer.SentRpcs, r => r.MethodName == "RPC_ApplyDamage" && (bool)r.Parameters[3]);
+        AssertPaid(3000, money);
+    }
+
+    [Fact]
     public void TheTrailblazerIsWonByHittingEveryConeEachAddingTime()
     {
         int money = Money;
@@ -291,7 +323,7 @@ public class MissionTests : CityTest
     }
 
     [Fact]
-    public void InARoomTrailblazerPlayersWithEqualHitsDrawAndLose()
+    public void InARoomTrailblazerPlayersWithEqualHitsWhenTheTimeRunsOutDrawAndLose()
     {
         JoinRoom();
         int money = Money;
@@ -299,19 +331,24 @@ public class MissionTests : CityTest
         CCDS_Marker_MultiplayerMission marker = Marker("Trailblazer Marker");
         LoopbackServer.SetRemotePlayerProperties(other, new Hashtable { { "m", marker.GetComponent<PhotonView>().ViewID.ToString() } });
         EngineHost.Step();
-        Start("Trailblazer Marker");
         var trailblazer = Mission<CCDS_MissionObjective_Trailblazer_MP>("Trailblazer Marker");
+        trailblazer.time = 1f;
+        Start("Trailblazer Marker");
         Assert.Equal(2, LoopbackServer.SentRpcs.Single(r => r.MethodName == "RPC_StartMultiplayerMission").Parameters.OfType<int[]>().First().Length);
 
-        LoopbackServer.SetRemotePlayerProperties(other, new Hashtable { { "hits", 5 } });
-        foreach (CCDS_MissionObjective_TrailblazerItem_MP cone in trailblazer.obstacles.ToList())
-            DriveInto(cone);
+        // Both hit two cones; the other player has timed out, then the master (a participant) does too.
+        LoopbackServer.SetRemotePlayerProperties(other, new Hashtable { { "hits", 2 }, { "timedOut", true } });
+        DriveInto(trailblazer.obstacles[0]);
+        DriveInto(trailblazer.obstacles[1]);
         CCDS_UI_Informer.Instance.ClearQueue();
-        EngineHost.Run(0.4f);
+        EngineHost.Run(gameplay.timeLimit + 0.2f);
+        Assert.Equal("Time's up!", Info);
+        EngineHost.Run(1.8f);
         Assert.Equal("Trailblazer draw!", Info);
         AssertPaid(0, money);
+        Assert.Same(CCDS_Settings.Instance.defaultMission, gameplay.currentMission);
         object[] result = LoopbackServer.SentRpcs.Single(r => r.MethodName == "RPC_Mission_TrailblazerComplete").Parameters;
-        Assert.Equal(new object[] { -1, 5, 0, false }, result.Take(4));
+        Assert.Equal(new object[] { -1, 2, 0, true }, result.Take(4));
     }
 
     [Fact]
