@@ -257,6 +257,20 @@ public class MultiplayerTests : CityTest
     }
 
     [Fact]
+    public void AStartPreferringMultiplayerThatCannotConnectSpawnsThePlayerInSinglePlayer()
+    {
+        CCDS_SaveGameManager.saveData.preferMultiplayer = true;
+        UnityEngine.SceneManagement.SceneManager.LoadScene("city");
+        EngineHost.Step();
+        Assert.Null(CCDS_GameplayManager.Instance.player);
+        LoopbackServer.FailNextConnect(DisconnectCause.ExceptionOnConnect);
+        Click("Button Enter Multiplayer");
+        EngineHost.Run(10.5f);
+        Assert.NotNull(CCDS_GameplayManager.Instance.player);
+        Assert.False(PhotonNetwork.IsConnected || Network.IsMultiplayer);
+    }
+
+    [Fact]
     public void ADefaultRoomNameIsThePlayersNameAndANumber()
     {
         GoOnline();

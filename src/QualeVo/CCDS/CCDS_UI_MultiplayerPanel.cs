@@ -1069,6 +1069,9 @@ namespace QualeVo.CCDS
             {
                 CCDS_UI_Informer.Instance.Info("Connection failed! Please try again.", "Check your internet connection.");
                 HidePanel(); // Close on connection failure
+                // The start's own panel falls back to single player, as its back and cancel buttons do.
+                if (OnAutoStartCancelled != null)
+                    OnAutoStartCancelled();
             }
             // Cleared here as well because ShowMainPanel may already have ended or kept the wait
             // depending on lobby state.
