@@ -231,77 +231,11 @@ namespace QualeVo.CCDS
 
             foreach (RCCP_CarController vehicle in FindObjectsByType<RCCP_CarController>(FindObjectsSortMode.None))
             {
-                frame.vehicleData.Add(CaptureVehicle(vehicle));
+                frame.vehicleData.Add(CCDS_VehicleReplayRecorder.CaptureFrame(vehicle, inputRecordMode));
             }
 
             recordingClip.AddFrame(frame);
             nextFrameTime = recordingTime + 1f / frameRate;
-        }
-
-        private CCDS_VehicleFrameData CaptureVehicle(RCCP_CarController vehicle)
-        {
-            var data = new CCDS_VehicleFrameData
-            {
-                vehicleId = vehicle.GetEntityId().GetHashCode(),
-                vehicleName = vehicle.name,
-                position = vehicle.transform.position,
-                rotation = vehicle.transform.rotation,
-                direction = vehicle.direction
-            };
-
-            if (vehicle.Rigid != null)
-            {
-                data.velocity = vehicle.Rigid.linearVelocity;
-                data.angularVelocity = vehicle.Rigid.angularVelocity;
-            }
-
-            if (inputRecordMode == InputRecordMode.PlayerInputs)
-            {
-                data.inputs = new CCDS_InputData
-                {
-                    throttle = vehicle.throttleInput_P,
-                    brake = vehicle.brakeInput_P,
-                    steer = vehicle.steerInput_P,
-                    handbrake = vehicle.handbrakeInput_P,
-                    clutch = vehicle.clutchInput_P,
-                    nos = vehicle.nosInput_P
-                };
-            }
-            else
-            {
-                data.inputs = new CCDS_InputData
-                {
-                    throttle = vehicle.throttleInput_V,
-                    brake = vehicle.brakeInput_V,
-                    steer = vehicle.steerInput_V,
-                    handbrake = vehicle.handbrakeInput_V,
-                    clutch = vehicle.clutchInput_V,
-                    nos = vehicle.nosInput_V
-                };
-            }
-
-            if (vehicle.Gearbox != null)
-            {
-                data.gearData = new CCDS_GearData
-                {
-                    currentGear = vehicle.Gearbox.currentGear,
-                    gearInput = vehicle.Gearbox.gearInput,
-                    gearState = vehicle.Gearbox.currentGearState.gearState
-                };
-            }
-
-            if (vehicle.Lights != null)
-            {
-                data.lightData = new CCDS_LightData
-                {
-                    lowBeamOn = vehicle.Lights.lowBeamHeadlights,
-                    highBeamOn = vehicle.Lights.highBeamHeadlights,
-                    indicatorLeft = vehicle.Lights.indicatorsLeft,
-                    indicatorRight = vehicle.Lights.indicatorsRight
-                };
-            }
-
-            return data;
         }
 
         #endregion

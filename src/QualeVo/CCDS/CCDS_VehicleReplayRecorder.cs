@@ -294,31 +294,32 @@ namespace QualeVo.CCDS
             CCDS_ReplayFrame frame = new CCDS_ReplayFrame
             {
                 timestamp = currentTime,
-                vehicleData = new List<CCDS_VehicleFrameData> { CaptureFrame() }
+                vehicleData = new List<CCDS_VehicleFrameData> { CaptureFrame(_vehicle, inputRecordMode) }
             };
             _clip.AddFrame(frame);
         }
 
-        private CCDS_VehicleFrameData CaptureFrame()
+        /// <summary>One frame of a vehicle: pose, velocities, inputs (as the mode says), gear and lights.</summary>
+        internal static CCDS_VehicleFrameData CaptureFrame(RCCP_CarController vehicle, CCDS_ReplayManager.InputRecordMode inputRecordMode)
         {
             // The id is a hash of the entity id, so it identifies the vehicle only as far as that
             // hash does.
-            int vehicleId = _vehicle.GetEntityId().GetHashCode();
+            int vehicleId = vehicle.GetEntityId().GetHashCode();
 
             CCDS_VehicleFrameData data = new CCDS_VehicleFrameData
             {
                 vehicleId = vehicleId,
-                vehicleName = _vehicle.name,
-                position = transform.position,
-                rotation = transform.rotation,
-                direction = _vehicle.direction
+                vehicleName = vehicle.name,
+                position = vehicle.transform.position,
+                rotation = vehicle.transform.rotation,
+                direction = vehicle.direction
             };
 
             // Capture velocity
-            if (_vehicle.Rigid != null)
+            if (vehicle.Rigid != null)
             {
-                data.velocity = _vehicle.Rigid.linearVelocity;
-                data.angularVelocity = _vehicle.Rigid.angularVelocity;
+                data.velocity = vehicle.Rigid.linearVelocity;
+                data.angularVelocity = vehicle.Rigid.angularVelocity;
             }
 
             // Capture inputs (either raw player inputs or processed vehicle inputs based on mode)
@@ -326,47 +327,47 @@ namespace QualeVo.CCDS
             {
                 data.inputs = new CCDS_InputData
                 {
-                    throttle = _vehicle.throttleInput_P,
-                    brake = _vehicle.brakeInput_P,
-                    steer = _vehicle.steerInput_P,
-                    handbrake = _vehicle.handbrakeInput_P,
-                    clutch = _vehicle.clutchInput_P,
-                    nos = _vehicle.nosInput_P
+                    throttle = vehicle.throttleInput_P,
+                    brake = vehicle.brakeInput_P,
+                    steer = vehicle.steerInput_P,
+                    handbrake = vehicle.handbrakeInput_P,
+                    clutch = vehicle.clutchInput_P,
+                    nos = vehicle.nosInput_P
                 };
             }
             else // VehicleInputs
             {
                 data.inputs = new CCDS_InputData
                 {
-                    throttle = _vehicle.throttleInput_V,
-                    brake = _vehicle.brakeInput_V,
-                    steer = _vehicle.steerInput_V,
-                    handbrake = _vehicle.handbrakeInput_V,
-                    clutch = _vehicle.clutchInput_V,
-                    nos = _vehicle.nosInput_V
+                    throttle = vehicle.throttleInput_V,
+                    brake = vehicle.brakeInput_V,
+                    steer = vehicle.steerInput_V,
+                    handbrake = vehicle.handbrakeInput_V,
+                    clutch = vehicle.clutchInput_V,
+                    nos = vehicle.nosInput_V
                 };
             }
 
             // Capture gear data
-            if (_vehicle.Gearbox != null)
+            if (vehicle.Gearbox != null)
             {
                 data.gearData = new CCDS_GearData
                 {
-                    currentGear = _vehicle.Gearbox.currentGear,
-                    gearInput = _vehicle.Gearbox.gearInput,
-                    gearState = _vehicle.Gearbox.currentGearState.gearState
+                    currentGear = vehicle.Gearbox.currentGear,
+                    gearInput = vehicle.Gearbox.gearInput,
+                    gearState = vehicle.Gearbox.currentGearState.gearState
                 };
             }
 
             // Capture lights
-            if (_vehicle.Lights != null)
+            if (vehicle.Lights != null)
             {
                 data.lightData = new CCDS_LightData
                 {
-                    lowBeamOn = _vehicle.Lights.lowBeamHeadlights,
-                    highBeamOn = _vehicle.Lights.highBeamHeadlights,
-                    indicatorLeft = _vehicle.Lights.indicatorsLeft,
-                    indicatorRight = _vehicle.Lights.indicatorsRight
+                    lowBeamOn = vehicle.Lights.lowBeamHeadlights,
+                    highBeamOn = vehicle.Lights.highBeamHeadlights,
+                    indicatorLeft = vehicle.Lights.indicatorsLeft,
+                    indicatorRight = vehicle.Lights.indicatorsRight
                 };
             }
 
