@@ -33,7 +33,7 @@ public static class CityDebug
         }
         SceneManager.sceneLoaded += Wake;
 
-        GameObject consoleCanvas = Canvas("CCDS_DebugConsole", debug);
+        GameObject consoleCanvas = Scenes.Canvas(debug, "CCDS_DebugConsole");
         CCDS_DebugConsole console = consoleCanvas.AddComponent<CCDS_DebugConsole>();
         RectTransform consolePanel = Scenes.Widget("Debug Console Panel", consoleCanvas.transform, new Vector2(0f, 300f), new Vector2(900f, 400f));
         console.panelObject = consolePanel.gameObject;
@@ -42,7 +42,7 @@ public static class CityDebug
         Fill(console, "Console", consolePanel);
 
         // The panel's canvas group sits on a child, so that hiding it leaves the panel (and F12) running.
-        GameObject canvas = Canvas("CCDS_DebugPanel", debug);
+        GameObject canvas = Scenes.Canvas(debug, "CCDS_DebugPanel");
         CCDS_DebugPanel panel = canvas.AddComponent<CCDS_DebugPanel>();
         panel.debugConsole = console;
         RectTransform group = Scenes.Widget("Debug Panel", canvas.transform, Vector2.zero, new Vector2(1000f, 800f));
@@ -63,22 +63,9 @@ public static class CityDebug
         Module<CCDS_DebugModule_Multiplayer>(panel, "Multiplayer");
 
         roots.Find(r => r.name == "CCDS_Camera").GetComponentInChildren<RCCP_Camera>(true).gameObject.AddComponent<CCDS_Camera_Enhanced>();
-        var minimap = new GameObject("CCDS_Minimap_Camera");
-        minimap.SetActive(false);
+        GameObject minimap = Scenes.Root(debug, "CCDS_Minimap_Camera");
         minimap.transform.SetPositionAndRotation(new Vector3(0f, 150f, 0f), Quaternion.Euler(90f, 0f, 0f));
         minimap.AddComponent<CCDS_Minimap_Camera>();
-        debug.Add(minimap);
-    }
-
-    private static GameObject Canvas(string name, List<GameObject> roots)
-    {
-        var canvas = new GameObject(name, typeof(RectTransform));
-        canvas.SetActive(false);
-        canvas.AddComponent<Canvas>();
-        canvas.AddComponent<CanvasScaler>();
-        canvas.AddComponent<GraphicRaycaster>();
-        roots.Add(canvas);
-        return canvas;
     }
 
     private static void Module<T>(CCDS_DebugPanel panel, string word) where T : CCDS_DebugModule
@@ -97,7 +84,7 @@ public static class CityDebug
         ((RectTransform)button.transform).sizeDelta = new Vector2(200f, 36f);
         button.AddComponent<Image>();
         button.AddComponent<Button>();
-        Scenes.Widget("Label", button.transform, Vector2.zero, new Vector2(200f, 36f)).gameObject.AddComponent<TextMeshProUGUI>().raycastTarget = false;
+        Scenes.Text("Label", button.transform, Vector2.zero, new Vector2(200f, 36f));
         EngineHost.BuildingAssets = false;
         return button;
     }
@@ -131,7 +118,7 @@ public static class CityDebug
             Component widget = go.AddComponent(type);
             field.SetValue(owner, widget);
             if (widget is Button)
-                Scenes.Widget(name + " Text", go.transform, Vector2.zero, new Vector2(240f, 34f)).gameObject.AddComponent<TextMeshProUGUI>().raycastTarget = false;
+                Scenes.Text(name + " Text", go.transform, Vector2.zero, new Vector2(240f, 34f));
             if (widget is TextMeshProUGUI text)
                 text.raycastTarget = false;
         }

@@ -80,17 +80,8 @@ public static class CityMissions
         }
         Marker(roots, "Trailblazer Marker", trailblazer, "Trailblazer", "Knock over every cone; each one adds time.", card);
 
-        var handler = new GameObject("CCDS_MissionMarkerInputHandler");
-        handler.SetActive(false);
-        handler.AddComponent<CCDS_MissionMarkerInputHandler>();
-        roots.Add(handler);
-
-        var canvas = new GameObject("CCDS_Mission_Canvas", typeof(RectTransform));
-        canvas.SetActive(false);
-        canvas.AddComponent<Canvas>();
-        canvas.AddComponent<CanvasScaler>();
-        canvas.AddComponent<GraphicRaycaster>();
-        roots.Add(canvas);
+        Scenes.Root(roots, "CCDS_MissionMarkerInputHandler").AddComponent<CCDS_MissionMarkerInputHandler>();
+        GameObject canvas = Scenes.Canvas(roots, "CCDS_Mission_Canvas");
         CCDS_MobileUI_InteractionButton interaction = Scenes.Widget("Mission Interaction", canvas.transform, new Vector2(700f, -200f), new Vector2(160f, 160f)).gameObject.AddComponent<CCDS_MobileUI_InteractionButton>();
         RectTransform button = Scenes.Widget("Mission Interaction Button", interaction.transform, Vector2.zero, new Vector2(160f, 160f));
         button.gameObject.AddComponent<Image>();
@@ -118,9 +109,7 @@ public static class CityMissions
     /// <summary>A marker for the mission, 45 m north of its start: a trigger with a ring that shows its state.</summary>
     private static void Marker(List<GameObject> roots, string name, ACCDS_Mission mission, string title, string description, GameObject card)
     {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        roots.Add(go);
+        GameObject go = Scenes.Root(roots, name);
         CityScene.Trigger(go, mission.transportToThisLocation.transform.position + MarkerOffset, new Vector3(8f, 3f, 8f));
         GameObject ring = Vehicles.Child(go, "Marker Ring");
         ring.AddComponent<MeshFilter>().sharedMesh = Vehicles.BoxMesh(new Vector3(8f, 0.05f, 8f), 1);

@@ -23,25 +23,16 @@ public static class CityMultiplayer
     /// <summary>Builds the multiplayer objects inactive and adds them to the scene's roots, to be woken with the rest.</summary>
     public static void Build(List<GameObject> roots)
     {
-        GameObject marker = CityScene.Trigger(new GameObject("CCDS_Marker_Multiplayer"), MarkerPosition, new Vector3(6f, 2f, 6f));
-        marker.SetActive(false);
+        GameObject marker = CityScene.Trigger(Scenes.Root(roots, "CCDS_Marker_Multiplayer"), MarkerPosition, new Vector3(6f, 2f, 6f));
         CCDS_Marker_Multiplayer online = marker.AddComponent<CCDS_Marker_Multiplayer>();
         online.UI = Vehicles.Child(marker, "Online UI").transform;
         online.markerCooldown = 5f;
-        roots.Add(marker);
 
-        var chat = new GameObject("CCDS_ChatManager");
-        chat.SetActive(false);
+        GameObject chat = Scenes.Root(roots, "CCDS_ChatManager");
         chat.AddComponent<PhotonView>();
         chat.AddComponent<CCDS_ChatManager>().OnChatMessageReceived += (sender, text, color) => Debug.Log("City: chat " + sender + ": " + text);
-        roots.Add(chat);
 
-        var canvas = new GameObject("CCDS_Multiplayer_Canvas", typeof(RectTransform));
-        canvas.SetActive(false);
-        canvas.AddComponent<Canvas>();
-        canvas.AddComponent<CanvasScaler>();
-        canvas.AddComponent<GraphicRaycaster>();
-        roots.Add(canvas);
+        GameObject canvas = Scenes.Canvas(roots, "CCDS_Multiplayer_Canvas");
 
         EngineHost.BuildingAssets = true;
         GameObject roomRow = Row("Room Row", "Room Name", "Room Players", "Room Scene");
@@ -64,7 +55,7 @@ public static class CityMultiplayer
 
         CCDS_UI_NametagManager nametags = canvas.AddComponent<CCDS_UI_NametagManager>();
         nametags.nametagCanvas = canvas.GetComponent<Canvas>();
-        nametags.nametagContainer = Stretch(Scenes.Widget("Nametag Container", canvas.transform, Vector2.zero, Vector2.zero));
+        nametags.nametagContainer = Scenes.Stretch(Scenes.Widget("Nametag Container", canvas.transform, Vector2.zero, Vector2.zero));
         nametags.nametagPrefab = nametag;
 
         RectTransform chatPanel = Scenes.Widget("Chat Panel", canvas.transform, new Vector2(-700f, -300f), new Vector2(480f, 360f));
@@ -235,28 +226,7 @@ public static class CityMultiplayer
         return message.gameObject;
     }
 
-    private static Button Button(string name, RectTransform parent, Vector2 position, string text)
-    {
-        RectTransform rect = Scenes.Widget(name, parent, position, new Vector2(240f, 44f));
-        rect.gameObject.AddComponent<Image>();
-        Button button = rect.gameObject.AddComponent<Button>();
-        Label(name + " Text", rect, Vector2.zero, text);
-        return button;
-    }
+    private static Button Button(string name, RectTransform parent, Vector2 position, string text) => Scenes.Button(name, parent, position, new Vector2(240f, 44f), text);
 
-    private static TextMeshProUGUI Label(string name, RectTransform parent, Vector2 position, string text)
-    {
-        TextMeshProUGUI label = Scenes.Widget(name, parent, position, new Vector2(300f, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
-        label.text = text;
-        label.raycastTarget = false;
-        return label;
-    }
-
-    private static RectTransform Stretch(RectTransform rect)
-    {
-        rect.anchorMin = Vector2.zero;
-        rect.anchorMax = Vector2.one;
-        rect.sizeDelta = Vector2.zero;
-        return rect;
-    }
+    private static TextMeshProUGUI Label(string name, RectTransform parent, Vector2 position, string text) => Scenes.Text(name, parent, position, new Vector2(300f, 30f), text);
 }

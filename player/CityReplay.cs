@@ -15,17 +15,8 @@ public static class CityReplay
     /// <summary>Builds the replay objects inactive and adds them to the scene's roots, to be woken with the rest.</summary>
     public static void Build(List<GameObject> roots)
     {
-        var manager = new GameObject("CCDS_ReplayManager");
-        manager.SetActive(false);
-        manager.AddComponent<CCDS_ReplayManager>();
-        roots.Add(manager);
-
-        var canvas = new GameObject("CCDS_Replay_Canvas", typeof(RectTransform));
-        canvas.SetActive(false);
-        canvas.AddComponent<Canvas>();
-        canvas.AddComponent<CanvasScaler>();
-        canvas.AddComponent<GraphicRaycaster>();
-        roots.Add(canvas);
+        Scenes.Root(roots, "CCDS_ReplayManager").AddComponent<CCDS_ReplayManager>();
+        GameObject canvas = Scenes.Canvas(roots, "CCDS_Replay_Canvas");
 
         RectTransform panel = Scenes.Widget("Replay Panel", canvas.transform, new Vector2(0f, -400f), new Vector2(900f, 220f));
         var ui = canvas.AddComponent<CCDS_ReplayUI>();
@@ -43,8 +34,8 @@ public static class CityReplay
 
         // The slider's fill stretches over a fill area; a press or drag along the area sets the value.
         RectTransform slider = Scenes.Widget("Replay Progress Slider", panel, new Vector2(0f, -20f), new Vector2(800f, 20f));
-        RectTransform area = Stretch(Scenes.Widget("Fill Area", slider, Vector2.zero, Vector2.zero));
-        RectTransform fill = Stretch(Scenes.Widget("Fill", area, Vector2.zero, Vector2.zero));
+        RectTransform area = Scenes.Stretch(Scenes.Widget("Fill Area", slider, Vector2.zero, Vector2.zero));
+        RectTransform fill = Scenes.Stretch(Scenes.Widget("Fill", area, Vector2.zero, Vector2.zero));
         ui.progressFill = fill.gameObject.AddComponent<Image>();
         ui.progressSlider = slider.gameObject.AddComponent<Slider>();
         ui.progressSlider.fillRect = fill;
@@ -73,26 +64,10 @@ public static class CityReplay
 
     private static Button Button(string name, RectTransform parent, Vector2 position, string text, out TextMeshProUGUI label)
     {
-        RectTransform rect = Scenes.Widget(name, parent, position, new Vector2(140f, 40f));
-        rect.gameObject.AddComponent<Image>();
-        Button button = rect.gameObject.AddComponent<Button>();
-        label = Label(name + " Text", rect, Vector2.zero, text);
+        Button button = Scenes.Button(name, parent, position, new Vector2(140f, 40f), text);
+        label = button.GetComponentInChildren<TextMeshProUGUI>();
         return button;
     }
 
-    private static TextMeshProUGUI Label(string name, RectTransform parent, Vector2 position, string text)
-    {
-        TextMeshProUGUI label = Scenes.Widget(name, parent, position, new Vector2(280f, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
-        label.text = text;
-        label.raycastTarget = false;
-        return label;
-    }
-
-    private static RectTransform Stretch(RectTransform rect)
-    {
-        rect.anchorMin = Vector2.zero;
-        rect.anchorMax = Vector2.one;
-        rect.sizeDelta = Vector2.zero;
-        return rect;
-    }
+    private static TextMeshProUGUI Label(string name, RectTransform parent, Vector2 position, string text) => Scenes.Text(name, parent, position, new Vector2(280f, 30f), text);
 }

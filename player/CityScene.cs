@@ -67,13 +67,7 @@ public static class CityScene
     public static void Build()
     {
         var roots = new List<GameObject>();
-        GameObject Root(string name, params System.Type[] components)
-        {
-            var go = new GameObject(name, components);
-            go.SetActive(false);
-            roots.Add(go);
-            return go;
-        }
+        GameObject Root(string name, params System.Type[] components) => Scenes.Root(roots, name, components);
 
         Root("CCDS_SaveGameManager").AddComponent<CCDS_SaveGameManager>();
         Root("CCDS_NetworkManager").AddComponent<CCDS_NetworkManager>();
@@ -106,7 +100,7 @@ public static class CityScene
         traffic.gameObject.AddComponent<RTC_TrafficSpawnerPhotonSync>();
         traffic.trafficVehicles = new[] { Resources.Load<GameObject>("Traffic Car").GetComponent<RTC_CarController>() };
 
-        UI(Root("CCDS_UI_Canvas", typeof(RectTransform)));
+        UI(Scenes.Canvas(roots, "CCDS_UI_Canvas"));
         CityReplay.Build(roots);
         CityTutorials.Build(roots);
         CityMultiplayer.Build(roots);
@@ -166,9 +160,6 @@ public static class CityScene
     /// <summary>The gameplay UI: the UI manager with its busted and wrecked panels, and the informer.</summary>
     private static void UI(GameObject canvas)
     {
-        canvas.AddComponent<Canvas>();
-        canvas.AddComponent<CanvasScaler>();
-        canvas.AddComponent<GraphicRaycaster>();
         CCDS_UI_Manager manager = canvas.AddComponent<CCDS_UI_Manager>();
         manager.bustedPanel = Panel("Busted Panel", canvas);
         manager.wreckedPanel = Panel("Wrecked Panel", canvas);

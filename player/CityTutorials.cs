@@ -19,20 +19,10 @@ public static class CityTutorials
         if (settings.tutorialPopupPrefab == null)
             settings.tutorialPopupPrefab = Popup();
 
-        var manager = new GameObject("CCDS_TutorialManager");
-        manager.SetActive(false);
-        CCDS_TutorialManager tutorials = manager.AddComponent<CCDS_TutorialManager>();
+        CCDS_TutorialManager tutorials = Scenes.Root(roots, "CCDS_TutorialManager").AddComponent<CCDS_TutorialManager>();
         tutorials.tutorialPopupPrefab = settings.tutorialPopupPrefab;
         tutorials.allTutorials = new List<CCDS_TutorialData>(Resources.LoadAll<CCDS_TutorialData>("Tutorials"));
-        roots.Add(manager);
-
-        var canvas = new GameObject("CCDS_Tutorial_Canvas", typeof(RectTransform));
-        canvas.SetActive(false);
-        canvas.AddComponent<Canvas>();
-        canvas.AddComponent<CanvasScaler>();
-        canvas.AddComponent<GraphicRaycaster>();
-        canvas.AddComponent<CCDS_TutorialPopupParent>();
-        roots.Add(canvas);
+        Scenes.Canvas(roots, "CCDS_Tutorial_Canvas").AddComponent<CCDS_TutorialPopupParent>();
     }
 
     /// <summary>The popup prefab: a dark overlay and a panel with the title, text, image and two buttons.</summary>
@@ -66,19 +56,7 @@ public static class CityTutorials
         return popup;
     }
 
-    private static Button Button(string name, RectTransform parent, Vector2 position, string text)
-    {
-        RectTransform rect = Scenes.Widget(name, parent, position, new Vector2(240f, 50f));
-        rect.gameObject.AddComponent<Image>();
-        Button button = rect.gameObject.AddComponent<Button>();
-        Label(name + " Text", rect, Vector2.zero).text = text;
-        return button;
-    }
+    private static Button Button(string name, RectTransform parent, Vector2 position, string text) => Scenes.Button(name, parent, position, new Vector2(240f, 50f), text);
 
-    private static TextMeshProUGUI Label(string name, RectTransform parent, Vector2 position)
-    {
-        TextMeshProUGUI label = Scenes.Widget(name, parent, position, new Vector2(560f, 60f)).gameObject.AddComponent<TextMeshProUGUI>();
-        label.raycastTarget = false;
-        return label;
-    }
+    private static TextMeshProUGUI Label(string name, RectTransform parent, Vector2 position) => Scenes.Text(name, parent, position, new Vector2(560f, 60f));
 }

@@ -40,7 +40,7 @@ public static class DemoUI
         scaler.referenceResolution = new Vector2(1920f, 1080f);
         canvas.AddComponent<GraphicRaycaster>();
 
-        GameObject drag = Stretch(Widget("Camera Drag Area", canvas)).gameObject;
+        GameObject drag = Scenes.Stretch(Widget("Camera Drag Area", canvas)).gameObject;
         drag.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
         drag.AddComponent<RCCP_UI_Drag>();
 
@@ -84,11 +84,11 @@ public static class DemoUI
         canvas.SetActive(false);
         canvas.AddComponent<Canvas>();
         canvas.AddComponent<GraphicRaycaster>();
-        GameObject drag = Stretch(Widget("Showroom Drag Area", canvas)).gameObject;
+        GameObject drag = Scenes.Stretch(Widget("Showroom Drag Area", canvas)).gameObject;
         drag.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
         drag.AddComponent<RCCP_UI_MobileDrag>();
-        RCCP_UI_VehicleSelectionLoading loading = Stretch(Widget("Vehicle Selection Loading", canvas)).gameObject.AddComponent<RCCP_UI_VehicleSelectionLoading>();
-        loading.loadingPanel = Stretch(Widget("Loading Panel", loading.gameObject)).gameObject;
+        RCCP_UI_VehicleSelectionLoading loading = Scenes.Stretch(Widget("Vehicle Selection Loading", canvas)).gameObject.AddComponent<RCCP_UI_VehicleSelectionLoading>();
+        loading.loadingPanel = Scenes.Stretch(Widget("Loading Panel", loading.gameObject)).gameObject;
         loading.progressFill = Picture("Loading Progress Fill", loading.loadingPanel);
         loading.progressLabel = Label("Loading Progress Label", loading.loadingPanel, "");
         canvas.SetActive(true);
@@ -100,21 +100,21 @@ public static class DemoUI
     /// </summary>
     private static RCCP_UI_ModernDashboard Dashboard(GameObject canvas, RCCP_Demo demo)
     {
-        GameObject root = Stretch(Widget("Dashboard", canvas)).gameObject;
+        GameObject root = Scenes.Stretch(Widget("Dashboard", canvas)).gameObject;
         RCCP_UI_ModernDashboard dashboard = root.AddComponent<RCCP_UI_ModernDashboard>();
 
         GameObject gauges = Place(Widget("Gauges", root), new Vector2(1f, 0f), new Vector2(-260f, 260f), new Vector2(400f, 400f));
-        GameObject radial = Stretch(Widget("Gauge Radial", gauges)).gameObject;
+        GameObject radial = Scenes.Stretch(Widget("Gauge Radial", gauges)).gameObject;
         dashboard.rpmFill = Picture("RPM Fill", radial);
         dashboard.needlePivot = Widget("Needle Radial", radial);
         Tick("Tick_0", radial, 150f);
-        GameObject analog = Stretch(Widget("Gauge Analog", gauges)).gameObject;
+        GameObject analog = Scenes.Stretch(Widget("Gauge Analog", gauges)).gameObject;
         dashboard.analogNeedlePivot = Widget("Needle Analog", analog);
         Tick("Tick_0", analog, 170f);
-        GameObject digital = Stretch(Widget("Gauge Digital", gauges)).gameObject;
+        GameObject digital = Scenes.Stretch(Widget("Gauge Digital", gauges)).gameObject;
         dashboard.digitalRpmFill = Picture("Digital RPM Fill", digital);
         dashboard.digitalRpmText = Label("Digital RPM Text", digital, "0");
-        GameObject minimal = Stretch(Widget("Gauge Minimal", gauges)).gameObject;
+        GameObject minimal = Scenes.Stretch(Widget("Gauge Minimal", gauges)).gameObject;
         dashboard.gaugeStyleRoots = new[] { radial, analog, digital, minimal };
 
         dashboard.speedText = Label("Speed Text", gauges, "0");
@@ -235,7 +235,7 @@ public static class DemoUI
     {
         GameObject root = Place(Widget("Damage HUD", canvas), new Vector2(0f, 0f), new Vector2(200f, 200f), new Vector2(300f, 300f));
         RCCP_SportyDamageUI hud = root.AddComponent<RCCP_SportyDamageUI>();
-        GameObject group = Stretch(Widget("Damage HUD Group", root)).gameObject;
+        GameObject group = Scenes.Stretch(Widget("Damage HUD Group", root)).gameObject;
         hud.canvasGroup = group.AddComponent<CanvasGroup>();
         hud.frontZoneGlow = Picture("Front Zone Glow", group);
         hud.rearZoneGlow = Picture("Rear Zone Glow", group);
@@ -261,9 +261,9 @@ public static class DemoUI
     /// </summary>
     private static void MobileControls(GameObject canvas, GameObject settings, RCCP_UI_ModernDashboard dashboard)
     {
-        RectTransform safeArea = Stretch(Widget("Mobile Safe Area", canvas));
+        RectTransform safeArea = Scenes.Stretch(Widget("Mobile Safe Area", canvas));
         safeArea.gameObject.AddComponent<RCCP_UI_MobileSafeArea>();
-        RectTransform container = Stretch(Widget("Mobile Controls", safeArea));
+        RectTransform container = Scenes.Stretch(Widget("Mobile Controls", safeArea));
         RCCP_MobileInputs inputs = Widget("Mobile Inputs", canvas).gameObject.AddComponent<RCCP_MobileInputs>();
         inputs.mobileCanvas = container.gameObject;
         inputs.gas = Pedal("Gas Pedal", container, new Vector2(1f, 0f), new Vector2(-120f, 120f));
@@ -280,7 +280,7 @@ public static class DemoUI
         inputs.joystick = stick.AddComponent<RCCP_UI_Joystick>();
         inputs.joystick.handle = Widget("Joystick Handle", stick);
 
-        GameObject overlay = Stretch(Widget("Layout Editor Overlay", canvas)).gameObject;
+        GameObject overlay = Scenes.Stretch(Widget("Layout Editor Overlay", canvas)).gameObject;
         Label("Layout Editor Hint", overlay, "Drag the controls, then press Done.");
         RCCP_UI_MobileLayoutManager layout = Widget("Mobile Layout Manager", canvas).gameObject.AddComponent<RCCP_UI_MobileLayoutManager>();
         layout.controlsContainer = container;
@@ -360,15 +360,6 @@ public static class DemoUI
     private static RectTransform Widget(string name, RectTransform parent)
     {
         return Widget(name, parent.gameObject);
-    }
-
-    /// <summary>Stretches the rect over its parent's.</summary>
-    private static RectTransform Stretch(RectTransform rect)
-    {
-        rect.anchorMin = Vector2.zero;
-        rect.anchorMax = Vector2.one;
-        rect.sizeDelta = Vector2.zero;
-        return rect;
     }
 
     /// <summary>Anchors the rect at a point of its parent's, with an offset and a size.</summary>

@@ -22,13 +22,7 @@ public static class PrototypeScene
     public static void Build()
     {
         var roots = new List<GameObject>();
-        GameObject Root(string name, params System.Type[] components)
-        {
-            var go = new GameObject(name, components);
-            go.SetActive(false);
-            roots.Add(go);
-            return go;
-        }
+        GameObject Root(string name, params System.Type[] components) => Scenes.Root(roots, name, components);
 
         Root("RCCP_SceneManager").AddComponent<RCCP_SceneManager>();
         roots.Add(Scenes.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(400f, 1f, 400f)));
@@ -67,10 +61,5 @@ public static class PrototypeScene
             go.SetActive(true);
     }
 
-    private static TextMeshProUGUI Text(string name, RectTransform parent, Vector2 position)
-    {
-        TextMeshProUGUI text = Scenes.Widget(name, parent, position, new Vector2(300f, 400f)).gameObject.AddComponent<TextMeshProUGUI>();
-        text.raycastTarget = false;
-        return text;
-    }
+    private static TextMeshProUGUI Text(string name, RectTransform parent, Vector2 position) => Scenes.Text(name, parent, position, new Vector2(300f, 400f));
 }
