@@ -109,7 +109,7 @@ public static class CityDebug
             i++;
             FieldInfo button = owner.GetType().GetField(field.Name.Replace("ButtonText", "Button"));
             if (type == typeof(TextMeshProUGUI) && button != field && button?.GetValue(owner) is Button b) {
-                field.SetValue(owner, b.GetComponentInChildren<TextMeshProUGUI>());
+                field.SetValue(owner, b.GetComponentInChildren<TextMeshProUGUI>(true));
                 continue;
             }
             GameObject go = Scenes.Widget(name, parent, position, new Vector2(240f, 34f)).gameObject;

@@ -65,7 +65,7 @@ public static class CityReplay
     private static Button Button(string name, RectTransform parent, Vector2 position, string text, out TextMeshProUGUI label)
     {
         Button button = Scenes.Button(name, parent, position, new Vector2(140f, 40f), text);
-        label = button.GetComponentInChildren<TextMeshProUGUI>();
+        label = button.GetComponentInChildren<TextMeshProUGUI>(true);
         return button;
     }
 

@@ -152,6 +152,7 @@ public class DebugTests : CityTest
         EngineHost.Run(0.3f);
         Assert.Equal(CCDS_GameStates.GameState.Started, gameplay.gameState);
 
+        Assert.Equal("Skip Checkpoint", Widget<TextMeshProUGUI>("Missions Skip Checkpoint Button Text").text);
         Click("Missions Skip Checkpoint Button");
         Assert.True(checkpoint.checkpoints[0].passed);
         Assert.False(checkpoint.checkpoints[1].passed);

@@ -107,6 +107,30 @@ public class ReplayTests : CityTest
     }
 
     [Fact]
+    public void ClipsRecordedWithThePanelHiddenKeepTheirNamesAndTheButtonsReadTheState()
+    {
+        EngineHost.Run(3.1f);
+        TextMeshProUGUI record = Named("Button Record Text").GetComponent<TextMeshProUGUI>(), pause = Named("Button Pause Text").GetComponent<TextMeshProUGUI>();
+        foreach (float seconds in new[] { 1f, 0.5f }) {
+            Input.Press(KeyCode.F5);
+            EngineHost.Run(seconds);
+            Assert.Equal("Stop Rec", record.text);
+            Input.Press(KeyCode.F5);
+            EngineHost.Run(0.2f);
+        }
+        Input.Press(KeyCode.R);
+        EngineHost.Step();
+        Transform list = Named("Replay Clip List").transform;
+        Assert.Equal("Replay 1 (1.0s)", list.GetChild(0).GetComponentInChildren<TextMeshProUGUI>().text);
+        Assert.Equal("Replay 2 (0.5s)", list.GetChild(1).GetComponentInChildren<TextMeshProUGUI>().text);
+        Assert.True(PointerInput.Click(list.GetChild(0).gameObject));
+        Assert.Same(replays.GetClip("Replay 1"), replays.CurrentClip);
+        Input.Press(KeyCode.F7);
+        EngineHost.Step();
+        Assert.Equal("Resume", pause.text);
+    }
+
+    [Fact]
     public void PlaybackInterpolatesBetweenFramesAtATime()
     {
         CCDS_ReplayClip clip = RecordDrive(1f);

@@ -535,7 +535,7 @@ namespace QualeVo.CCDS
             {
                 var item = Instantiate(clipItemPrefab, clipListContainer);
                 
-                var text = item.GetComponentInChildren<TextMeshProUGUI>();
+                var text = item.GetComponentInChildren<TextMeshProUGUI>(true);
                 if (text != null)
                 {
                     text.text = $"{clip.clipName} ({clip.Duration:F1}s)";
