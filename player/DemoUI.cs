@@ -66,7 +66,7 @@ public static class DemoUI
 
     /// <summary>
     /// The "selection" scene: a showroom that warms up the demo vehicles behind a loading panel with a progress
-    /// bar, and a camera orbiting the shown vehicle, turned by dragging on the screen.
+    /// bar, and a camera orbiting the shown vehicle on its own, turned further by dragging on the screen.
     /// </summary>
     public static void BuildSelection()
     {
@@ -78,6 +78,7 @@ public static class DemoUI
         var lens = new GameObject("Showroom Camera");
         lens.tag = "MainCamera";
         lens.AddComponent<Camera>();
+        lens.AddComponent<RCCP_CameraCarSelection>().target = showroom.transform;
         lens.AddComponent<RCCP_ShowroomCamera>().target = showroom.transform;
 
         GameObject canvas = new GameObject("Selection Canvas", typeof(RectTransform));

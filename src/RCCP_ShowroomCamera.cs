@@ -4,8 +4,10 @@ using UnityEngine.EventSystems;
 /// <summary>
 /// Showroom camera: orbits the target at a distance, looking at it. Dragging on the screen (relayed by
 /// RCCP_UI_MobileDrag) turns the orbit: sideways turns around the target, up and down changes the
-/// height angle within minPitch and maxPitch. Attach to a camera.
+/// height angle within minPitch and maxPitch. Attach to a camera. With an RCCP_CameraCarSelection on the same
+/// camera, that one turns the orbit on its own (its LateUpdate runs first) and the drag turns it further.
 /// </summary>
+[DefaultExecutionOrder(100)]
 public class RCCP_ShowroomCamera : RCCP_GenericComponent {
 
     [Tooltip("The vehicle or spot the camera orbits around.")]
@@ -27,6 +29,17 @@ public class RCCP_ShowroomCamera : RCCP_GenericComponent {
     private float pitch = 10f;
 
     /// <summary>
+    /// The orbit camera on this object, if any.
+    /// </summary>
+    private RCCP_CameraCarSelection orbit;
+
+    private void Awake() {
+
+        orbit = GetComponent<RCCP_CameraCarSelection>();
+
+    }
+
+    /// <summary>
     /// Turns the orbit by the pointer's movement.
     /// </summary>
     public void OnDrag(PointerEventData data) {
@@ -41,7 +54,9 @@ public class RCCP_ShowroomCamera : RCCP_GenericComponent {
         if (!target)
             return;
 
-        Quaternion rotation = Quaternion.Euler(pitch, yaw, 0f);
+        // The yaw that the orbit camera gave this frame, which the drag turns on from.
+        float turned = orbit && orbit.isActiveAndEnabled && orbit.target ? transform.eulerAngles.y : 0f;
+        Quaternion rotation = Quaternion.Euler(pitch, yaw + turned, 0f);
         transform.SetPositionAndRotation(target.position + rotation * new Vector3(0f, 0f, -distance), rotation);
 
     }

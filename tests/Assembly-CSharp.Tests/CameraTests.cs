@@ -1,4 +1,6 @@
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>V8 and V10: the camera mode probe, the cinematic camera with its FOV relay, and the showroom orbit.</summary>
@@ -47,5 +49,26 @@ public class CameraTests : DemoTest
         Assert.Equal(orbit.speed / 2f * 2f, (go.transform.eulerAngles.y - yaw + 360f) % 360f, 1);
         Assert.Equal(orbit.angle, go.transform.eulerAngles.x, 2);
         Assert.Equal(orbit.distance, Vector3.Distance(go.transform.position, car.transform.position), 2);
+    }
+
+    [Fact]
+    public void TheSelectionCameraOrbitsTheShownCarOnItsOwnAndADragTurnsItFurther()
+    {
+        SceneManager.LoadScene("selection");
+        EngineHost.Run(3f);
+        Transform lens = GameObject.Find("Showroom Camera").transform, spot = GameObject.Find("Showroom").transform;
+        Assert.True(Vector3.Distance(spot.position, Object.FindAnyObjectByType<RCCP_CarController>().transform.position) < 0.1f);
+        RCCP_CameraCarSelection orbit = lens.GetComponent<RCCP_CameraCarSelection>();
+        RCCP_ShowroomCamera showroom = lens.GetComponent<RCCP_ShowroomCamera>();
+        float yaw = lens.eulerAngles.y;
+        EngineHost.Run(2f);
+        Assert.Equal(orbit.speed / 2f * 2f, (lens.eulerAngles.y - yaw + 360f) % 360f, 1);
+        Assert.Equal(showroom.distance, Vector3.Distance(lens.position, spot.position), 2);
+
+        yaw = lens.eulerAngles.y;
+        Assert.True(PointerInput.Drag(GameObject.Find("Showroom Drag Area"), new Vector2(960f, 540f), new Vector2(10f, 0f), 4));
+        EngineHost.Step();
+        Assert.Equal(40f * showroom.dragSpeed + orbit.speed / 2f * Time.deltaTime, (lens.eulerAngles.y - yaw + 360f) % 360f, 1);
+        Assert.True(Vector3.Dot(lens.forward, (spot.position - lens.position).normalized) > 0.999f);
     }
 }
