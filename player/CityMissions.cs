@@ -52,11 +52,17 @@ public static class CityMissions
     public static void Build(List<GameObject> roots)
     {
         GameObject card = MarkerCard();
+        // Placeholder art: blank half-second sounds for passing a gate and hitting a cone.
+        AudioClip pass = AudioClip.Create("Checkpoint Pass", 22050, 1, 44100, false);
+        AudioClip hit = AudioClip.Create("Cone Hit", 22050, 1, 44100, false);
         List<ACCDS_Mission> all = roots.Find(r => r.name == "CCDS_MissionObjectiveManager").GetComponent<CCDS_MissionObjectiveManager>().allMissions;
 
         var checkpoint = Mission<CCDS_MissionObjective_Checkpoint_MP>("Checkpoint Mission", CheckpointStart, 20f, 1000, all);
-        for (int i = 1; i <= 3; i++)
-            CityScene.Trigger(Vehicles.Child(checkpoint.gameObject, "Checkpoint " + i), CheckpointStart + new Vector3(0f, 0.4f, -30f * i), new Vector3(16f, 4f, 2f)).AddComponent<CCDS_MissionObjective_CheckpointItem_MP>().addSeconds = 5;
+        for (int i = 1; i <= 3; i++) {
+            CCDS_MissionObjective_CheckpointItem_MP gate = CityScene.Trigger(Vehicles.Child(checkpoint.gameObject, "Checkpoint " + i), CheckpointStart + new Vector3(0f, 0.4f, -30f * i), new Vector3(16f, 4f, 2f)).AddComponent<CCDS_MissionObjective_CheckpointItem_MP>();
+            gate.addSeconds = 5;
+            gate.passClip = pass;
+        }
         Marker(roots, "Checkpoint Marker", checkpoint, "Checkpoint Run", "Drive through every gate before the time runs out.", card);
 
         var race = Mission<CCDS_MissionObjective_Race_MP>("Race Mission", RaceStart, 60f, 2000, all);
@@ -76,7 +82,9 @@ public static class CityMissions
         for (int i = 1; i <= 5; i++) {
             GameObject cone = CityScene.Trigger(Vehicles.Child(trailblazer.gameObject, "Cone " + i), TrailblazerStart + new Vector3(0f, -0.1f, -20f - 15f * i), new Vector3(0.5f, 1f, 0.5f));
             cone.AddComponent<Rigidbody>().isKinematic = true;
-            cone.AddComponent<CCDS_MissionObjective_TrailblazerItem_MP>().seconds = 2;
+            CCDS_MissionObjective_TrailblazerItem_MP item = cone.AddComponent<CCDS_MissionObjective_TrailblazerItem_MP>();
+            item.seconds = 2;
+            item.collisionClip = hit;
         }
         Marker(roots, "Trailblazer Marker", trailblazer, "Trailblazer", "Knock over every cone; each one adds time.", card);
 
@@ -123,12 +131,17 @@ public static class CityMissions
         marker.mission = mission;
     }
 
-    /// <summary>The marker's card prefab: the mission's name, type, description, time, reward, players, status and cooldown.</summary>
+    /// <summary>
+    /// The marker's card prefab: the mission's name, type, description, time, reward, players, status and cooldown.
+    /// The status panel behind the players and cooldown texts shows when either changes; the cooldown pops on each tick.
+    /// </summary>
     private static GameObject MarkerCard()
     {
         EngineHost.BuildingAssets = true;
         var card = new GameObject("CCDS_UI_MarkerCanvas", typeof(RectTransform), typeof(Canvas));
         CCDS_UI_MultiplayerMarkerUI ui = card.AddComponent<CCDS_UI_MultiplayerMarkerUI>();
+        GameObject status = Scenes.Widget("Status Panel", card.transform, new Vector2(0f, -100f), new Vector2(400f, 80f)).gameObject;
+        status.AddComponent<Image>();
         TMP_Text Text(string name, float y) => Scenes.Widget(name, card.transform, new Vector2(0f, y), new Vector2(400f, 40f)).gameObject.AddComponent<TextMeshProUGUI>();
         ui.missionNameText = Text("Mission Name Text", 120f);
         ui.missionTypeText = Text("Mission Type Text", 80f);
@@ -138,6 +151,11 @@ public static class CityMissions
         ui.playerStatusText = Text("Player Status Text", -80f);
         ui.cooldownCountdownText = Text("Cooldown Countdown Text", -120f);
         ui.interactionStatusImage = Scenes.Widget("Interaction Status Image", card.transform, new Vector2(0f, -160f), new Vector2(40f, 40f)).gameObject.AddComponent<Image>();
+        ui.cooldownCountdownText.gameObject.AddComponent<CCDS_UI_TextPopperOnTextChange>();
+        CCDS_UI_PanelEnablerOnTextChange enabler = ui.missionNameText.gameObject.AddComponent<CCDS_UI_PanelEnablerOnTextChange>();
+        enabler.targetPanel = status.AddComponent<CanvasGroup>();
+        enabler.text = new[] { (TextMeshProUGUI)ui.playerStatusText, (TextMeshProUGUI)ui.cooldownCountdownText };
+        enabler.oldText = new string[0];
         EngineHost.BuildingAssets = false;
         return card;
     }

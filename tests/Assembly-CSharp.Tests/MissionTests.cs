@@ -124,10 +124,14 @@ public class MissionTests : CityTest
     }
 
     [Fact]
-    public void TheCheckpointRunIsWonByDrivingThroughEveryGateAndTheMarkerCoolsDown()
+    public void TheCheckpointRunIsWonByDrivingThroughEveryGateAndTheMarkerCoolsDownItsCardShowingIt()
     {
         int money = Money;
         Start("Checkpoint Marker");
+        CCDS_Marker_MultiplayerMission marker = Marker("Checkpoint Marker");
+        CCDS_UI_MultiplayerMarkerUI card = marker.GetComponentInChildren<CCDS_UI_MultiplayerMarkerUI>();
+        CanvasGroup status = card.transform.Find("Status Panel").GetComponent<CanvasGroup>();
+        Assert.True(status.alpha < 0.01f);
         var mission = Mission<CCDS_MissionObjective_Checkpoint_MP>("Checkpoint Marker");
         foreach (CCDS_MissionObjective_CheckpointItem_MP gate in mission.checkpoints.ToList())
             DriveInto(gate);
@@ -135,12 +139,14 @@ public class MissionTests : CityTest
         AssertPaid(1000, money);
         Assert.False(mission.gameObject.activeSelf);
         Assert.Same(CCDS_Settings.Instance.defaultMission, gameplay.currentMission);
-        CCDS_Marker_MultiplayerMission marker = Marker("Checkpoint Marker");
         CCDS_MarkerVisualEffects ring = marker.GetComponentInChildren<CCDS_MarkerVisualEffects>();
         Assert.Equal(ring.colorCooldown, Ring(marker));
+        // The card's cooldown text pops as it shows, and the status panel behind it comes in.
+        Assert.True(card.cooldownCountdownText.transform.localScale.x > 1.1f);
 
         // Cooling down, the marker takes no one in; after its cooldown it is available again.
         Enter(marker);
+        Assert.True(status.alpha > 0.5f);
         Input.Press(KeyCode.Y);
         EngineHost.Step();
         Assert.False(mission.gameObject.activeSelf);
@@ -149,6 +155,18 @@ public class MissionTests : CityTest
         EngineHost.Run(0.5f);
         Assert.Equal(ring.colorAvailable, Ring(marker));
         Assert.Equal("Checkpoint Run marker is available again!", Info);
+    }
+
+    [Fact]
+    public void PassingAGatePlaysItsSoundWhoseObjectIsGoneOnceItHasPlayed()
+    {
+        Start("Checkpoint Marker");
+        CCDS_MissionObjective_CheckpointItem_MP gate = Mission<CCDS_MissionObjective_Checkpoint_MP>("Checkpoint Marker").checkpoints[0];
+        DriveInto(gate);
+        AudioSource sound = gate.GetComponentInChildren<AudioSource>();
+        Assert.True(sound.isPlaying && sound.GetComponent<RCCP_AudioSourceAutoDestroy>() && sound.clip.length <= 1f);
+        EngineHost.Run(sound.clip.length);
+        Assert.True(gate.isActiveAndEnabled && !sound);
     }
 
     [Fact]
@@ -315,6 +333,7 @@ public class MissionTests : CityTest
         float before = gameplay.timeLimit;
         DriveInto(first);
         Assert.True(first.collided);
+        Assert.True(first.GetComponentInChildren<AudioSource>().isPlaying);
         Assert.InRange(gameplay.timeLimit, before + 2f - 0.1f, before + 2f);
         foreach (CCDS_MissionObjective_TrailblazerItem_MP cone in trailblazer.obstacles.Skip(1).ToList())
             DriveInto(cone);
