@@ -145,7 +145,10 @@ public static class CityScene
         Debug.Log("City: mission over; money $" + CCDS_SaveGameManager.saveData.playerMoney + ".");
     }
 
-    /// <summary>The menu: the save manager and the main menu manager on its canvas.</summary>
+    /// <summary>
+    /// The menu: the save manager and the main menu manager on its canvas, with "Button Play" (the selected
+    /// gameplay scene) and "Toggle Prefer Multiplayer" (showing and saving the choice).
+    /// </summary>
     public static void BuildMenu()
     {
         new GameObject("CCDS_SaveGameManager").AddComponent<CCDS_SaveGameManager>();
@@ -154,6 +157,10 @@ public static class CityScene
         canvas.AddComponent<CanvasScaler>();
         canvas.AddComponent<GraphicRaycaster>();
         canvas.AddComponent<CCDS_UI_MainMenuManager>();
+        Scenes.Button("Button Play", canvas.transform, new Vector2(0f, 60f), new Vector2(240f, 50f), "Play").onClick.AddListener(CCDS.StartGameplayScene);
+        Toggle preferMultiplayer = Scenes.Widget("Toggle Prefer Multiplayer", canvas.transform, new Vector2(0f, -20f), new Vector2(40f, 40f)).gameObject.AddComponent<Toggle>();
+        preferMultiplayer.isOn = CCDS.GetPreferMultiplayer();
+        preferMultiplayer.onValueChanged.AddListener(CCDS.SetPreferMultiplayer);
         CCDS.DebugLog("Main menu: money $" + CCDS_SaveGameManager.saveData.playerMoney + ", vehicle " + CCDS.GetVehicle() + ".");
     }
 

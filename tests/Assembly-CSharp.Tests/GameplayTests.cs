@@ -83,7 +83,7 @@ public class GameplayTests : CityTest
     }
 
     [Fact]
-    public void SittingInTheGarageMarkerGoesToTheMainMenu()
+    public void SittingInTheGarageMarkerGoesToTheMainMenuWhosePlayButtonGoesBack()
     {
         EngineHost.Run(3.1f);
         RCCP.Transport(player.CarController, CityScene.GaragePosition, Quaternion.identity);
@@ -92,6 +92,11 @@ public class GameplayTests : CityTest
         EngineHost.Run(1f);
         Assert.Equal("menu", SceneManager.GetActiveScene().name);
         Assert.NotNull(Object.FindAnyObjectByType<CCDS_UI_MainMenuManager>());
+
+        Assert.True(UnityEngine.EventSystems.PointerInput.Click(GameObject.Find("Button Play")));
+        EngineHost.Step();
+        Assert.Equal("city", SceneManager.GetActiveScene().name);
+        Assert.NotNull(CCDS_GameplayManager.Instance.player);
     }
 
     [Fact]

@@ -271,6 +271,19 @@ public class MultiplayerTests : CityTest
     }
 
     [Fact]
+    public void TheMenusToggleSavesThePreferenceForMultiplayerThatTheNextStartOpensThePanelFor()
+    {
+        UnityEngine.SceneManagement.SceneManager.LoadScene("menu");
+        Click("Toggle Prefer Multiplayer");
+        CCDS_SaveGameManager.saveData = new CCDS_SaveData();
+        CCDS_SaveGameManager.Load();
+        UnityEngine.SceneManagement.SceneManager.LoadScene("city");
+        EngineHost.Step();
+        Assert.NotNull(Named("Multiplayer Confirm Panel"));
+        Assert.Null(CCDS_GameplayManager.Instance.player);
+    }
+
+    [Fact]
     public void ADefaultRoomNameIsThePlayersNameAndANumber()
     {
         GoOnline();

@@ -86,6 +86,14 @@ namespace QualeVo.CCDS
         }
 
         /// <summary>
+        /// Loads the gameplay scene selected in the save (the menu's play button).
+        /// </summary>
+        public static void StartGameplayScene()
+        {
+            SceneManager.LoadScene(GetScene());
+        }
+
+        /// <summary>
         /// Adds (or, when negative, takes) money and raises <see cref="CCDS_Events.OnMoneyChanged"/>.
         /// </summary>
         public static void ChangeMoney(int amount)
@@ -188,6 +196,16 @@ namespace QualeVo.CCDS
         public static bool GetPreferMultiplayer()
         {
             return CCDS_SaveGameManager.saveData.preferMultiplayer;
+        }
+
+        /// <summary>
+        /// Starts in multiplayer or not (the menu's toggle), and saves the choice.
+        /// </summary>
+        public static void SetPreferMultiplayer(bool state)
+        {
+            CCDS_SaveGameManager.saveData.preferMultiplayer = state;
+            CCDS_SaveGameManager.MarkDirty();
+            CCDS_SaveGameManager.Save();
         }
 
         /// <summary>
