@@ -27,17 +27,13 @@ public class SaveTests : CityTest
     }
 
     [Fact]
-    public void ChangedMoneyIsAutosavedAfterTheFirstGameplay()
+    public void AFreshProfilesMoneyIsAutosavedFromItsFirstGameplayOn()
     {
         Object.DestroyImmediate(CCDS_TutorialManager.Instance.gameObject); // a closed tutorial saves too
         CCDS.ChangeMoney(100);
         EngineHost.Run(31f);
-        Assert.False(File.Exists(SaveFile));
-
-        CCDS_SaveGameManager.saveData.firstGameplay = false;
-        CCDS.ChangeMoney(100);
-        EngineHost.Run(30f);
-        Assert.Contains("\"playerMoney\": 5200", File.ReadAllText(SaveFile));
+        Assert.Contains("\"playerMoney\": 5100", File.ReadAllText(SaveFile));
+        Assert.Contains("\"firstGameplay\": false", File.ReadAllText(SaveFile));
     }
 
     [Fact]

@@ -250,6 +250,10 @@ namespace QualeVo.CCDS
 
             CCDS_SaveGameManager.EnsureInitialized();
 
+            // The player's first gameplay begins here; from now on the progress is saved.
+            if (CCDS_SaveGameManager.IsFirstGameplay())
+                CCDS_SaveGameManager.UpdateSaveData(data => data.firstGameplay = false);
+
             lastSelectedVehicleIndex = CCDS.GetVehicle();
 
             lastSelectedVehicleIndex = ValidateVehicleIndex(lastSelectedVehicleIndex);
