@@ -151,6 +151,7 @@ public class MultiplayerTests : CityTest
         Hashtable stats = PhotonNetwork.LocalPlayer.CustomProperties;
         Assert.Equal(80f, stats["health"]);
         Assert.Equal(online.Score, stats["totalScore"]);
+        Assert.Equal(CCDS_SaveGameManager.saveData.playerName, online.playerName);
         Assert.Equal(online.playerName, stats["playerName"]);
         Assert.False(Named("CCDS_Marker_Multiplayer"));
 

@@ -1540,6 +1540,7 @@ namespace QualeVo.CCDS
             allPlayers.Add(player);
             
             player.isLocalPlayer = true;
+            player.playerName = CCDS_SaveGameManager.saveData.playerName;
             hasNetworkVehicle = false;
             
             CCDS_Events.Event_OnLocalPlayerSpawned(player);
