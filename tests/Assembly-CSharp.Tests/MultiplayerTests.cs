@@ -226,6 +226,24 @@ public class MultiplayerTests : CityTest
     }
 
     [Fact]
+    public void LeavingARoomHidesAtOnceAndThenRemovesTheNametagsOfThePlayersInIt()
+    {
+        InARoom();
+        CityMultiplayer.Remote("join Alice");
+        EngineHost.Run(1.1f);
+        GameObject tag = Named("Nametag_Alice");
+        gameplay.GetPlayerByActorNumber(2).transform.position = Camera.main.transform.position + Camera.main.transform.forward * 30f;
+        Input.Hold(KeyCode.Tab);
+        EngineHost.Step();
+        Assert.Equal(1f, tag.GetComponent<CanvasGroup>().alpha);
+        Click("Button Leave Room");
+        EngineHost.Run(0.05f);
+        Assert.Equal(0f, tag.GetComponent<CanvasGroup>().alpha);
+        EngineHost.Run(1f);
+        Assert.False(tag);
+    }
+
+    [Fact]
     public void AFailedConnectionOrJoinLeavesThePlayerDrivingInSinglePlayer()
     {
         EngineHost.Run(3.1f);

@@ -261,6 +261,10 @@ namespace QualeVo.CCDS
 
         private void SearchForPlayers()
         {
+            // Out of a room there are no players to track, so no tags are kept
+            if (!PhotonNetwork.InRoom)
+                ClearAllNametags();
+
             // Don't proceed if we're not connected
             if (!PhotonNetwork.IsConnectedAndReady)
                 return;
@@ -446,6 +450,10 @@ namespace QualeVo.CCDS
             foreach (var kvp in nametags)
             {
                 NametagData data = kvp.Value;
+
+                // A player that is gone has its tag hidden until the next search removes it
+                if (data.player == null && data.canvasGroup != null)
+                    data.canvasGroup.alpha = 0f;
 
                 // Skip if references are null
                 if (data.player == null || data.rectTransform == null || data.canvasGroup == null)
