@@ -151,6 +151,7 @@ public class MultiplayerTests : CityTest
         Hashtable stats = PhotonNetwork.LocalPlayer.CustomProperties;
         Assert.Equal(80f, stats["health"]);
         Assert.Equal(online.Score, stats["totalScore"]);
+        Assert.Equal(CCDS_SaveGameManager.saveData.playerName, online.playerName);
         Assert.Equal(online.playerName, stats["playerName"]);
         Assert.False(Named("CCDS_Marker_Multiplayer"));
 
@@ -225,6 +226,24 @@ public class MultiplayerTests : CityTest
     }
 
     [Fact]
+    public void LeavingARoomHidesAtOnceAndThenRemovesTheNametagsOfThePlayersInIt()
+    {
+        InARoom();
+        CityMultiplayer.Remote("join Alice");
+        EngineHost.Run(1.1f);
+        GameObject tag = Named("Nametag_Alice");
+        gameplay.GetPlayerByActorNumber(2).transform.position = Camera.main.transform.position + Camera.main.transform.forward * 30f;
+        Input.Hold(KeyCode.Tab);
+        EngineHost.Step();
+        Assert.Equal(1f, tag.GetComponent<CanvasGroup>().alpha);
+        Click("Button Leave Room");
+        EngineHost.Run(0.05f);
+        Assert.Equal(0f, tag.GetComponent<CanvasGroup>().alpha);
+        EngineHost.Run(1f);
+        Assert.False(tag);
+    }
+
+    [Fact]
     public void AFailedConnectionOrJoinLeavesThePlayerDrivingInSinglePlayer()
     {
         EngineHost.Run(3.1f);
@@ -268,6 +287,19 @@ public class MultiplayerTests : CityTest
         EngineHost.Run(10.5f);
         Assert.NotNull(CCDS_GameplayManager.Instance.player);
         Assert.False(PhotonNetwork.IsConnected || Network.IsMultiplayer);
+    }
+
+    [Fact]
+    public void TheMenusToggleSavesThePreferenceForMultiplayerThatTheNextStartOpensThePanelFor()
+    {
+        UnityEngine.SceneManagement.SceneManager.LoadScene("menu");
+        Click("Toggle Prefer Multiplayer");
+        CCDS_SaveGameManager.saveData = new CCDS_SaveData();
+        CCDS_SaveGameManager.Load();
+        UnityEngine.SceneManagement.SceneManager.LoadScene("city");
+        EngineHost.Step();
+        Assert.NotNull(Named("Multiplayer Confirm Panel"));
+        Assert.Null(CCDS_GameplayManager.Instance.player);
     }
 
     [Fact]

@@ -250,6 +250,10 @@ namespace QualeVo.CCDS
 
             CCDS_SaveGameManager.EnsureInitialized();
 
+            // The player's first gameplay begins here; from now on the progress is saved.
+            if (CCDS_SaveGameManager.IsFirstGameplay())
+                CCDS_SaveGameManager.UpdateSaveData(data => data.firstGameplay = false);
+
             lastSelectedVehicleIndex = CCDS.GetVehicle();
 
             lastSelectedVehicleIndex = ValidateVehicleIndex(lastSelectedVehicleIndex);
@@ -1536,6 +1540,7 @@ namespace QualeVo.CCDS
             allPlayers.Add(player);
             
             player.isLocalPlayer = true;
+            player.playerName = CCDS_SaveGameManager.saveData.playerName;
             hasNetworkVehicle = false;
             
             CCDS_Events.Event_OnLocalPlayerSpawned(player);
