@@ -5,11 +5,47 @@ using Photon.Pun;
 /// Spawns the player's networked demo vehicle: the vehicle chosen with SelectVehicle from
 /// RCCP_DemoVehicles_Photon, instantiated over the network by its prefab's name while in a room.
 /// The old player vehicle is destroyed (over the network when it is networked); the new one spawns where the old one was,
-/// else at this object.
+/// else at this object. On start it connects and joins a room, creating one when none is open.
 /// </summary>
-public class RCCP_PhotonDemo : RCCP_GenericComponent {
+public class RCCP_PhotonDemo : MonoBehaviourPunCallbacks {
 
     private int selectedVehicleIndex = 0;
+
+    /// <summary>
+    /// Connects; the callbacks below then join or create a room.
+    /// </summary>
+    private void Start() {
+
+        PhotonNetwork.ConnectUsingSettings();
+
+    }
+
+    /// <summary>
+    /// Connected: joins any open room.
+    /// </summary>
+    public override void OnConnectedToMaster() {
+
+        PhotonNetwork.JoinRandomRoom();
+
+    }
+
+    /// <summary>
+    /// No room is open: creates one.
+    /// </summary>
+    public override void OnJoinRandomFailed(short returnCode, string message) {
+
+        PhotonNetwork.CreateRoom(null);
+
+    }
+
+    /// <summary>
+    /// In the room: vehicles can be spawned over the network from now on.
+    /// </summary>
+    public override void OnJoinedRoom() {
+
+        Debug.Log("RCCP_PhotonDemo: joined room '" + PhotonNetwork.CurrentRoom.Name + "' as actor " + PhotonNetwork.LocalPlayer.ActorNumber + ".");
+
+    }
 
     /// <summary>
     /// Chooses the vehicle, by its index in RCCP_DemoVehicles_Photon, that the next Spawn spawns.
@@ -46,7 +82,7 @@ public class RCCP_PhotonDemo : RCCP_GenericComponent {
         Vector3 position = transform.position;
         Quaternion rotation = transform.rotation;
 
-        RCCP_CarController currentVehicle = RCCPSceneManager.activePlayerVehicle;
+        RCCP_CarController currentVehicle = RCCP_SceneManager.Instance.activePlayerVehicle;
 
         if (currentVehicle) {
 
@@ -66,8 +102,13 @@ public class RCCP_PhotonDemo : RCCP_GenericComponent {
         GameObject spawned = PhotonNetwork.Instantiate(demoVehicles.vehicles[selectedVehicleIndex].transform.name, position, rotation);
         RCCP_CarController spawnedVehicle = spawned ? spawned.GetComponent<RCCP_CarController>() : null;
 
-        if (spawnedVehicle)
-            RCCP.RegisterPlayerVehicle(spawnedVehicle, true, true);
+        if (!spawnedVehicle)
+            return;
+
+        RCCP.RegisterPlayerVehicle(spawnedVehicle, true, true);
+
+        PhotonView view = spawned.GetComponent<PhotonView>();
+        Debug.Log("RCCP_PhotonDemo: spawned " + spawned.name + " over the network, view " + view.ViewID + " owned by actor " + view.Owner.ActorNumber + ".");
 
     }
 

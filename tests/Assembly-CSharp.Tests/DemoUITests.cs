@@ -19,12 +19,12 @@ public class DemoUITests : DemoTest, IDisposable
     }
 
     /// <summary>The first object of that name, inactive ones included.</summary>
-    private static GameObject Named(string name)
+    internal static GameObject Named(string name)
     {
         return Array.Find(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include), t => t.name == name).gameObject;
     }
 
-    private static void Click(string name)
+    internal static void Click(string name)
     {
         Assert.True(PointerInput.Click(Named(name)), name);
         EngineHost.Step();
@@ -61,20 +61,6 @@ public class DemoUITests : DemoTest, IDisposable
 
         Click("Button Quit");
         Assert.True(Application.QuitRequested);
-    }
-
-    [Fact]
-    public void OnlineSpawnPutsTheChosenCarInTheRoomAsThePlayersVehicle()
-    {
-        Photon.Pun.PhotonNetwork.ConnectUsingSettings();
-        EngineHost.Run(0.1f);
-        Photon.Pun.PhotonNetwork.CreateRoom("demo");
-        RunUntil(() => !UnityEngine.Object.FindAnyObjectByType<RCCP_Demo>().IsWarmingUp && Photon.Pun.PhotonNetwork.InRoom, 5f);
-        UnityEngine.Object.FindAnyObjectByType<RCCP_Demo>().SelectVehicle(1);
-        Click("Button Spawn Online");
-        EngineHost.Run(0.5f);
-        Assert.StartsWith("Demo Sports Car", Player.name);
-        Assert.True(Player.GetComponent<Photon.Pun.PhotonView>().IsMine && Player.canControl);
     }
 
     [Fact]
@@ -318,5 +304,28 @@ public class DemoUITests : DemoTest, IDisposable
         Screen.SetStandIn(1280, 720, new Rect(0f, 0f, 0f, 0f));
         EngineHost.Step();
         Assert.True(rect.anchorMin == Vector2.zero && rect.anchorMax == Vector2.one);
+    }
+}
+
+/// <summary>U1: the demo's online spawn, in the scene as the start builds it, whose Photon manager joins a room on start.</summary>
+public class DemoOnlineTests : EngineTest
+{
+    [Fact]
+    public void SpawnOnlineIsRefusedBeforeTheRoomIsJoinedThenPutsTheChosenCarOnTheNetwork()
+    {
+        Scenes.Register();
+        SceneManager.LoadScene("demo");
+        RCCP_CarController local = RCCP_SceneManager.Instance.activePlayerVehicle;
+        DemoUITests.Click("Button Spawn Online");
+        EngineHost.Run(1f);
+        Assert.True(Photon.Pun.PhotonNetwork.InRoom);
+        Assert.Same(local, RCCP_SceneManager.Instance.activePlayerVehicle);
+
+        DemoUITests.Click("Button Vehicle 2");
+        DemoUITests.Click("Button Spawn Online");
+        EngineHost.Run(0.5f);
+        RCCP_CarController networked = RCCP_SceneManager.Instance.activePlayerVehicle;
+        Assert.StartsWith("Demo Sports Car", networked.name);
+        Assert.Equal(Photon.Pun.PhotonNetwork.LocalPlayer, networked.GetComponent<Photon.Pun.PhotonView>().Owner);
     }
 }
