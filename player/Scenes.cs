@@ -7,7 +7,7 @@ using UnityEngine.UI;
 /// <summary>The scenes the start can build, registered with the scene manager in build order.</summary>
 public static class Scenes
 {
-    public static readonly string[] Names = { "menu", "city", "demo", "selection", "prototype" };
+    public static readonly string[] Names = { "menu", "city", "demo", "selection", "prototype", "chat" };
 
     /// <summary>Registers the settings assets and the scene builders.</summary>
     public static void Register()
@@ -19,6 +19,7 @@ public static class Scenes
         SceneManager.RegisterScene("demo", DemoScene.Build);
         SceneManager.RegisterScene("selection", DemoUI.BuildSelection);
         SceneManager.RegisterScene("prototype", PrototypeScene.Build);
+        SceneManager.RegisterScene("chat", ChatScene.Build);
     }
 
     /// <summary>

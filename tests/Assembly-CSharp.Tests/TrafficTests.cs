@@ -65,22 +65,20 @@ public class TrafficTests : TrafficRoomTest
     }
 }
 
-/// <summary>U8: the chat demo's channel selector shows its channel when clicked.</summary>
+/// <summary>U8: the chat demo's channel selectors, in the "chat" scene as the start builds it, show their channels when clicked.</summary>
 public class ChannelSelectorTests : EngineTest
 {
     [Fact]
-    public void ClickShowsTheSelectorsChannel()
+    public void ClickingEachSelectorShowsItsChannelsMessages()
     {
-        var window = new GameObject("Chat").AddComponent<Photon.Chat.DemoChat.ChatNewGui>();
-        window.CurrentChannelText = new GameObject("Text").AddComponent<UnityEngine.UI.Text>();
-        window.ChannelMessages["region"] = new System.Collections.Generic.List<string> { "a: hi", "b: hello" };
-        var button = new GameObject("Channel region", typeof(RectTransform));
-        new GameObject("Label").AddComponent<UnityEngine.UI.Text>().transform.SetParent(button.transform, false);
-        var selector = button.AddComponent<Photon.Chat.DemoChat.ChannelSelector>();
-        selector.SetChannel("region");
+        Scenes.Register();
+        UnityEngine.SceneManagement.SceneManager.LoadScene("chat");
+        EngineHost.Step();
+        UnityEngine.UI.Text shown = Object.FindAnyObjectByType<Photon.Chat.DemoChat.ChatNewGui>().CurrentChannelText;
 
-        Assert.Equal("region", button.GetComponentInChildren<UnityEngine.UI.Text>().text);
-        Assert.True(UnityEngine.EventSystems.PointerInput.Click(button));
-        Assert.Equal("a: hi\nb: hello", window.CurrentChannelText.text);
+        Assert.True(UnityEngine.EventSystems.PointerInput.Click(GameObject.Find("Channel general")));
+        Assert.Equal("anna: hi all", shown.text);
+        Assert.True(UnityEngine.EventSystems.PointerInput.Click(GameObject.Find("Channel help")));
+        Assert.Equal("ben: how do I drift?", shown.text);
     }
 }
