@@ -193,13 +193,16 @@ namespace Photon.StandIn
 
         /// <summary>
         /// A remote player in the local client's room instantiates a prefab (registered in Resources): the copy's
-        /// views are in that player's ViewID range and owned by it, so they are remote copies here.
+        /// views are in that player's ViewID range and owned by it, so they are remote copies here. With roomObject,
+        /// the remote master client instantiates a room object: ids in the scene range, no owner, the master's.
         /// </summary>
-        public static GameObject InstantiateRemote(Player owner, string prefabName, Vector3 position, Quaternion rotation)
+        public static GameObject InstantiateRemote(Player owner, string prefabName, Vector3 position, Quaternion rotation, bool roomObject = false)
         {
             if (owner == null || owner.IsLocal || PhotonNetwork.CurrentRoom == null || owner.room != PhotonNetwork.CurrentRoom)
                 throw new InvalidOperationException("InstantiateRemote: the owner must be a remote player in the local client's room.");
-            return PhotonNetwork.InstantiateFor(owner.ActorNumber, false, prefabName, position, rotation);
+            if (roomObject && !owner.IsMasterClient)
+                throw new InvalidOperationException("InstantiateRemote: only the master client instantiates room objects.");
+            return PhotonNetwork.InstantiateFor(owner.ActorNumber, roomObject, prefabName, position, rotation);
         }
 
         /// <summary>An RPC from a remote player arrives now: the view's [PunRPC] method runs with info.Sender = sender.</summary>
@@ -431,6 +434,20 @@ namespace Photon.StandIn
             var sent = (object[])PhotonPeer.CopyForWire(parameters);
             CountOut(MessageHeaderBytes + PhotonPeer.WireSize(sent));
             sentRpcs.Add(new SentRpc(view, methodName, target, targetPlayer, sent, PhotonNetwork.LocalPlayer, PhotonNetwork.Time));
+            Debug.Log("Photon stand-in: to " + (targetPlayer != null ? targetPlayer.NickName : target.ToString()) + ": " + methodName + "(" + string.Join(", ", sent.Select(Describe)) + ") on view " + view.ViewID + ".");
+        }
+
+        /// <summary>Logs what the local client instantiated in its room, which the room keeps for the other players.</summary>
+        internal static void RecordInstantiation(GameObject copy, bool roomObject)
+        {
+            string ids = string.Join(", ", copy.GetComponentsInChildren<PhotonView>(true).Select(v => v.ViewID));
+            Debug.Log("Photon stand-in: to the room: " + (roomObject ? "room object " : "") + copy.name + " with view " + ids + ".");
+        }
+
+        /// <summary>A value as the log shows it; an array with its elements.</summary>
+        private static string Describe(object value)
+        {
+            return value is Array array ? "[" + string.Join(", ", array.Cast<object>().Select(Describe)) + "]" : value?.ToString() ?? "null";
         }
 
         private static void Enqueue(Action message)

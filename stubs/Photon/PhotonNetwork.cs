@@ -261,7 +261,10 @@ namespace Photon.Pun
                 Debug.LogError("PhotonNetwork.Instantiate() can only instantiate objects in a room. Current state: " + state);
                 return null;
             }
-            return InstantiateFor(localPlayer.ActorNumber, false, prefabName, position, rotation);
+            GameObject copy = InstantiateFor(localPlayer.ActorNumber, false, prefabName, position, rotation);
+            if (copy)
+                LoopbackServer.RecordInstantiation(copy, false);
+            return copy;
         }
 
         /// <summary>Copies the prefab as a room object (no owner, controlled by the master client); master client only.</summary>
@@ -271,7 +274,10 @@ namespace Photon.Pun
                 Debug.LogError("PhotonNetwork.InstantiateRoomObject() can only be called by the master client.");
                 return null;
             }
-            return InstantiateFor(0, true, prefabName, position, rotation);
+            GameObject copy = InstantiateFor(0, true, prefabName, position, rotation);
+            if (copy)
+                LoopbackServer.RecordInstantiation(copy, true);
+            return copy;
         }
 
         /// <summary>Destroys a networked GameObject: in a room only its controller or the master client may.</summary>

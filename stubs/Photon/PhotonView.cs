@@ -13,7 +13,8 @@ namespace Photon.Pun
     /// <summary>
     /// Makes a GameObject networked. ViewIDs follow Photon's numbering: actor number x 1000 + n for objects a
     /// player instantiated, 1..999 for scene and room objects. A view woken in the scene with no ViewID gets
-    /// the next free scene id, as the editor would have given it.
+    /// the next free scene id, as the editor would have given it; a view in a copy made by a plain Instantiate
+    /// keeps ViewID 0, and RPCs on it are refused. PhotonNetwork.Instantiate and InstantiateRoomObject give ids.
     /// </summary>
     public class PhotonView : MonoBehaviour
     {
@@ -196,11 +197,12 @@ namespace Photon.Pun
         private void Awake()
         {
             awoken = true;
-            if (viewId == 0) {
+            if (viewId == 0 && !EngineHost.IsCopy(gameObject)) {
                 viewId = AllocateViewId(0);
                 ownerActorNr = 0;
             }
-            Register();
+            if (viewId != 0)
+                Register();
             if (observableSearch == ObservableSearch.AutoFindAll) {
                 foreach (IPunObservable observable in GetComponentsInChildren<IPunObservable>(true)) {
                     if (observable is Component c && !ObservedComponents.Contains(c))

@@ -49,6 +49,9 @@ namespace UnityEngine
 
         internal static void ScheduleDestroy(Object obj, float delay) { pendingDestroys.Add((obj, Time.time + delay)); }
 
+        /// <summary>Whether the object was made by Instantiate (a copy), not built in the scene: for the Photon stand-in's scene view ids.</summary>
+        public static bool IsCopy(GameObject go) { return go.isCopy; }
+
         /// <summary>Makes a GameObject hierarchy built in code an asset (a prefab), so that it is never woken or updated.</summary>
         public static GameObject MakeAsset(GameObject go)
         {

@@ -13,6 +13,7 @@ namespace UnityEngine
         [NonSerialized] internal bool activeSelfValue = true;
         [NonSerialized] internal bool isAsset;
         [NonSerialized] internal bool dontDestroyOnLoad;
+        [NonSerialized] internal bool isCopy;
         [NonSerialized] private Transform transformValue;
 
         public GameObject() : this("New Game Object") { }
@@ -33,6 +34,7 @@ namespace UnityEngine
         {
             this.name = name;
             isAsset = EngineHost.BuildingAssets;
+            isCopy = copy;
             transformValue = new Transform();
             transformValue.gameObjectValue = this;
             components.Add(transformValue);
