@@ -6,7 +6,8 @@ using Photon.Pun;
 /// <summary>
 /// Keeps up to maximumActiveVehicles traffic cars active around the player, under its container. Cars that fall
 /// too far behind are disabled and come back ahead. In a room, only the master client spawns, as room objects,
-/// and tells the other players through the spawner's photon sync.
+/// and tells the other players through the spawner's photon sync; the other players take the master's cars.
+/// Entering or leaving a room, the cars of the other kind are dropped and the traffic comes back as the new kind.
 /// </summary>
 public class RTC_TrafficSpawner : MonoBehaviour {
 
@@ -38,6 +39,7 @@ public class RTC_TrafficSpawner : MonoBehaviour {
     private Transform container;
     private RTC_TrafficSpawnerPhotonSync photonSync;
     private int nextPrefab;
+    private bool roomTraffic;
 
     /// <summary>
     /// The parent of the traffic cars.
@@ -73,8 +75,15 @@ public class RTC_TrafficSpawner : MonoBehaviour {
 
         bool inRoom = PhotonNetwork.InRoom;
 
-        if (inRoom && !PhotonNetwork.IsMasterClient)
+        if (inRoom != roomTraffic)
+            DropTraffic(inRoom);
+
+        if (inRoom && !PhotonNetwork.IsMasterClient) {
+
+            TakeRoomTraffic();
             return;
+
+        }
 
         Vector3 center = Center();
         int active = 0;
@@ -144,6 +153,41 @@ public class RTC_TrafficSpawner : MonoBehaviour {
             photonSync.OnVehicleDisable(vehicle);
         else
             vehicle.gameObject.SetActive(false);
+
+    }
+
+    /// <summary>
+    /// Entering a room, destroys the single-player cars, which the other players do not have; leaving it, forgets
+    /// the room's cars, which Photon removed with the room.
+    /// </summary>
+    private void DropTraffic(bool inRoom) {
+
+        foreach (RTC_CarController vehicle in spawnedTrafficVehicles) {
+
+            if (vehicle != null && inRoom)
+                Destroy(vehicle.gameObject);
+
+        }
+
+        spawnedTrafficVehicles.Clear();
+        roomTraffic = inRoom;
+
+    }
+
+    /// <summary>
+    /// As another player in a room: the cars are the master client's room objects, which their photon sync puts
+    /// under the container as they arrive.
+    /// </summary>
+    private void TakeRoomTraffic() {
+
+        spawnedTrafficVehicles.RemoveAll(vehicle => vehicle == null);
+
+        foreach (RTC_CarController vehicle in Container.GetComponentsInChildren<RTC_CarController>(true)) {
+
+            if (!spawnedTrafficVehicles.Contains(vehicle))
+                spawnedTrafficVehicles.Add(vehicle);
+
+        }
 
     }
 
