@@ -4,13 +4,16 @@ using Photon.StandIn;
 using UnityEngine;
 using Xunit;
 
-/// <summary>N1: a traffic car's owner sends its state at its distance tier's rate; a remote copy follows it and takes its colour.</summary>
+/// <summary>N1: a traffic car that the spawner made a room object on entering the room sends its state at its distance tier's rate; a remote copy follows it and takes its colour.</summary>
 public class TrafficSyncTests : TrafficRoomTest
 {
     private readonly Player other;
 
     public TrafficSyncTests()
     {
+        EngineHost.Step();
+        PhotonNetwork.CreateRoom("traffic");
+        EngineHost.Run(0.1f);
         other = LoopbackServer.AddRemotePlayer("Other");
         EngineHost.Step();
     }
@@ -18,8 +21,8 @@ public class TrafficSyncTests : TrafficRoomTest
     [Fact]
     public void OwnerSendsItsStateAndARemoteCopyFollowsItWithItsColour()
     {
-        RTC_CarController owned = PhotonNetwork.InstantiateRoomObject("Traffic Car", new Vector3(0f, 0.5f, 0f), Quaternion.identity).GetComponent<RTC_CarController>();
-        RTC_CarController copy = LoopbackServer.InstantiateRemote(other, "Traffic Car", new Vector3(0f, 0.5f, -3f), Quaternion.identity).GetComponent<RTC_CarController>();
+        RTC_CarController owned = spawner.spawnedTrafficVehicles[0];
+        RTC_CarController copy = LoopbackServer.InstantiateRemote(other, "Traffic Car", owned.transform.position - owned.transform.forward * 3f, owned.transform.rotation).GetComponent<RTC_CarController>();
         owned.ApplyReceivedColor(Color.red);
         for (int i = 0; i < 120; i++) {
             EngineHost.Step();
@@ -39,13 +42,16 @@ public class TrafficSyncTests : TrafficRoomTest
     [Fact]
     public void TheTierFollowsTheDistanceToTheSpawnerWithoutPlayers()
     {
-        new GameObject("RTC_TrafficSpawner").AddComponent<RTC_TrafficSpawner>().transform.position = new Vector3(0f, 0f, 100f);
-        PhotonView near = PhotonNetwork.InstantiateRoomObject("Traffic Car", new Vector3(0f, 0.5f, 90f), Quaternion.identity).GetComponent<PhotonView>();
-        PhotonView medium = PhotonNetwork.InstantiateRoomObject("Traffic Car", new Vector3(0f, 0.5f, 0f), Quaternion.identity).GetComponent<PhotonView>();
-        foreach (PhotonView view in new[] { near, medium })
-            view.GetComponent<RTC_CarController>().cruiseSpeed = 0f;
+        spawner.transform.position = new Vector3(0f, 0f, 100f);
+        float[] distances = { 90f, 0f };
+        for (int i = 0; i < 2; i++) {
+            RTC_CarController car = spawner.spawnedTrafficVehicles[i];
+            car.cruiseSpeed = 0f;
+            car.Rigid.linearVelocity = Vector3.zero;
+            car.transform.SetPositionAndRotation(new Vector3(40f * i - 20f, 0.5f, distances[i]), Quaternion.identity);
+        }
         EngineHost.Run(1.5f);
-        Assert.Equal((byte)0, (byte)LoopbackServer.LastSentStream(near.ViewID).Values[8]);
-        Assert.Equal((byte)1, (byte)LoopbackServer.LastSentStream(medium.ViewID).Values[8]);
+        Assert.Equal((byte)0, (byte)LoopbackServer.LastSentStream(spawner.spawnedTrafficVehicles[0].GetComponent<PhotonView>().ViewID).Values[8]);
+        Assert.Equal((byte)1, (byte)LoopbackServer.LastSentStream(spawner.spawnedTrafficVehicles[1].GetComponent<PhotonView>().ViewID).Values[8]);
     }
 }
