@@ -16,6 +16,7 @@ namespace UnityEngine.EventSystems
     {
         private static readonly List<GameObject> hovered = new List<GameObject>();
         private static GameObject hoveredTarget;
+        private static readonly Dictionary<GameObject, (PointerEventData data, Press press)> held = new Dictionary<GameObject, (PointerEventData, Press)>();
 
         /// <summary>
         /// Stand-in only, a host call: a left click on the target at its rect's centre. Sends pointer exit to what
@@ -64,6 +65,57 @@ namespace UnityEngine.EventSystems
             }
             data.delta = Vector2.zero;
             Up(target, data, press);
+            return true;
+        }
+
+        /// <summary>Stand-in only, a host call: a drag as above, pressed at the target's centre (where a click goes).</summary>
+        public static bool Drag(GameObject target, Vector2 delta, int steps)
+        {
+            return target != null && Drag(target, ScreenPointOf(target), delta, steps);
+        }
+
+        /// <summary>
+        /// Stand-in only, a host call: the pointer enters the target and is pressed at its centre, and stays down
+        /// (across frames) until <see cref="PointerUp"/>. False when the target cannot be reached or takes no press.
+        /// </summary>
+        public static bool PointerDown(GameObject target)
+        {
+            if (!Reachable(target) || held.ContainsKey(target))
+                return false;
+            PointerEventData data = NewData(target, ScreenPointOf(target));
+            MoveOnto(target, data);
+            Press press = Down(target, data);
+            if (press.pressed == null)
+                return false;
+            held[target] = (data, press);
+            return true;
+        }
+
+        /// <summary>
+        /// Stand-in only, a host call: the pointer held down on the target by <see cref="PointerDown"/> is released:
+        /// pointer up (and click, as a release on the pressed object is). False when no pointer is down on it.
+        /// </summary>
+        public static bool PointerUp(GameObject target)
+        {
+            if (target == null || !held.Remove(target, out (PointerEventData data, Press press) down))
+                return false;
+            Up(target, down.data, down.press);
+            return true;
+        }
+
+        /// <summary>
+        /// Stand-in only, a host call: an option picked from the list that the target's TMP_Dropdown opens: its
+        /// value is set to the index (onValueChanged when it changes). False without an active, interactable
+        /// dropdown, or for an index that is not one of its options.
+        /// </summary>
+        public static bool Pick(GameObject target, int index)
+        {
+            if (!Reachable(target))
+                return false;
+            TMP_Dropdown dropdown = target.GetComponent<TMP_Dropdown>();
+            if (dropdown == null || !dropdown.IsInteractable() || index < 0 || index >= dropdown.options.Count)
+                return false;
+            dropdown.value = index;
             return true;
         }
 
