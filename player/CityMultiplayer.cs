@@ -165,7 +165,10 @@ public static class CityMultiplayer
         RectTransform create = Scenes.Widget("Create Room Section", main, Vector2.zero, new Vector2(660f, 320f));
         panel.createRoomSection = create.gameObject;
         panel.roomNameInput = Scenes.Widget("RoomNameInput", create, new Vector2(0f, 120f), new Vector2(400f, 40f)).gameObject.AddComponent<TMP_InputField>();
-        panel.maxPlayersSlider = Scenes.Widget("Slider Max Players", create, new Vector2(0f, 60f), new Vector2(400f, 20f)).gameObject.AddComponent<Slider>();
+        RectTransform slider = Scenes.Widget("Slider Max Players", create, new Vector2(0f, 60f), new Vector2(400f, 20f));
+        panel.maxPlayersSlider = slider.gameObject.AddComponent<Slider>();
+        // Its fill, over a fill area, places a press or drag along the slider.
+        panel.maxPlayersSlider.fillRect = Scenes.Stretch(Scenes.Widget("Fill", Scenes.Stretch(Scenes.Widget("Fill Area", slider, Vector2.zero, Vector2.zero)), Vector2.zero, Vector2.zero));
         panel.maxPlayersSlider.wholeNumbers = true;
         panel.maxPlayersSlider.minValue = 2f;
         panel.maxPlayersSlider.maxValue = 20f;
