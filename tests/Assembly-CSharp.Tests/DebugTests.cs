@@ -242,4 +242,12 @@ public class DebugTests : CityTest
         Click("Vehicle Spawn Vehicle Button");
         Assert.Contains(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Exclude), t => t.name == "City Sports Car(Clone)");
     }
+
+    [Fact]
+    public void TheHostTypesIntoAFieldWhoseNameHasSpacesWhenItIsQuoted()
+    {
+        OpenTab("Multiplayer");
+        Program.Apply("type \"Multiplayer Room Name Input\" Night");
+        Assert.Equal("Night", Widget<TMP_InputField>("Multiplayer Room Name Input").text);
+    }
 }
