@@ -19,12 +19,12 @@ public class DemoUITests : DemoTest, IDisposable
     }
 
     /// <summary>The first object of that name, inactive ones included.</summary>
-    internal static GameObject Named(string name)
+    private static GameObject Named(string name)
     {
         return Array.Find(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include), t => t.name == name).gameObject;
     }
 
-    internal static void Click(string name)
+    private static void Click(string name)
     {
         Assert.True(PointerInput.Click(Named(name)), name);
         EngineHost.Step();
@@ -313,17 +313,13 @@ public class DemoOnlineTests : EngineTest
     [Fact]
     public void SpawnOnlineIsRefusedBeforeTheRoomIsJoinedThenPutsTheChosenCarOnTheNetwork()
     {
-        Scenes.Register();
-        SceneManager.LoadScene("demo");
-        RCCP_CarController local = RCCP_SceneManager.Instance.activePlayerVehicle;
-        DemoUITests.Click("Button Spawn Online");
-        EngineHost.Run(1f);
+        Assert.Equal(0, Program.Run(new[] { "demo", "1" }, new System.Collections.Generic.Queue<string>(new[] { "click Button Spawn Online" })));
         Assert.True(Photon.Pun.PhotonNetwork.InRoom);
-        Assert.Same(local, RCCP_SceneManager.Instance.activePlayerVehicle);
+        Assert.Equal(0, RCCP_SceneManager.Instance.activePlayerVehicle.GetComponent<Photon.Pun.PhotonView>().ViewID);
 
-        DemoUITests.Click("Button Vehicle 2");
-        DemoUITests.Click("Button Spawn Online");
-        EngineHost.Run(0.5f);
+        Program.Apply("click Button Vehicle 2");
+        Program.Apply("click Button Spawn Online");
+        Program.Apply("wait 0.5");
         RCCP_CarController networked = RCCP_SceneManager.Instance.activePlayerVehicle;
         Assert.StartsWith("Demo Sports Car", networked.name);
         Assert.Equal(Photon.Pun.PhotonNetwork.LocalPlayer, networked.GetComponent<Photon.Pun.PhotonView>().Owner);
