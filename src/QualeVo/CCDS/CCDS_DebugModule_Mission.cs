@@ -62,6 +62,7 @@ namespace QualeVo.CCDS
         private int missionsCompleted = 0;
         private int totalRewardsEarned = 0;
         private float updateTimer;
+        private Coroutine autoCompleteRoutine;
 
         protected override void OnInitialize()
         {
@@ -258,7 +259,9 @@ namespace QualeVo.CCDS
                 {
                     if (value)
                     {
-                        StartCoroutine(AutoCompleteObjectives());
+                        if (autoCompleteRoutine != null)
+                            StopCoroutine(autoCompleteRoutine);
+                        autoCompleteRoutine = StartCoroutine(AutoCompleteObjectives());
                     }
                     CCDS.DebugLog("Auto-complete mode: " + value);
                 });
@@ -704,8 +707,7 @@ namespace QualeVo.CCDS
         private IEnumerator AutoCompleteObjectives()
         {
             // The loop polls every 0.5 seconds and ends as soon as the toggle is off. Turning the
-            // toggle on again starts another coroutine, so it relies on earlier ones having
-            // stopped.
+            // toggle on again stops any earlier coroutine before starting another.
             while (autoCompleteToggle != null && autoCompleteToggle.isOn)
             {
                 if (currentMission != null && currentMission.currentTarget != Vector3.zero)
