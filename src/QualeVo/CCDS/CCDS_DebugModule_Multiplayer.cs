@@ -99,11 +99,13 @@ namespace QualeVo.CCDS
         /// </summary>
         private float statsUpdateTimer = 0f;
         /// <summary>
-        /// Shown as the per-second "Out" rate in the stats text; nothing in this class ever assigns
-        /// it, so that line always reads 0.0 KB/s.
+        /// Shown as the per-second "Out" rate in the stats text; it is worked out from the change
+        /// in the peer's total bytes between two stats refreshes.
         /// </summary>
         private long bytesSent = 0;
         private long bytesReceived = 0;
+        private long lastTotalBytesOut = 0;
+        private long lastTotalBytesIn = 0;
 
         /// <summary>
         /// Initializes the multiplayer debug panel.
@@ -577,6 +579,16 @@ namespace QualeVo.CCDS
                 networkStatsText.text = "Network Stats:\n(Not connected)";
                 return;
             }
+
+            long totalOut = PhotonNetwork.NetworkingClient.LoadBalancingPeer.BytesOut;
+            long totalIn = PhotonNetwork.NetworkingClient.LoadBalancingPeer.BytesIn;
+            if (statsUpdateTimer > 0f)
+            {
+                bytesSent = (long)(Math.Max(0L, totalOut - lastTotalBytesOut) / statsUpdateTimer);
+                bytesReceived = (long)(Math.Max(0L, totalIn - lastTotalBytesIn) / statsUpdateTimer);
+            }
+            lastTotalBytesOut = totalOut;
+            lastTotalBytesIn = totalIn;
 
             string stats = $"Network Stats:\n" +
                           $"Ping: {PhotonNetwork.GetPing()}ms\n" +
