@@ -66,6 +66,8 @@ namespace QualeVo.CCDS
 
         private List<Button> tabButtons = new List<Button>();
         private float updateTimer = 0f;
+        private Coroutine notificationRoutine;
+        private string notificationOriginalText;
         private const float updateInterval = 0.25f; // Update 4 times per second
 
         private void OnEnable()
@@ -471,7 +473,9 @@ namespace QualeVo.CCDS
             // Show temporary notification
             if (titleText != null)
             {
-                StartCoroutine(ShowNotification("Screenshot saved!"));
+                if (notificationRoutine != null)
+                    StopCoroutine(notificationRoutine);
+                notificationRoutine = StartCoroutine(ShowNotification("Screenshot saved!"));
             }
         }
 
@@ -482,7 +486,9 @@ namespace QualeVo.CCDS
         {
             if (titleText != null)
             {
-                string originalText = titleText.text;
+                if (notificationOriginalText == null)
+                    notificationOriginalText = titleText.text;
+                string originalText = notificationOriginalText;
                 titleText.text = message;
                 titleText.color = Color.green;
 
@@ -490,6 +496,8 @@ namespace QualeVo.CCDS
 
                 titleText.text = originalText;
                 titleText.color = Color.white;
+                notificationOriginalText = null;
+                notificationRoutine = null;
             }
         }
     }
