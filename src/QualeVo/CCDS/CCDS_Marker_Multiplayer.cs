@@ -103,7 +103,6 @@ namespace QualeVo.CCDS
             // since its cooldown coroutine was stopped above.
             markerOnCooldown = false;
             playerConfirmed = false;
-            shouldDisconnectOnBack = false;
             isJoiningLobby = false;
             isJoiningRoom = false;
 
@@ -114,6 +113,7 @@ namespace QualeVo.CCDS
                 // menu is still hidden and an auto-made connection is still dropped.
                 ExitMarkerZone(false);
             }
+            shouldDisconnectOnBack = false;
         }
 
         #endregion
@@ -191,11 +191,11 @@ namespace QualeVo.CCDS
             isJoiningLobby = false;
             isJoiningRoom = false;
 
-            // Show multiplayer menu
-            ShowMultiplayerPanel();
-
             // Fire event
             CCDS_Events.Event_OnMultiplayerMarkerEntered(this);
+
+            // Show multiplayer menu
+            ShowMultiplayerPanel();
         }
 
         private void ExitMarkerZone(bool startCooldown = true)
@@ -459,6 +459,7 @@ namespace QualeVo.CCDS
             {
                 CCDS_NetworkManager.Instance.JoinRandomRoom();
             }
+            shouldDisconnectOnBack = false; // Don't disconnect when going back - we're joining a room
 
             CCDS_UI_Informer.Instance.Info("Searching for available rooms...");
         }
