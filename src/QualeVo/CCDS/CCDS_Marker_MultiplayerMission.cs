@@ -248,6 +248,9 @@ namespace QualeVo.CCDS
                 networkLogicalState = logicalState;
                 networkStateReceived = false;
 
+                if (logicalState == MarkerLogicalState.Cooldown && cooldownCoroutine == null)
+                    cooldownCoroutine = StartCoroutine(CooldownTimer());
+
                 UpdateVisualState();
                 UpdatePlayerStatus();
                 UpdateInteractionStatus();
@@ -1262,7 +1265,7 @@ namespace QualeVo.CCDS
         /// </summary>
         private IEnumerator CooldownTimer()
         {
-            yield return new WaitForSeconds(markerCooldown);
+            yield return new WaitForSeconds(remainingCooldown);
 
             logicalState = MarkerLogicalState.Ready;
             remainingCooldown = 0;
