@@ -69,9 +69,12 @@ namespace QualeVo.CCDS
             // Destroy all found children
             foreach (Transform child in childrenToDestroy)
             {
-                // Object.Destroy is deferred to the end of the frame, so the children still exist
-                // until then.
-                Object.Destroy(child.gameObject);
+                // In play mode Object.Destroy is deferred to the end of the frame, so the children
+                // still exist until then; outside play mode they are removed at once.
+                if (Application.isPlaying)
+                    Object.Destroy(child.gameObject);
+                else
+                    Object.DestroyImmediate(child.gameObject);
             }
         }
 
