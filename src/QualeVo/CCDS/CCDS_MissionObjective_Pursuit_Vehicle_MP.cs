@@ -163,11 +163,14 @@ namespace QualeVo.CCDS
 
             if (PhotonNetwork.IsConnectedAndReady && PhotonNetwork.InRoom)
             {
+                int localActorNumber = PhotonNetwork.LocalPlayer.ActorNumber;
+
                 if (PhotonViewComp.IsMine)
                 {
-                    ProcessCollisionDamage(impulse, attackerActorNumber);
+                    if (attackerActorNumber == 0 || attackerActorNumber == localActorNumber)
+                        ProcessCollisionDamage(impulse, attackerActorNumber);
                 }
-                else
+                else if (attackerActorNumber == localActorNumber)
                 {
                     PhotonViewComp.RPC(
                         "RPC_ReportCollision",
