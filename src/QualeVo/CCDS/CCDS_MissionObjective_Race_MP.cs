@@ -802,6 +802,7 @@ namespace QualeVo.CCDS
             if (!isPolling && !skipAIRespawnOnRestart)
             {
                 SetupPositioners(true);  // AI already there (or single-player), set up local player
+                positionersInitialized = true;
             }
 
             masterSwitchTime = -1f;
@@ -998,9 +999,10 @@ namespace QualeVo.CCDS
                 {
                     Completed(false);
                 }
-                else if (PhotonNetwork.IsMasterClient && !localPlayerFinished)
+                else if (PhotonNetwork.IsMasterClient && !localPlayerFinished && !winnerDetermined && winnerDeterminationCoroutine == null)
                 {
                     // Master computes winner and broadcasts
+                    winnerDetermined = true;
                     CCDS_GameplayManager.Instance.SendMissionRPC_RaceCompleted(-1, PhotonViewComp.ViewID);
                 }
                 // Non-masters wait for RPC from master (no local action needed here)
@@ -1020,6 +1022,10 @@ namespace QualeVo.CCDS
                         {
                             int actor = PhotonNetwork.LocalPlayer.ActorNumber;
                             double finishTime = PhotonNetwork.Time;
+                            if (PhotonNetwork.LocalPlayer.CustomProperties.TryGetValue("finishTime", out object ft) && ft is double ftDouble)
+                            {
+                                finishTime = ftDouble;
+                            }
                             CCDS_GameplayManager.Instance.SendMissionRPC_PlayerFinished(actor, finishTime, PhotonViewComp.ViewID);
                         }
                     }
