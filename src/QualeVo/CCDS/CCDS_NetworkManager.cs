@@ -664,8 +664,15 @@ namespace QualeVo.CCDS
         /// </summary>
         public void DisconnectAndLoadScene(int sceneIndex)
         {
-            // The scene loads in OnDisconnected rather than here, so the load waits until Photon
-            // has fully disconnected.
+            // When connected, the scene loads in OnDisconnected rather than here, so the load waits
+            // until Photon has fully disconnected.
+            if (!PhotonNetwork.IsConnected)
+            {
+                sceneToLoadAfterDisconnect = -1;
+                SceneManager.LoadScene(sceneIndex);
+                return;
+            }
+
             sceneToLoadAfterDisconnect = sceneIndex;
             PhotonNetwork.Disconnect();
         }
