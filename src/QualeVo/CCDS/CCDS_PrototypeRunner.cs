@@ -124,6 +124,7 @@ namespace QualeVo.CCDS
             if (!newVehicleObj.TryGetComponent(out RCCP_CarController vehicle))
             {
                 CurrentVehicle = null;
+                Destroy(newVehicleObj);
                 CCDS.DebugLogError($"PrototypeRunner: Prefab {prefab.name} does not have an RCCP_CarController!");
             }
             else
