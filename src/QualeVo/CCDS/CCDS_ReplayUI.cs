@@ -155,7 +155,13 @@ namespace QualeVo.CCDS
                 // PointerDown and PointerUp bracket a drag; between them the slider is driven by
                 // the user and playback progress must not overwrite it.
                 EventTrigger.Entry beginDrag = new EventTrigger.Entry { eventID = EventTriggerType.PointerDown };
-                beginDrag.callback.AddListener((data) => { isDraggingSlider = true; });
+                beginDrag.callback.AddListener((data) =>
+                {
+                    isDraggingSlider = true;
+                    // The slider may have already moved to the pressed point before this runs.
+                    if (progressSlider.interactable)
+                        OnSliderValueChanged(progressSlider.value);
+                });
                 trigger.triggers.Add(beginDrag);
 
                 EventTrigger.Entry endDrag = new EventTrigger.Entry { eventID = EventTriggerType.PointerUp };
