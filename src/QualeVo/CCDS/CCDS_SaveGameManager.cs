@@ -331,10 +331,10 @@ namespace QualeVo.CCDS
                 if (!File.Exists(filePath))
                 {
                     CCDS.DebugLog("CCDS Save Manager: No save file found, using default data.");
-                    // Missing file: defaults are written straight away, but that non-forced save
-                    // only goes out if the data is already dirty.
+                    // Missing file: defaults are written straight away with a forced save, so the
+                    // file exists from the first launch on.
                     SetDefaultValues();
-                    Save();
+                    Save(true);
                     return;
                 }
 
