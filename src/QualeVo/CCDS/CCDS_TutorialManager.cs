@@ -73,6 +73,8 @@ namespace QualeVo.CCDS
             if (tutorialQueue != null)
                 tutorialQueue.Clear();
 
+            isShowingTutorial = false;
+
             if (currentPopupInstance != null)
             {
                 Destroy(currentPopupInstance.gameObject);
