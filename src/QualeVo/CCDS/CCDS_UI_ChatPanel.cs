@@ -57,6 +57,7 @@ namespace QualeVo.CCDS
         private System.Collections.Generic.List<GameObject> activeMessages = new System.Collections.Generic.List<GameObject>();
         private bool isChatActive = false;
         private Coroutine autoHideCoroutine;
+        private int lastEnterFrame = -1;
 
         /// <summary>
         /// A CanvasGroup is found or added so that hiding only changes alpha and raycasts. The
@@ -145,8 +146,9 @@ namespace QualeVo.CCDS
         private void Update()
         {
             // Handle chat input activation
-            if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
+            if ((Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) && Time.frameCount != lastEnterFrame)
             {
+                lastEnterFrame = Time.frameCount;
                 if (!isChatActive)
                 {
                     ActivateChatInput();
@@ -208,6 +210,7 @@ namespace QualeVo.CCDS
         /// </summary>
         private void OnInputSubmit(string text)
         {
+            lastEnterFrame = Time.frameCount;
             SendMessage();
         }
 
