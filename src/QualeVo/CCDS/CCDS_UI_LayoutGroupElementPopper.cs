@@ -17,7 +17,9 @@ namespace QualeVo.CCDS
             if (!initialized)
             {
                 initialized = true;
-                elements = GetComponentsInChildren<Transform>(false);
+                elements = new Transform[transform.childCount];
+                for (int c = 0; c < elements.Length; c++)
+                    elements[c] = transform.GetChild(c);
                 defaultScale = new Vector3[elements.Length];
 
                 if (elements.Length < 1)
@@ -61,7 +63,7 @@ namespace QualeVo.CCDS
             var time = 1.5f;
             while (time > 0)
             {
-                time -= Time.deltaTime;
+                time -= Time.unscaledDeltaTime;
                 element.localScale = Vector3.Lerp(element.localScale, scale, (Time.unscaledDeltaTime * 5f));
                 yield return null;
             }
