@@ -77,7 +77,6 @@ namespace QualeVo.CCDS
             else
             {
                 timer = 0;
-                interacting = false;
                 targetPanel.alpha = Mathf.Lerp(targetPanel.alpha, 0f, Time.unscaledDeltaTime * 5f);
             }
         }
@@ -92,7 +91,7 @@ namespace QualeVo.CCDS
             var time = 1f;
             while (time > 0)
             {
-                time -= Time.deltaTime;
+                time -= Time.unscaledDeltaTime;
                 targetPanel.transform.localScale = Vector3.Lerp(targetPanel.transform.localScale, defaultScale, (Time.unscaledDeltaTime * 5f));
                 targetPanel.alpha = Mathf.Lerp(targetPanel.alpha, 1f, Time.unscaledDeltaTime * 5f);
                 yield return null;
@@ -100,6 +99,7 @@ namespace QualeVo.CCDS
 
             targetPanel.transform.localScale = defaultScale;
             targetPanel.alpha = 1f;
+            interacting = false;
         }
     }
 }
