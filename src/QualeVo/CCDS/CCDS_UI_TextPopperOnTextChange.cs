@@ -77,7 +77,6 @@ namespace QualeVo.CCDS
             {
 
                 timer = 0f;
-                interacting = false;
 
                 text.transform.localScale = Vector3.Lerp(text.transform.localScale, defaultScale, Time.unscaledDeltaTime * 5f);
 
@@ -97,7 +96,7 @@ namespace QualeVo.CCDS
             while (time > 0f)
             {
 
-                time -= Time.deltaTime;
+                time -= Time.unscaledDeltaTime;
                 text.transform.localScale = Vector3.Lerp(text.transform.localScale, defaultScale, Time.unscaledDeltaTime * 5f);
 
                 yield return null;
@@ -105,6 +104,7 @@ namespace QualeVo.CCDS
             }
 
             text.transform.localScale = defaultScale;
+            interacting = false;
 
         }
 
