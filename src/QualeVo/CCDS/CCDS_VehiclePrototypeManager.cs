@@ -232,9 +232,9 @@ public class CCDS_VehiclePrototypeManager : MonoBehaviour
     
     public void SpawnNextVehicle()
     {
-        // Wraps to the first prefab after the last; with an empty list the modulo divides by zero
-        // and throws.
-        int nextIndex = (currentVehicleIndex + 1) % vehiclePrefabs.Count;
+        // Wraps to the first prefab after the last; with an empty list this yields 0, which
+        // SpawnVehicle rejects with a warning.
+        int nextIndex = vehiclePrefabs.Count > 0 ? (currentVehicleIndex + 1) % vehiclePrefabs.Count : 0;
         SpawnVehicle(nextIndex);
     }
     
