@@ -126,7 +126,7 @@ namespace QualeVo.CCDS
 
             // Playback is stopped first so the vehicle's control flags are restored before a new
             // clip starts capturing.
-            if (State == RecorderState.Playing)
+            if (State == RecorderState.Playing || State == RecorderState.Paused)
                 StopPlayback();
 
             _clip = new CCDS_ReplayClip
@@ -189,13 +189,14 @@ namespace QualeVo.CCDS
             // recorded clip is not lost mid-capture, although this component no longer holds it.
             if (State == RecorderState.Recording)
                 StopRecording();
+            else if (State == RecorderState.Playing || State == RecorderState.Paused)
+                StopPlayback();
 
             _clip = clip;
             PlaybackTime = 0f;
 
-            // Backup original state and override; a playback already running holds the vehicle's own flags.
-            if (State == RecorderState.Neutral)
-                SaveVehicleState();
+            // Backup original state and override
+            SaveVehicleState();
             EnableOverrideMode();
 
             State = RecorderState.Playing;
