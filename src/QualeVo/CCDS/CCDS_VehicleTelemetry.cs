@@ -184,22 +184,22 @@ public class CCDS_VehicleTelemetry : MonoBehaviour
         // Data
         foreach (var frame in recordedData)
         {
-            csv.Append($"{frame.timestamp:F3},");
-            csv.Append($"{frame.speed:F2},");
-            csv.Append($"{frame.rpm:F0},");
-            csv.Append($"{frame.gear},");
-            csv.Append($"{frame.throttle:F3},");
-            csv.Append($"{frame.brake:F3},");
-            csv.Append($"{frame.steer:F3},");
-            csv.Append($"{frame.handbrake:F3},");
-            csv.Append($"{frame.velocity.x:F2},{frame.velocity.y:F2},{frame.velocity.z:F2},");
-            csv.Append($"{frame.driftAngle:F2},");
-            csv.Append($"{frame.engineTorque:F2},");
-            csv.Append($"{frame.slipAngle:F2}");
+            csv.Append(System.FormattableString.Invariant($"{frame.timestamp:F3},"));
+            csv.Append(System.FormattableString.Invariant($"{frame.speed:F2},"));
+            csv.Append(System.FormattableString.Invariant($"{frame.rpm:F0},"));
+            csv.Append(System.FormattableString.Invariant($"{frame.gear},"));
+            csv.Append(System.FormattableString.Invariant($"{frame.throttle:F3},"));
+            csv.Append(System.FormattableString.Invariant($"{frame.brake:F3},"));
+            csv.Append(System.FormattableString.Invariant($"{frame.steer:F3},"));
+            csv.Append(System.FormattableString.Invariant($"{frame.handbrake:F3},"));
+            csv.Append(System.FormattableString.Invariant($"{frame.velocity.x:F2},{frame.velocity.y:F2},{frame.velocity.z:F2},"));
+            csv.Append(System.FormattableString.Invariant($"{frame.driftAngle:F2},"));
+            csv.Append(System.FormattableString.Invariant($"{frame.engineTorque:F2},"));
+            csv.Append(System.FormattableString.Invariant($"{frame.slipAngle:F2}"));
             
             if (recordPosition)
             {
-                csv.Append($",{frame.position.x:F2},{frame.position.y:F2},{frame.position.z:F2}");
+                csv.Append(System.FormattableString.Invariant($",{frame.position.x:F2},{frame.position.y:F2},{frame.position.z:F2}"));
             }
             
             csv.AppendLine();
@@ -248,9 +248,9 @@ public class CCDS_VehicleTelemetry : MonoBehaviour
         foreach (var frame in recordedData)
         {
             csv.AppendLine(
-                $"{frame.timestamp:F2},{frame.speed:F1},{frame.rpm:F0},{frame.gear}," +
-                $"{frame.throttle:F2},{frame.brake:F2},{frame.steer:F2},{frame.handbrake:F2}," +
-                $"{frame.driftAngle:F1},{frame.engineTorque:F1}"
+                System.FormattableString.Invariant($"{frame.timestamp:F2},{frame.speed:F1},{frame.rpm:F0},{frame.gear},") +
+                System.FormattableString.Invariant($"{frame.throttle:F2},{frame.brake:F2},{frame.steer:F2},{frame.handbrake:F2},") +
+                System.FormattableString.Invariant($"{frame.driftAngle:F1},{frame.engineTorque:F1}")
             );
         }
         
