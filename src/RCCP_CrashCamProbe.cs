@@ -432,6 +432,7 @@ public class RCCP_CrashCamProbe : MonoBehaviour {
 
         float originalMax = crashCam.maximumDuration;
         float originalMin = crashCam.minimumDuration;
+        bool originalCancelOnInput = crashCam.cancelOnInput;
         // The timeout is 1.2 s and the minimum 0.3 s. The check allows up to 3 s real, and the
         // loop gives up at 5 s so a sequence that never ends still fails.
         crashCam.maximumDuration = 1.2f;
@@ -516,7 +517,7 @@ public class RCCP_CrashCamProbe : MonoBehaviour {
 
         crashCam.maximumDuration = originalMax;
         crashCam.minimumDuration = originalMin;
-        crashCam.cancelOnInput = true;
+        crashCam.cancelOnInput = originalCancelOnInput;
         yield return WaitReal(crashCam.recoverDuration + 0.3f);
     }
 
