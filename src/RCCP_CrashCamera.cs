@@ -104,7 +104,7 @@ public class RCCP_CrashCamera : RCCP_Singleton<RCCP_CrashCamera> {
     /// End the cinematic as soon as the player touches throttle, brake, steering or handbrake.
     /// </summary>
     [Tooltip("End the cinematic as soon as the player touches throttle, brake, steering or handbrake. Leave on so the player is never held in a shot they want out of.")]
-    public bool cancelOnInput;
+    public bool cancelOnInput = true;
 
     [Header("Audio")]
 
