@@ -572,6 +572,24 @@ public static class RCCP_DeformationBudget {
 		float now = Time.fixedTime;
 		float budget = EffectiveBudgetMs;
 
+		// Budget disabled: every vehicle solves at Full.
+		if (!IsEnabled) {
+			for (int i = 0; i < count; i++) {
+				var solver = registered[i];
+				if (tiers.TryGetValue(solver, out var disabledState)) {
+					if (disabledState.tier != RCCP_DeformationTier.Full) {
+						disabledState.tier = RCCP_DeformationTier.Full;
+						disabledState.since = now;
+					}
+					disabledState.reason = TierReasonKind.Disabled;
+					disabledState.releasedBytes = 0;
+					tiers[solver] = disabledState;
+				}
+			}
+			tierCounts[(int)RCCP_DeformationTier.Full] = count;
+			return;
+		}
+
 		// Resolve the player's vehicle once per call (cached + 1-sec throttled). Null until the scene
 		// manager has found one.
 		var scene = ResolveSceneManager(now);
