@@ -2074,6 +2074,8 @@ public class RCCP_DeformationSolver : RCCP_Component {
         // below.
         if (stiffnessPreset != lastAppliedPreset && stiffnessPreset != BodyStiffnessPreset.Custom)
             ApplyStiffnessPreset(stiffnessPreset);
+        else if (stiffnessPreset == BodyStiffnessPreset.Custom)
+            lastAppliedPreset = BodyStiffnessPreset.Custom;
 
         anchorCompliance = Mathf.Max(anchorCompliance, 0f);
         stretchCompliance = Mathf.Max(stretchCompliance, 0f);
