@@ -261,16 +261,23 @@ public class RCCP_UI_ButtonTransition : RCCP_UIComponent
         Refresh();
     }
 
+    void OnEnable()
+    {
+        // Handlers snapped to rest on disable tween back to the look their current state calls for.
+        for (int i = 0; i < allHandlers.Count; i++)
+            Register(allHandlers[i]);
+    }
+
     void OnDisable()
     {
-        // Only handlers still animating need snapping. Idle ones are already at rest. ForceSettle
+        // Every handler is snapped, since an idle one may still rest in a hovered or selected look. ForceSettle
         // also clears their registered flag, so they can register again after the list is cleared.
-        for (int i = 0; i < activeHandlers.Count; i++)
+        for (int i = 0; i < allHandlers.Count; i++)
         {
-            if (activeHandlers[i] == null)
+            if (allHandlers[i] == null)
                 continue;
 
-            activeHandlers[i].ForceSettle();
+            allHandlers[i].ForceSettle();
         }
 
         activeHandlers.Clear();
@@ -379,7 +386,7 @@ public class RCCP_UI_ButtonTransitionHandler : MonoBehaviour, IPointerEnterHandl
     }
 
     /// <summary>
-    /// Recaptures every label's rest color as its current color, for labels whose color was changed after they were collected.
+    /// Recaptures a label's rest color from its current color, for labels whose color was changed after they were collected.
     /// </summary>
     public void ResampleLabelColors()
     {
@@ -391,9 +398,15 @@ public class RCCP_UI_ButtonTransitionHandler : MonoBehaviour, IPointerEnterHandl
             if (labels[i] == null)
                 continue;
 
+            // A color still matching the last written tween value was not changed elsewhere, so its rest color stays.
+            if (labels[i].color == labelCurrentColors[i])
+                continue;
+
             labelBaseColors[i] = labels[i].color;
             labelCurrentColors[i] = labels[i].color;
         }
+
+        Evaluate();
     }
 
     /// <summary>

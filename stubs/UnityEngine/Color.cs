@@ -41,6 +41,21 @@ namespace UnityEngine
             return new Color(a.r * b, a.g * b, a.b * b, a.a * b);
         }
 
+        /// <summary>Equal when the colours lie closer than the engine's small tolerance.</summary>
+        public static bool operator ==(Color lhs, Color rhs)
+        {
+            float dr = lhs.r - rhs.r;
+            float dg = lhs.g - rhs.g;
+            float db = lhs.b - rhs.b;
+            float da = lhs.a - rhs.a;
+            return dr * dr + dg * dg + db * db + da * da < 9.99999944E-11f;
+        }
+
+        public static bool operator !=(Color lhs, Color rhs)
+        {
+            return !(lhs == rhs);
+        }
+
         /// <summary>Exact component equality.</summary>
         public bool Equals(Color other)
         {
