@@ -203,16 +203,12 @@ public class RCCP_UI_ModernDashboard : RCCP_UIManager {
         if (hudRoots == null || hudRoots.Length == 0)
             return;
 
-        if (RCCP_PhotoMode.IsActive || RCCP_UI_MobileLayoutManager.IsAnyEditing) {
-
-            hudHidden = false;
-            return;
-
-        }
+        // Photo mode and mobile layout editing keep the HUD visible, restoring it if hidden.
+        bool forceVisible = RCCP_PhotoMode.IsActive || RCCP_UI_MobileLayoutManager.IsAnyEditing;
 
         // Hiding needs both no drivable vehicle and the scene manager's
         // disableUIWhenNoPlayerVehicle flag. Without a scene manager the HUD never hides.
-        bool noPlayer = !(car && car.canControl && car.enabled && car.gameObject.activeInHierarchy) &&
+        bool noPlayer = !forceVisible && !(car && car.canControl && car.enabled && car.gameObject.activeInHierarchy) &&
                         (RCCPSceneManager ? RCCPSceneManager.disableUIWhenNoPlayerVehicle : false);
 
         if (noPlayer) {
