@@ -38,12 +38,12 @@ public class RCCP_UI_PageFader : MonoBehaviour {
         while (elapsed < duration) {
             // Unscaled time keeps fades running while the game is paused.
             elapsed += Time.unscaledDeltaTime;
-            canvasGroup.alpha = Mathf.Clamp01(elapsed / duration);
+            canvasGroup.alpha = Mathf.Lerp(0f, defAlpha, Mathf.Clamp01(elapsed / duration));
             yield return null;
         }
 
-        // The ramp goes from 0 to 1 and then snaps to the captured alpha, so a panel authored
-        // below 1 ends with a jump.
+        // The ramp goes from 0 to the captured alpha, so a panel authored
+        // below 1 ends at its own alpha without a jump.
         canvasGroup.alpha = defAlpha;
 
     }
