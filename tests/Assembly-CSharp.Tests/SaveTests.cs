@@ -37,6 +37,16 @@ public class SaveTests : CityTest
     }
 
     [Fact]
+    public void AFreshProfilesDefaultsAreWrittenAtOnceSoItsNameOutlivesARestart()
+    {
+        string name = CCDS_SaveGameManager.saveData.playerName;
+        Assert.True(File.Exists(SaveFile));
+        CCDS_SaveGameManager.saveData = new CCDS_SaveData();
+        CCDS_SaveGameManager.Load();
+        Assert.Equal(name, CCDS_SaveGameManager.saveData.playerName);
+    }
+
+    [Fact]
     public void RecordsLevelsPurchasesAndCustomizationSurviveASave()
     {
         CCDS_SaveData data = CCDS_SaveGameManager.saveData;
