@@ -34,6 +34,7 @@ public class UIEffectTests : EngineTest
         EngineHost.Run(0.1f);
         Assert.True(group.alpha > 0f && group.alpha < 1f);
         Assert.True(button.localScale.x > 1f);
+        Assert.Equal(Vector3.one, buttons.transform.localScale);
         EngineHost.Run(2f);
         Assert.Equal(1f, group.alpha);
         Assert.Equal(Vector3.one, panel.transform.localScale);
@@ -55,6 +56,14 @@ public class UIEffectTests : EngineTest
         EngineHost.Run(3f);
         Assert.Equal(Vector3.one, label.transform.localScale);
         Assert.True(enabler.targetPanel.alpha < 0.01f);
+
+        // Paused at time scale 0, a change still pops and fades out again.
+        Time.timeScale = 0f;
+        label.text = "$ 6000";
+        EngineHost.Run(3f);
+        Assert.Equal(Vector3.one, label.transform.localScale);
+        Assert.True(enabler.targetPanel.alpha < 0.01f);
+        Time.timeScale = 1f;
 
         // Dragging the joystick adds up its input (50 px = 1, up is negative); disabling clears it.
         GameObject stick = Widget("Joystick", canvas.transform);
