@@ -62,18 +62,18 @@ public class RCCP_CrashCamProbe : MonoBehaviour {
             // hull.
             if (candidate.isTrigger) continue;
 
-            Bounds local = candidate.bounds; // already world-space, despite the name — no localBounds used here
-            Vector3 localMin = local.min, localMax = local.max;
+            Bounds worldBounds = candidate.bounds;
+            Vector3 worldMin = worldBounds.min, worldMax = worldBounds.max;
             // Each bit of the corner index picks min or max on one axis, so the 8 values cover
             // every corner of the box. Corner 5 (binary 101) is max x, min y, max z.
             for (int corner = 0; corner < 8; corner++) {
-                Vector3 cornerLocal = new Vector3(
-                    (corner & 1) == 0 ? localMin.x : localMax.x,
-                    (corner & 2) == 0 ? localMin.y : localMax.y,
-                    (corner & 4) == 0 ? localMin.z : localMax.z);
+                Vector3 cornerWorld = new Vector3(
+                    (corner & 1) == 0 ? worldMin.x : worldMax.x,
+                    (corner & 2) == 0 ? worldMin.y : worldMax.y,
+                    (corner & 4) == 0 ? worldMin.z : worldMax.z);
                 // This projects onto the forward axis. The extent starts at 0, so corners behind
                 // the origin never lower it.
-                float along = Vector3.Dot(cornerLocal - origin, forward);
+                float along = Vector3.Dot(cornerWorld - origin, forward);
                 if (along > extentAlongForward) extentAlongForward = along;
             }
         }
