@@ -987,9 +987,9 @@ namespace QualeVo.CCDS
             // new scene, does not load it again. A value of -1 means no scene is pending.
             if (sceneToLoadAfterDisconnect != -1)
             {
-                int dissconnectedSceneIndex = sceneToLoadAfterDisconnect;
+                int sceneIndex = sceneToLoadAfterDisconnect;
                 sceneToLoadAfterDisconnect = -1;
-                SceneManager.LoadScene(dissconnectedSceneIndex);
+                SceneManager.LoadScene(sceneIndex);
             }
         }
 
