@@ -325,7 +325,7 @@ namespace QualeVo.CCDS
         private void UpdateVisibilityForMode()
         {
             // Check if chat should be visible based on manager settings
-            bool shouldChatBeVisible = false;
+            bool shouldHideChat = false;
 
             if (CCDS_ChatManager.Instance != null)
             {
@@ -334,13 +334,13 @@ namespace QualeVo.CCDS
                     // Check if we're in multiplayer
                     if (CCDS_NetworkManager.Instance == null || !CCDS_NetworkManager.Instance.IsMultiplayer)
                     {
-                        shouldChatBeVisible = true;
+                        shouldHideChat = true;
                     }
                 }
             }
 
             // If chat shouldn't be visible, hide it and return
-            if (shouldChatBeVisible)
+            if (shouldHideChat)
             {
                 isChatVisible = false;
                 UpdateChatVisibility();
