@@ -768,10 +768,10 @@ namespace QualeVo.CCDS
             }
 
             // Draw distance is applied only to an active CCDS_Camera's RCCPCamera child camera.
-            CCDS_Camera createCamera = Object.FindAnyObjectByType<CCDS_Camera>(FindObjectsInactive.Exclude);
-            if (createCamera != null && createCamera.RCCPCamera != null)
+            CCDS_Camera ccdsCamera = Object.FindAnyObjectByType<CCDS_Camera>(FindObjectsInactive.Exclude);
+            if (ccdsCamera != null && ccdsCamera.RCCPCamera != null)
             {
-                Camera cam = createCamera.RCCPCamera.GetComponentInChildren<Camera>();
+                Camera cam = ccdsCamera.RCCPCamera.GetComponentInChildren<Camera>();
                 if (cam != null)
                 {
                     cam.farClipPlane = saveData.drawDistance;
