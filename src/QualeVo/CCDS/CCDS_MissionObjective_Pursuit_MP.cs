@@ -261,8 +261,8 @@ namespace QualeVo.CCDS
                 if (isMultiplayer)
                 {
                     
-                    PhotonView selfPhotonView = spawnedPursuitVehicle.PhotonViewComp;
-                    if (selfPhotonView != null && selfPhotonView.IsMine)
+                    PhotonView pursuitVehiclePhotonView = spawnedPursuitVehicle.PhotonViewComp;
+                    if (pursuitVehiclePhotonView != null && pursuitVehiclePhotonView.IsMine)
                     {
                         PhotonNetwork.Destroy(spawnedPursuitVehicle.gameObject);
                     }
