@@ -381,7 +381,7 @@ namespace QualeVo.CCDS
 
             //Clean up spawn reservations for players who actually left the room
             //Build a list of actor numbers that are no longer in the room
-            List<int> activeActorNumbers = new List<int>();
+            List<int> departedActorNumbers = new List<int>();
             foreach (var kvp in playerSpawnPositions)
             {
                 bool stillInRoom = false;
@@ -395,11 +395,11 @@ namespace QualeVo.CCDS
                 }
                 if (!stillInRoom)
                 {
-                    activeActorNumbers.Add(kvp.Key);
+                    departedActorNumbers.Add(kvp.Key);
                 }
             }
 
-            foreach (int actorNumber in activeActorNumbers)
+            foreach (int actorNumber in departedActorNumbers)
             {
                 if (PhotonViewComp != null)
                 {
@@ -2332,10 +2332,10 @@ namespace QualeVo.CCDS
                 foreach (int actor in participantActors)
                 {
                     Player p = PhotonNetwork.CurrentRoom != null ? PhotonNetwork.CurrentRoom.GetPlayer(actor) : null;
-                    bool to = p != null && p.CustomProperties != null 
-                        && p.CustomProperties.TryGetValue("timedOut", out object toObj) 
-                        && toObj is bool && (bool)toObj;
-                    if (!to)
+                    bool playerTimedOut = p != null && p.CustomProperties != null 
+                        && p.CustomProperties.TryGetValue("timedOut", out object timedOutObj) 
+                        && timedOutObj is bool && (bool)timedOutObj;
+                    if (!playerTimedOut)
                     {
                         return;
                     }
@@ -2354,26 +2354,26 @@ namespace QualeVo.CCDS
                 foreach (int actor in participantActors)
                 {
                     Player p = PhotonNetwork.CurrentRoom != null ? PhotonNetwork.CurrentRoom.GetPlayer(actor) : null;
-                    int h = 0;
+                    int hits = 0;
                     if (p != null && p.CustomProperties != null && p.CustomProperties.TryGetValue("hits", out object hitsObj) && hitsObj is int)
                     {
-                        h = (int)hitsObj;
+                        hits = (int)hitsObj;
                     }
-                    if (h > 0) anyFinished = true;
-                    if (h > best)
+                    if (hits > 0) anyFinished = true;
+                    if (hits > best)
                     {
                         runnerUp = best;
-                        best = h;
+                        best = hits;
                         winner = actor;
                         tie = false;
                     }
-                    else if (h == best && h > 0)
+                    else if (hits == best && hits > 0)
                     {
                         tie = true;
                     }
-                    else if (h > runnerUp)
+                    else if (hits > runnerUp)
                     {
-                        runnerUp = h;
+                        runnerUp = hits;
                     }
                 }
             }
@@ -2424,10 +2424,10 @@ namespace QualeVo.CCDS
                 foreach (int actor in participantActors)
                 {
                     Player p = PhotonNetwork.CurrentRoom != null ? PhotonNetwork.CurrentRoom.GetPlayer(actor) : null;
-                    bool to = p != null && p.CustomProperties != null 
-                        && p.CustomProperties.TryGetValue("timedOut", out object toObj) 
-                        && toObj is bool && (bool)toObj;
-                    if (!to)
+                    bool playerTimedOut = p != null && p.CustomProperties != null 
+                        && p.CustomProperties.TryGetValue("timedOut", out object timedOutObj) 
+                        && timedOutObj is bool && (bool)timedOutObj;
+                    if (!playerTimedOut)
                     {
                         return;
                     }
