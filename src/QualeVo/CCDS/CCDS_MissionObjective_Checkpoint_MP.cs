@@ -244,8 +244,8 @@ namespace QualeVo.CCDS
             {
                 Photon.Realtime.Player p = PhotonNetwork.CurrentRoom != null ? PhotonNetwork.CurrentRoom.GetPlayer(actorNum) : null;
                 if (p == null || p.CustomProperties == null ||
-                    !p.CustomProperties.TryGetValue(PLAYER_PROP_TIMED_OUT, out object to) ||
-                    !(to is bool) || !(bool)to)
+                    !p.CustomProperties.TryGetValue(PLAYER_PROP_TIMED_OUT, out object timedOutObj) ||
+                    !(timedOutObj is bool) || !(bool)timedOutObj)
                 {
                     return false;
                 }
