@@ -54,9 +54,9 @@ namespace QualeVo.CCDS
             }
         }
 
-        public IEnumerator Pop(Transform element, float waitForSeconds, Vector3 scale)
+        public IEnumerator Pop(Transform element, float index, Vector3 scale)
         {
-            yield return new WaitForSeconds((float)waitForSeconds / 25);
+            yield return new WaitForSeconds(index / 25);
 
             element.localScale *= 1.1f;
 
