@@ -188,11 +188,11 @@ public class RTC_TrafficSpawnerPhotonSync : MonoBehaviourPunCallbacks
 
         for (int i = 0; i < count; i++)
         {
-            PhotonView vPV = PhotonView.Find(viewIDs[i]);
-            if (vPV == null)
+            PhotonView vehiclePhotonView = PhotonView.Find(viewIDs[i]);
+            if (vehiclePhotonView == null)
                 continue;
 
-            GameObject vehicle = vPV.gameObject;
+            GameObject vehicle = vehiclePhotonView.gameObject;
             Vector3 pos = new Vector3(positionsX[i], positionsY[i], positionsZ[i]);
             Quaternion rot = new Quaternion(rotationsX[i], rotationsY[i], rotationsZ[i], rotationsW[i]);
 
