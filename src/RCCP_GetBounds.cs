@@ -78,9 +78,7 @@ public class RCCP_GetBounds {
         obj.rotation = oldRot;
         Vector3 extents = bound.extents;
         // Largest half-size, e.g. extents (2, 0.5, 1) give 2.
-        float max = Mathf.Max(extents.x, extents.y, extents.z);
-
-        return max;
+        return Mathf.Max(extents.x, extents.y, extents.z);
 
     }
 

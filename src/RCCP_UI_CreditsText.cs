@@ -19,8 +19,7 @@ public class RCCP_UI_CreditsText : RCCP_UIComponent
         if (text == null)
             return;
 
-        string tempText = "Realistic Car Controller Pro V3.3.0\nValvoLor Games | Alex Example";
-        text.text = tempText;
+        text.text = "Realistic Car Controller Pro V3.3.0\nValvoLor Games | Alex Example";
     }
 
 }

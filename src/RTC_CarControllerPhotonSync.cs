@@ -171,18 +171,14 @@ public class RTC_CarControllerPhotonSync : MonoBehaviourPunCallbacks, IPunObserv
         // Clamped to at least 1 so the interval division below never divides by zero.
         var maxSendRate = Mathf.Max(1, PhotonNetwork.SendRate);
         var maxSerializationRate = Mathf.Max(1, PhotonNetwork.SerializationRate);
-        int maxNetworkRate = Mathf.Min(maxSendRate, maxSerializationRate);
-
-        return maxNetworkRate;
+        return Mathf.Min(maxSendRate, maxSerializationRate);
     }
 
     private float ResolveSendInterval(int desiredRate) {
         // The effective rate can never exceed the lower of Photon's send and serialization rates;
         // asking for 15 Hz with a 10 Hz serialization rate gives a 0.1 s interval.
         int clampedRate = Mathf.Clamp(desiredRate, 1, GetMaxNetworkRate());
-        float interval = 1f / clampedRate;
-
-        return interval;
+        return 1f / clampedRate;
     }
 
     private int GetRateForTier(SyncRateTier tier) {

@@ -1791,8 +1791,7 @@ namespace QualeVo.CCDS
         /// </summary>
         public void UpdateMultiplayerMarkers()
         {
-            bool isMultiplayer = CCDS.IsMultiplayer();
-            SetMultiplayerMarkersState(!isMultiplayer); // if single player set markers state
+            SetMultiplayerMarkersState(!CCDS.IsMultiplayer()); // if single player set markers state
         }
 
         /// <summary>

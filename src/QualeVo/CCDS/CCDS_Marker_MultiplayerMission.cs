@@ -1133,8 +1133,7 @@ namespace QualeVo.CCDS
 
                 if (fieldInfo != null && fieldInfo.FieldType == typeof(int))
                 {
-                    int maxPlayers = (int)fieldInfo.GetValue(missionObj);
-                    return maxPlayers;
+                    return (int)fieldInfo.GetValue(missionObj);
                 }
 
                 CCDS.DebugLogWarning("Mission " + missionType.Name + " does not have a public int field 'maxPlayersForMission'!");
@@ -1164,8 +1163,7 @@ namespace QualeVo.CCDS
 
                 if (fieldInfo != null && fieldInfo.FieldType == typeof(int))
                 {
-                    int minPlayers = (int)fieldInfo.GetValue(missionObj);
-                    return minPlayers;
+                    return (int)fieldInfo.GetValue(missionObj);
                 }
 
                 return 1;
@@ -1636,8 +1634,7 @@ namespace QualeVo.CCDS
                     logicalState == MarkerLogicalState.Running ||
                     logicalState == MarkerLogicalState.Starting)
                 {
-                    CCDS_MarkerVisualEffects.MarkerState networkState = GetCurrentMarkerStateForNetwork();
-                    visualEffects.SetMarkerState(networkState);
+                    visualEffects.SetMarkerState(GetCurrentMarkerStateForNetwork());
                 }
             }
         }

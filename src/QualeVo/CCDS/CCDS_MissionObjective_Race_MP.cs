@@ -935,8 +935,7 @@ namespace QualeVo.CCDS
                 aiRaceInProgress = true;
             }
 
-            int resultPosition = UpdateRacePositions(player);
-            percentage = resultPosition;
+            percentage = UpdateRacePositions(player);
             // Count all racers: humans + AI (only visible ones)
             if (IsMultiplayer)
             {
