@@ -672,7 +672,7 @@ public static class RCCP_DeformationBudget {
 				: candidateScratch[i].onScreen ? TierReasonKind.RankedOnScreen
 				: TierReasonKind.RankedOffScreen;
 
-			if (solver.IsRepairing && (int)tier > (int)RCCP_DeformationTier.Softened) {
+			if (solver.IsRepairing && tier > RCCP_DeformationTier.Softened) {
 				// Repair is floored at Softened — never throttle the rebuild below it.
 				tier = RCCP_DeformationTier.Softened;
 				reason = TierReasonKind.RepairFloored;

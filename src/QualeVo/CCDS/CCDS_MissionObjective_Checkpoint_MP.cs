@@ -282,7 +282,7 @@ namespace QualeVo.CCDS
                 // The lerp gives progress, not what is left. Example: 3 of 4 remaining gives
                 // Lerp(100, 0, 0.75), which is 25. With none remaining it is -1, the same value
                 // Initialize sets.
-                percentage = Mathf.Lerp(100, 0, (float)remainingCheckpoints / (float)totalCheckpoints);
+                percentage = Mathf.Lerp(100, 0, (float)remainingCheckpoints / totalCheckpoints);
             }
             else
             {
