@@ -39,8 +39,8 @@ public static class RCCP_DeformationBudget {
 
 	// Calibrated cost model, seeded from typical solver cost and calibrated online toward measured
 	// Full-tier solves, clamped so fixed ∈ [0, 5] ms, marginal ∈ [0.000002, 0.005] ms.
-	private static float fixedOverheadMs = 1.2f;
-	private static float marginalCostPerParticleMs = 0.00027f;
+	private static float fixedOverheadMs = SeedFixedOverheadMs;
+	private static float marginalCostPerParticleMs = SeedMarginalCostPerParticleMs;
 
 	/// <summary>Test / fixture override for <see cref="RCCP_Settings.deformationBudgetMs"/>. Use
 	/// <see cref="SetBudgetOverride"/> with a negative value to clear.</summary>
