@@ -39,8 +39,8 @@ public static class RCCP_DeformationBudget {
 
 	// Calibrated cost model, seeded from typical solver cost and calibrated online toward measured
 	// Full-tier solves, clamped so fixed ∈ [0, 5] ms, marginal ∈ [0.000002, 0.005] ms.
-	private static float fixedOverheadMs = 1.2f;
-	private static float marginalCostPerParticleMs = 0.00027f;
+	private static float fixedOverheadMs = SeedFixedOverheadMs;
+	private static float marginalCostPerParticleMs = SeedMarginalCostPerParticleMs;
 
 	/// <summary>Test / fixture override for <see cref="RCCP_Settings.deformationBudgetMs"/>. Use
 	/// <see cref="SetBudgetOverride"/> with a negative value to clear.</summary>
@@ -572,6 +572,24 @@ public static class RCCP_DeformationBudget {
 		float now = Time.fixedTime;
 		float budget = EffectiveBudgetMs;
 
+		// Budget disabled: every vehicle solves at Full.
+		if (!IsEnabled) {
+			for (int i = 0; i < count; i++) {
+				var solver = registered[i];
+				if (tiers.TryGetValue(solver, out var disabledState)) {
+					if (disabledState.tier != RCCP_DeformationTier.Full) {
+						disabledState.tier = RCCP_DeformationTier.Full;
+						disabledState.since = now;
+					}
+					disabledState.reason = TierReasonKind.Disabled;
+					disabledState.releasedBytes = 0;
+					tiers[solver] = disabledState;
+				}
+			}
+			tierCounts[(int)RCCP_DeformationTier.Full] = count;
+			return;
+		}
+
 		// Resolve the player's vehicle once per call (cached + 1-sec throttled). Null until the scene
 		// manager has found one.
 		var scene = ResolveSceneManager(now);
@@ -654,7 +672,7 @@ public static class RCCP_DeformationBudget {
 				: candidateScratch[i].onScreen ? TierReasonKind.RankedOnScreen
 				: TierReasonKind.RankedOffScreen;
 
-			if (solver.IsRepairing && (int)tier > (int)RCCP_DeformationTier.Softened) {
+			if (solver.IsRepairing && tier > RCCP_DeformationTier.Softened) {
 				// Repair is floored at Softened — never throttle the rebuild below it.
 				tier = RCCP_DeformationTier.Softened;
 				reason = TierReasonKind.RepairFloored;

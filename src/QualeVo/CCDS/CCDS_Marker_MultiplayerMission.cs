@@ -248,6 +248,9 @@ namespace QualeVo.CCDS
                 networkLogicalState = logicalState;
                 networkStateReceived = false;
 
+                if (logicalState == MarkerLogicalState.Cooldown && cooldownCoroutine == null)
+                    cooldownCoroutine = StartCoroutine(CooldownTimer());
+
                 UpdateVisualState();
                 UpdatePlayerStatus();
                 UpdateInteractionStatus();
@@ -1130,8 +1133,7 @@ namespace QualeVo.CCDS
 
                 if (fieldInfo != null && fieldInfo.FieldType == typeof(int))
                 {
-                    int maxPlayers = (int)fieldInfo.GetValue(missionObj);
-                    return maxPlayers;
+                    return (int)fieldInfo.GetValue(missionObj);
                 }
 
                 CCDS.DebugLogWarning("Mission " + missionType.Name + " does not have a public int field 'maxPlayersForMission'!");
@@ -1161,8 +1163,7 @@ namespace QualeVo.CCDS
 
                 if (fieldInfo != null && fieldInfo.FieldType == typeof(int))
                 {
-                    int minPlayers = (int)fieldInfo.GetValue(missionObj);
-                    return minPlayers;
+                    return (int)fieldInfo.GetValue(missionObj);
                 }
 
                 return 1;
@@ -1262,7 +1263,7 @@ namespace QualeVo.CCDS
         /// </summary>
         private IEnumerator CooldownTimer()
         {
-            yield return new WaitForSeconds(markerCooldown);
+            yield return new WaitForSeconds(remainingCooldown);
 
             logicalState = MarkerLogicalState.Ready;
             remainingCooldown = 0;
@@ -1633,8 +1634,7 @@ namespace QualeVo.CCDS
                     logicalState == MarkerLogicalState.Running ||
                     logicalState == MarkerLogicalState.Starting)
                 {
-                    CCDS_MarkerVisualEffects.MarkerState networkState = GetCurrentMarkerStateForNetwork();
-                    visualEffects.SetMarkerState(networkState);
+                    visualEffects.SetMarkerState(GetCurrentMarkerStateForNetwork());
                 }
             }
         }

@@ -244,8 +244,8 @@ namespace QualeVo.CCDS
             {
                 Photon.Realtime.Player p = PhotonNetwork.CurrentRoom != null ? PhotonNetwork.CurrentRoom.GetPlayer(actorNum) : null;
                 if (p == null || p.CustomProperties == null ||
-                    !p.CustomProperties.TryGetValue(PLAYER_PROP_TIMED_OUT, out object to) ||
-                    !(to is bool) || !(bool)to)
+                    !p.CustomProperties.TryGetValue(PLAYER_PROP_TIMED_OUT, out object timedOutObj) ||
+                    !(timedOutObj is bool) || !(bool)timedOutObj)
                 {
                     return false;
                 }
@@ -282,7 +282,7 @@ namespace QualeVo.CCDS
                 // The lerp gives progress, not what is left. Example: 3 of 4 remaining gives
                 // Lerp(100, 0, 0.75), which is 25. With none remaining it is -1, the same value
                 // Initialize sets.
-                percentage = Mathf.Lerp(100, 0, (float)remainingCheckpoints / (float)totalCheckpoints);
+                percentage = Mathf.Lerp(100, 0, (float)remainingCheckpoints / totalCheckpoints);
             }
             else
             {

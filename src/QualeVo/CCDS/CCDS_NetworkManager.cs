@@ -664,8 +664,15 @@ namespace QualeVo.CCDS
         /// </summary>
         public void DisconnectAndLoadScene(int sceneIndex)
         {
-            // The scene loads in OnDisconnected rather than here, so the load waits until Photon
-            // has fully disconnected.
+            // When connected, the scene loads in OnDisconnected rather than here, so the load waits
+            // until Photon has fully disconnected.
+            if (!PhotonNetwork.IsConnected)
+            {
+                sceneToLoadAfterDisconnect = -1;
+                SceneManager.LoadScene(sceneIndex);
+                return;
+            }
+
             sceneToLoadAfterDisconnect = sceneIndex;
             PhotonNetwork.Disconnect();
         }
@@ -980,9 +987,9 @@ namespace QualeVo.CCDS
             // new scene, does not load it again. A value of -1 means no scene is pending.
             if (sceneToLoadAfterDisconnect != -1)
             {
-                int dissconnectedSceneIndex = sceneToLoadAfterDisconnect;
+                int sceneIndex = sceneToLoadAfterDisconnect;
                 sceneToLoadAfterDisconnect = -1;
-                SceneManager.LoadScene(dissconnectedSceneIndex);
+                SceneManager.LoadScene(sceneIndex);
             }
         }
 

@@ -331,10 +331,10 @@ namespace QualeVo.CCDS
                 if (!File.Exists(filePath))
                 {
                     CCDS.DebugLog("CCDS Save Manager: No save file found, using default data.");
-                    // Missing file: defaults are written straight away, but that non-forced save
-                    // only goes out if the data is already dirty.
+                    // Missing file: defaults are written straight away with a forced save, so the
+                    // file exists from the first launch on.
                     SetDefaultValues();
-                    Save();
+                    Save(true);
                     return;
                 }
 
@@ -768,10 +768,10 @@ namespace QualeVo.CCDS
             }
 
             // Draw distance is applied only to an active CCDS_Camera's RCCPCamera child camera.
-            CCDS_Camera createCamera = Object.FindAnyObjectByType<CCDS_Camera>(FindObjectsInactive.Exclude);
-            if (createCamera != null && createCamera.RCCPCamera != null)
+            CCDS_Camera ccdsCamera = Object.FindAnyObjectByType<CCDS_Camera>(FindObjectsInactive.Exclude);
+            if (ccdsCamera != null && ccdsCamera.RCCPCamera != null)
             {
-                Camera cam = createCamera.RCCPCamera.GetComponentInChildren<Camera>();
+                Camera cam = ccdsCamera.RCCPCamera.GetComponentInChildren<Camera>();
                 if (cam != null)
                 {
                     cam.farClipPlane = saveData.drawDistance;
