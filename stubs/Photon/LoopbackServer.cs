@@ -93,6 +93,7 @@ namespace Photon.StandIn
         private static DisconnectCause? failNextConnect;
         private static float serializationTimer;
         private static bool roomListQueued;
+        private static readonly HashSet<Room> changedRooms = new HashSet<Room>();
 
         /// <summary>The RPCs the local client sent to other players (All, AllBuffered, Others, a remote master, a remote player), oldest first.</summary>
         public static IReadOnlyList<SentRpc> SentRpcs { get { return sentRpcs; } }
@@ -107,6 +108,7 @@ namespace Photon.StandIn
             failNextConnect = null;
             serializationTimer = 0f;
             roomListQueued = false;
+            changedRooms.Clear();
             PhotonView.ClearRegistry();
             PhotonNetwork.ResetClient();
             EnsureHooked();
@@ -140,7 +142,7 @@ namespace Photon.StandIn
             room.propertiesListedInLobby = null;
             room.AddPlayer(new Player(creatorNickName, 0, false), room.ReserveActorNumber());
             rooms.Add(room);
-            RoomListChanged();
+            RoomListChanged(room);
             return room;
         }
 
@@ -166,7 +168,7 @@ namespace Photon.StandIn
                     CountIn(MessageHeaderBytes + PhotonPeer.WireSize(player.CustomProperties));
                     PhotonNetwork.Raise<IInRoomCallbacks>(c => c.OnPlayerEnteredRoom(player));
                 }
-                RoomListChanged();
+                RoomListChanged(room);
             });
             return player;
         }
@@ -298,7 +300,7 @@ namespace Photon.StandIn
                     return;
                 PhotonNetwork.state = ClientState.JoinedLobby;
                 PhotonNetwork.Raise<ILobbyCallbacks>(c => c.OnJoinedLobby());
-                SendRoomList();
+                SendRoomList(rooms.Where(r => r.IsVisible));
             });
         }
 
@@ -394,7 +396,7 @@ namespace Photon.StandIn
                 }
                 if (room.PlayerCount == 0)
                     rooms.Remove(room);
-                RoomListChanged();
+                RoomListChanged(room);
             });
         }
 
@@ -423,7 +425,7 @@ namespace Photon.StandIn
                     CountIn(MessageHeaderBytes + PhotonPeer.WireSize(changes));
                     PhotonNetwork.Raise<IInRoomCallbacks>(c => c.OnRoomPropertiesUpdate(changes));
                 }
-                RoomListChanged();
+                RoomListChanged(room);
             });
             return true;
         }
@@ -541,7 +543,7 @@ namespace Photon.StandIn
                 view.ownerActorNr = view.ViewID / PhotonView.MaxViewIds;
             if (room.PlayerCount == 0)
                 rooms.Remove(room);
-            RoomListChanged();
+            RoomListChanged(room);
         }
 
         private static void DropNow(DisconnectCause cause)
@@ -576,23 +578,31 @@ namespace Photon.StandIn
             });
         }
 
-        /// <summary>Queues a room list for the next frame when the local client is in the lobby.</summary>
-        private static void RoomListChanged()
+        /// <summary>
+        /// Queues the room's listing for the next frame when the local client is in the lobby. As the lobby does
+        /// after its first list, the list sent then holds only the rooms changed since the last one.
+        /// </summary>
+        private static void RoomListChanged(Room room)
         {
-            if (PhotonNetwork.state != ClientState.JoinedLobby || roomListQueued)
+            if (PhotonNetwork.state != ClientState.JoinedLobby)
+                return;
+            changedRooms.Add(room);
+            if (roomListQueued)
                 return;
             roomListQueued = true;
             Enqueue(() => {
                 roomListQueued = false;
+                List<Room> changed = changedRooms.ToList();
+                changedRooms.Clear();
                 if (PhotonNetwork.state == ClientState.JoinedLobby)
-                    SendRoomList();
+                    SendRoomList(changed);
             });
         }
 
-        /// <summary>Sends the whole list of visible rooms to the lobby's callback targets.</summary>
-        private static void SendRoomList()
+        /// <summary>Sends the rooms' listings to the lobby's callback targets; one gone or hidden is marked removed from the list.</summary>
+        private static void SendRoomList(IEnumerable<Room> listed)
         {
-            List<RoomInfo> list = rooms.Where(r => r.IsVisible).Select(r => r.ToListing()).ToList();
+            List<RoomInfo> list = listed.Select(r => r.ToListing(!rooms.Contains(r) || !r.IsVisible)).ToList();
             CountIn(MessageHeaderBytes + list.Sum(r => PhotonPeer.WireSize(r.Name) + PhotonPeer.WireSize(r.CustomProperties)));
             PhotonNetwork.Raise<ILobbyCallbacks>(c => c.OnRoomListUpdate(list));
         }

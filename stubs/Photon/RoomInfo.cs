@@ -32,6 +32,9 @@ namespace Photon.Realtime
 
         /// <summary>The room's custom properties (in a lobby listing, only those listed for the lobby).</summary>
         public Hashtable CustomProperties { get; }
+
+        /// <summary>In a lobby listing: the room is no longer listed (gone or hidden), and is to be taken off the list.</summary>
+        public bool RemovedFromList { get; internal set; }
     }
 
     /// <summary>A room on the loopback server, as the client in it sees it (the server and client share the object).</summary>
@@ -108,15 +111,15 @@ namespace Photon.Realtime
             return true;
         }
 
-        /// <summary>A lobby listing of the room.</summary>
-        internal RoomInfo ToListing()
+        /// <summary>A lobby listing of the room, marked removed from the list when it is.</summary>
+        internal RoomInfo ToListing(bool removedFromList = false)
         {
             var listed = new Hashtable();
             foreach (KeyValuePair<object, object> pair in CustomProperties) {
                 if (propertiesListedInLobby == null || propertiesListedInLobby.Contains(pair.Key as string))
                     listed[pair.Key] = PhotonPeer.CopyForWire(pair.Value);
             }
-            return new RoomInfo(Name, listed) { PlayerCount = PlayerCount, MaxPlayers = MaxPlayers, IsOpen = IsOpen, IsVisible = IsVisible };
+            return new RoomInfo(Name, listed) { PlayerCount = PlayerCount, MaxPlayers = MaxPlayers, IsOpen = IsOpen, IsVisible = IsVisible, RemovedFromList = removedFromList };
         }
 
         /// <summary>Whether every expected property matches one that the lobby lists.</summary>

@@ -44,9 +44,9 @@ public class MultiplayerTests : CityTest
     }
 
     /// <summary>A remote room as another player's client makes it.</summary>
-    private static void RemoteRoom(string name, int maxPlayers = 8, bool started = true, string missionType = "FreeRoam")
+    private static Room RemoteRoom(string name, int maxPlayers = 8, bool started = true, string missionType = "FreeRoam")
     {
-        LoopbackServer.CreateRemoteRoom(name, maxPlayers, new Hashtable { { "gameStarted", started }, { "missionType", missionType }, { "scene", 1 } });
+        return LoopbackServer.CreateRemoteRoom(name, maxPlayers, new Hashtable { { "gameStarted", started }, { "missionType", missionType }, { "scene", 1 } });
     }
 
     [Fact]
@@ -78,6 +78,13 @@ public class MultiplayerTests : CityTest
         EngineHost.Step();
         Assert.Equal("Alice's Room", Named("Room Name").GetComponent<TMP_Text>().text);
         Assert.Equal("1/8", Named("Room Players").GetComponent<TMP_Text>().text);
+        Room bobs = RemoteRoom("Bob's Room");
+        EngineHost.Step();
+        Assert.Equal(2, Array.FindAll(UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsInactive.Exclude), t => t.name == "Room Name").Length);
+        LoopbackServer.RemoveRemotePlayer(bobs.GetPlayer(1));
+        EngineHost.Run(0.05f);
+        Assert.Equal("Alice's Room", Array.Find(UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsInactive.Exclude), t => t.name == "Room Name").text);
+        Assert.Single(Array.FindAll(UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsInactive.Exclude), t => t.name == "Room Name"));
         Click("Button Join Room");
         EngineHost.Step();
         Assert.Equal("Alice's Room", PhotonNetwork.CurrentRoom.Name);

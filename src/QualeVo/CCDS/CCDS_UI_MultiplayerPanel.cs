@@ -188,7 +188,8 @@ namespace QualeVo.CCDS
         private List<GameObject> roomItemsList = new List<GameObject>();
         private List<GameObject> playerItemsList = new List<GameObject>();
         /// <summary>
-        /// Replaced completely by OnRoomListUpdate; RefreshRoomList only reads it.
+        /// Cleared when the lobby is joined, then updated by each OnRoomListUpdate; RefreshRoomList only
+        /// reads it.
         /// </summary>
         private List<RoomInfo> cachedRoomList = new List<RoomInfo>();
 
@@ -1360,6 +1361,7 @@ namespace QualeVo.CCDS
         public override void OnJoinedLobby()
         {
             QualeVo.CCDS.CCDS.DebugLog("Successfully joined lobby.");
+            cachedRoomList.Clear();
 
             // A connection started from the marker or the UI finishes here, so the waiting flag
             // and loading overlay are cleared before the menu is shown.
@@ -1404,9 +1406,14 @@ namespace QualeVo.CCDS
 
         public override void OnRoomListUpdate(List<RoomInfo> roomList)
         {
-            // The list passed in is stored as it is and replaces the previous cache on every
-            // update.
-            cachedRoomList = roomList;
+            // The lobby sends only the rooms that changed, so each one replaces its cached entry,
+            // and one removed from the list is dropped.
+            foreach (RoomInfo room in roomList)
+            {
+                cachedRoomList.RemoveAll(cached => cached.Name == room.Name);
+                if (!room.RemovedFromList)
+                    cachedRoomList.Add(room);
+            }
 
             // Rows are rebuilt only while the browser is visible; otherwise the cache is used the
             // next time the browser opens.
