@@ -1388,6 +1388,9 @@ namespace QualeVo.CCDS
             else if (mainMenuShownAfterConnect)
             {
                 waitingForLobby = false; // Lobby joined, don't hang waiting
+                // An action that had to join the lobby first is over, so it can be pressed again.
+                isProcessing = false;
+                HideLoading();
                 UpdateConnectionStatus();
                 SetButtonsInteractable(CanUseActionButtons());
             }
