@@ -280,6 +280,14 @@ public class MultiplayerTests : CityTest
         RCCP.Transport(player.CarController, CityMultiplayer.MarkerPosition, Quaternion.identity);
         EngineHost.Run(0.1f);
         Assert.NotNull(Named("Multiplayer Confirm Panel"));
+        Click("Button Enter Multiplayer");
+        EngineHost.Run(0.05f);
+        CCDS_UI_Informer.Instance.ClearQueue();
+        Click("Button Back");
+        EngineHost.Run(0.05f);
+        Assert.False(PhotonNetwork.IsConnected);
+        Assert.Equal("Disconnecting from online services...", InfoText);
+        Assert.Equal(0, CCDS_UI_Informer.Instance.GetQueueCount());
     }
 
     [Fact]

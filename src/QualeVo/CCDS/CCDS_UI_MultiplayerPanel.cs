@@ -1615,8 +1615,9 @@ namespace QualeVo.CCDS
                     case DisconnectCause.ClientTimeout:
                         message = "Connection timed out. Please check your internet connection.";
                         break;
-                    // A disconnect with this cause shows no notice. The debug log below is also
-                    // skipped because of the early return.
+                    // A disconnect with these causes, such as the one Back makes, shows no notice.
+                    // The debug log below is also skipped because of the early return.
+                    case DisconnectCause.DisconnectByClientLogic:
                     case DisconnectCause.DisconnectByDisconnectMessage:
                         return;
                     case DisconnectCause.DisconnectByServerLogic:
