@@ -87,7 +87,11 @@ public class GameplayTests : CityTest
     {
         EngineHost.Run(3.1f);
         RCCP.Transport(player.CarController, CityScene.GaragePosition, Quaternion.identity);
-        EngineHost.Run(2.5f);
+        EngineHost.Run(1f);
+        var other = Object.Instantiate(Resources.Load<GameObject>("Player Vehicles/City Car"), CityScene.GaragePosition + new Vector3(2f, 0f, 0f), Quaternion.identity);
+        EngineHost.Run(0.1f);
+        other.transform.position += new Vector3(0f, 0f, 30f);
+        EngineHost.Run(1.4f);
         Assert.Equal("city", SceneManager.GetActiveScene().name);
         EngineHost.Run(1f);
         Assert.Equal("menu", SceneManager.GetActiveScene().name);

@@ -68,7 +68,8 @@ namespace QualeVo.CCDS
         /// </summary>
         private void OnTriggerExit(Collider other)
         {
-            if (!other.GetComponentInParent<CCDS_Player>())
+            // Only the player that is garaging can leave; other vehicles that exit are ignored.
+            if (other.GetComponentInParent<CCDS_Player>() != targetPlayer)
                 return;
 
             // targetPlayer is only assigned on enter, so an exit with no matching enter has
