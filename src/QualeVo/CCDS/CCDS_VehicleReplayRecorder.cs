@@ -97,8 +97,8 @@ namespace QualeVo.CCDS
 
         private void FixedUpdate()
         {
-            // Paused and Neutral fall through, so a paused clip keeps its PlaybackTime and the
-            // vehicle is left holding the last applied frame.
+            // Neutral falls through. A paused clip keeps its PlaybackTime, and its frame is applied
+            // again each step with the vehicle at rest, so physics cannot carry it off the frame.
             switch (State)
             {
                 case RecorderState.Recording:
@@ -108,6 +108,14 @@ namespace QualeVo.CCDS
                     // Playback advances in fixed-step increments scaled by playbackSpeed. With a
                     // 0.02 s fixed step and speed 2, each step moves 0.04 s through the clip.
                     UpdatePlayback(Time.fixedDeltaTime * playbackSpeed);
+                    break;
+                case RecorderState.Paused:
+                    ApplyFrameAtTime(PlaybackTime);
+                    if (_vehicle.Rigid != null)
+                    {
+                        _vehicle.Rigid.linearVelocity = Vector3.zero;
+                        _vehicle.Rigid.angularVelocity = Vector3.zero;
+                    }
                     break;
             }
         }
